@@ -1,0 +1,1 @@
+// Shims for APIs net48 lacks (filled by the platform issue).
