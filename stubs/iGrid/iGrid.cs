@@ -112,7 +112,8 @@ public class iGrid : Control, ISupportInitialize
     public void SetCurRow(int rowIndex)
     {
         var row = Rows[rowIndex];
-        foreach (var r in Rows.L) r.Selected = r == row;
+        foreach (var r in Rows.L) r.Sel = r == row;
+        Changed();
         anchor = rowIndex;
         MoveCur(row);
     }
@@ -131,7 +132,8 @@ public class iGrid : Control, ISupportInitialize
     void SelectRange(int to)
     {
         int a = anchor >= 0 ? anchor : to, lo = Math.Min(a, to), hi = Math.Max(a, to);
-        foreach (var r in Rows.L) r.Selected = r.Index >= lo && r.Index <= hi;
+        foreach (var r in Rows.L) r.Sel = r.Index >= lo && r.Index <= hi;
+        Changed();
         MoveCur(Rows.L[to]);
     }
 

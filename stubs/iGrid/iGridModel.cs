@@ -62,14 +62,14 @@ public class iGRowCells
 
 public class iGRow
 {
-    internal iGrid? G; internal int I; bool selected;
+    internal iGrid? G; internal int I; internal bool Sel;
     internal iGRow(iGrid g, int index) { G = g; I = index; Cells = new iGRowCells(this); }
     public iGRowCells Cells { get; }
     public object? Tag { get; set; }
     public string? Key { get; set; }
     /// <summary>The row's current position in the grid.</summary>
     public int Index => I;
-    public bool Selected { get => selected; set { selected = value; G?.Changed(); } }
+    public bool Selected { get => Sel; set { Sel = value; G?.Changed(); } }
     public void EnsureVisible() => G?.EnsureVisible(I);
 }
 
