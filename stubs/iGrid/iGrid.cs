@@ -449,6 +449,12 @@ public class iGrid : Control, ISupportInitialize
 
     // ---- editing ----------------------------------------------------------------------
 
+    /// <summary>The in-place text box; it keeps Enter and Escape from the form's accept and cancel buttons.</summary>
+    sealed class Editor : TextBox
+    {
+        protected override bool IsInputKey(Keys keyData) => (keyData & Keys.KeyCode) is Keys.Enter or Keys.Escape || base.IsInputKey(keyData);
+    }
+
     TextBox? edit;
     iGRow? editRow;
     int editCol;
@@ -473,7 +479,7 @@ public class iGrid : Control, ISupportInitialize
         }
         EnsureVisible(r);
         var b = CellRect(r, c);
-        var t = new TextBox { Font = Font, BackColor = BackColor, ForeColor = ForeColor, Text = cell.Value?.ToString() ?? "" };
+        var t = new Editor { Font = Font, BackColor = BackColor, ForeColor = ForeColor, Text = cell.Value?.ToString() ?? "" };
         t.Bounds = new Rectangle(b.X, b.Y + Math.Max(0, (b.Height - t.Height) / 2), b.Width, t.Height);
         t.KeyDown += (s, e) =>
         {

@@ -50,20 +50,20 @@ public class iGCell
 /// <summary>A row's cells, by column index or column key; cells are made when first reached.</summary>
 public class iGRowCells
 {
-    readonly iGRow row; readonly List<iGCell> l = new();
-    internal iGRowCells(iGRow r) => row = r;
+    readonly iGRow row; readonly iGColCollection cols; readonly List<iGCell> l = new();
+    internal iGRowCells(iGRow r, iGColCollection c) { row = r; cols = c; }
     public iGCell this[int col]
     {
         get { if (col < 0) throw new ArgumentOutOfRangeException(nameof(col)); while (l.Count <= col) l.Add(new iGCell(row)); return l[col]; }
     }
-    public iGCell this[string colKey] => this[row.G!.Cols.IndexOf(colKey)];
+    public iGCell this[string colKey] => this[cols.IndexOf(colKey)];
     internal iGCell? Peek(int col) => col < l.Count ? l[col] : null;
 }
 
 public class iGRow
 {
     internal iGrid? G; internal int I; internal bool Sel;
-    internal iGRow(iGrid g, int index) { G = g; I = index; Cells = new iGRowCells(this); }
+    internal iGRow(iGrid g, int index) { G = g; I = index; Cells = new iGRowCells(this, g.Cols); }
     public iGRowCells Cells { get; }
     public object? Tag { get; set; }
     public string? Key { get; set; }
