@@ -18,10 +18,10 @@ namespace RapidTagger
         public const string AcoustIdTag = "Acoustid Id";
         public const string IxrarioTag = "Ixrario Track Id";
 
-        public static readonly IReadOnlySet<string> FingerprintDescriptions =
+        public static readonly HashSet<string> FingerprintDescriptions =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "CHROMAPRINT_FINGERPRINT", "Acoustid Fingerprint" };
 
-        public static readonly IReadOnlySet<string> FingerprintFrameDescriptions =
+        public static readonly HashSet<string> FingerprintFrameDescriptions =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "CHROMAPRINT_FINGERPRINT", "Acoustid Fingerprint",

@@ -244,7 +244,7 @@ public static class IxrarioAuth
         while (true)
         {
             using var client = await listener.AcceptTcpClientAsync(ct);
-            await using var stream = client.GetStream();
+            using var stream = client.GetStream();
 
             string? target;
             using (var read = CancellationTokenSource.CreateLinkedTokenSource(ct))
@@ -522,6 +522,6 @@ public static class IxrarioAuth
     /// This is base64url without padding. 32 bytes become 44 base64 characters ending in one '=',
     /// which is trimmed to 43.
     /// </summary>
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes)
+    private static string Base64Url(byte[] bytes) => System.Convert.ToBase64String(bytes)
         .TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

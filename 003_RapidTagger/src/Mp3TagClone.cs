@@ -685,13 +685,13 @@ internal static class Mp3TagClone
         var trimmed = new MemoryStream();
         if (hasHeader)
         {
-            byte[] header = block[..32];
+            byte[] header = block.AsSpan(0, 32).ToArray();
             BitConverter.GetBytes(itemsSize).CopyTo(header, 12);
             BitConverter.GetBytes((uint)kept).CopyTo(header, 16);
             trimmed.Write(header, 0, 32);
         }
         trimmed.Write(t, 0, t.Length);
-        byte[] newFooter = block[foot..];
+        byte[] newFooter = block.AsSpan(foot).ToArray();
         BitConverter.GetBytes(itemsSize).CopyTo(newFooter, 12);
         BitConverter.GetBytes((uint)kept).CopyTo(newFooter, 16);
         trimmed.Write(newFooter, 0, 32);

@@ -1,13 +1,9 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using OBBETIX.VideoPlayer;
-using RapidTagger.Core;
 using System.Text.Json;
 using System.Windows.Forms;
-using System.IO.Enumeration;
 using TenTec.Windows.iGridLib;
-using RapidTagger.AutoTag.UI;
-using RapidTagger.Admin_and_Settings;
 using RapidTagger.Metadata;
 
 namespace RapidTagger

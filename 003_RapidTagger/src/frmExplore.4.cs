@@ -142,7 +142,7 @@ namespace RapidTagger
 
     void InitializeFolderModeControls()
     {
-      treeImgList = new ImageList { ColorDepth = ColorDepth.Depth32bit, ImageSize = new Size(16, 16) };
+      treeImgList = new ImageList { ColorDepth = ColorDepth.Depth32Bit, ImageSize = new Size(16, 16) };
       if (FluentIcons.Available)
         FluentIcons.FillTree(treeImgList);
       btnRefreshFolder = new FluentButton { Variant = FluentButtonVariant.Subtle };
@@ -197,7 +197,7 @@ namespace RapidTagger
     {
       if (tvwFolders == null || !tvwFolders.IsHandleCreated) return;
       SetWindowTheme(tvwFolders.Handle, CurrentThemeName == "Dark" ? "DarkMode_Explorer" : "Explorer", null);
-      SendMessage(tvwFolders.Handle, 0x112C /* TVM_SETEXTENDEDSTYLE */, 4 /* TVS_EX_DOUBLEBUFFER */, 4);
+      SendMessage(tvwFolders.Handle, 0x112C /* TVM_SETEXTENDEDSTYLE */, (IntPtr)4 /* TVS_EX_DOUBLEBUFFER */, (IntPtr)4);
       int treeStyle = GetWindowLong(tvwFolders.Handle, -16 /* GWL_STYLE */);
       // The style and the frame change are applied only once; later handle recreations find the
       // bit already set.

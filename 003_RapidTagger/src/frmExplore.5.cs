@@ -151,7 +151,7 @@ namespace RapidTagger
         {
             if (string.IsNullOrWhiteSpace(base64)) return null;
             byte[] data;
-            try { data = Convert.FromBase64String(base64.Trim()); }
+            try { data = System.Convert.FromBase64String(base64.Trim()); }
             catch (FormatException) { return null; }
             // Skip the 4-byte big-endian picture type; it is not needed to find the image data.
             int pos = 4; // picture type

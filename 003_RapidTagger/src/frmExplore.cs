@@ -152,7 +152,7 @@ public partial class frmExplore : ZoomForm
 
     private const int ListRowHeight = 30;
     private int _playGeneration;
-    private Metadata? _coverMetadata;
+    private OBBETIX.VideoPlayer.Metadata? _coverMetadata;
     private Label btnEditId3v2Card;
     private Label btnEditFormatCard;
     private Label btnEditId3v1Card;
@@ -162,8 +162,6 @@ public partial class frmExplore : ZoomForm
     private LinkLabel lnkAccountCancel; private ContextMenuStrip mnuAccount; private SegmentedSelector segProviders;
     private CancellationTokenSource? _panelSignInCts; private bool _searchProviderRestored;
 
-    public List<VirtualMediaFile> _virtualRows = new();
-    public ConcurrentDictionary<string, byte> _loadedPaths = new();
 
     private Panel pnlTagEditor;
     private Label lblTagEditor;

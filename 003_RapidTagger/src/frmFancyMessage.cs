@@ -192,7 +192,7 @@ namespace RapidTagger
 
             // All sizes are design pixels at 96 DPI times zoom. At 144 DPI with zoom 1.0, s = 1.5,
             // so M = 36 and width = 690.
-            float s = DeviceDpi / 96f * UiZoom.Factor;
+            float s; using (var g = CreateGraphics()) s = g.DpiX / 96f * UiZoom.Factor;
             int M = (int)Math.Round(24 * s);
             int gap = (int)Math.Round(8 * s);
             int btnH = (int)Math.Round(32 * s);
