@@ -88,6 +88,8 @@ namespace RapidTagger
             var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add("-json");
             psi.ArgumentList.Add(file);
+            // Mono re-splits Arguments shell-style: each argument goes in double quotes so a quote or space in the path stays in one.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) psi.Arguments = string.Join(" ", psi.ArgumentList.Select(a => "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"[\\""$`]", @"\$0") + "\""));
             using var process = new Process { StartInfo = psi };
             try { process.Start(); }
             catch (Exception ex) { return (null, "fpcalc could not be started: " + ex.Message); }
