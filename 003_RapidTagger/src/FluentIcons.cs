@@ -430,7 +430,7 @@ internal static class FluentIcons
         return bitmap;
     }
 
-    private static Bitmap Folder(int size)
+    internal static Bitmap Folder(int size)
     {
         var bitmap = Canvas(size, out var g);
         using (g)

@@ -6,7 +6,7 @@ namespace RapidTagger {
     /// One search hit as shown in a result list. Every property defaults to "" rather than null, so
     /// ToString and callers can test Length or IsNullOrEmpty without null checks.
     /// </summary>
-    public class MBResult {
+    public class MBResultAudio {
         // Properties
         public string Title { get; set; } = string.Empty;
         public string ArtistName { get; set; } = string.Empty;

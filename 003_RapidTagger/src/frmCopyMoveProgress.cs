@@ -57,7 +57,7 @@ internal sealed class frmCopyMoveProgress : ZoomForm
 
         Controls.AddRange(new Control[] { _txtLog, _btnCancel, _btnClose, _progressBar, _lblStatus });
         FluentStyle.ProgressWindow(this, _btnCancel, _btnClose, _progressBar);
-        FluentStyle.LogCard(_txtLog);
+        FluentStyle.LogCard(_txtLog, FluentStyle.Text);
 
         _btnCancel.Click += (_, _) =>
         {

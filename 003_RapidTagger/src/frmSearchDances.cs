@@ -40,11 +40,11 @@ public class frmSearchDances : DanceSearchFormBase
         FluentStyle.SearchBox(txtName);
         new FluentList(lstDances, o => o is DanceInfo d
             ? new FluentList.Row(d.EngName, FluentList.Join(d.Choreographer, d.Year, d.HebName))
-            : new FluentList.Row(o.ToString() ?? ""));
+            : new FluentList.Row(o.ToString() ?? "", null));
         new FluentList(lstVersions, o => o is DanceVersion v
             ? new FluentList.Row(v.IsPrimary ? v.Version.EngName + " (main version)" : v.Version.EngName,
                 FluentList.Join(v.Version.Choreographer, v.Version.Year, v.Version.HebName))
-            : new FluentList.Row(o.ToString() ?? ""));
+            : new FluentList.Row(o.ToString() ?? "", null));
 
         lstDances.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
         lnkMore.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;

@@ -39,12 +39,12 @@ public class frmSearchIxrarioAudio : DanceSearchFormBase
                                  FluentList.Join($"{c.Confidence:P0} match",
                                                  $"{c.Votes} vote{(c.Votes == 1 ? "" : "s")}",
                                                  c.Version?.Version.HebName))
-            : new FluentList.Row(o.ToString() ?? ""));
+            : new FluentList.Row(o.ToString() ?? "", null));
         new FluentList(lstTracks, o => o is MatchedTrack t
             ? new FluentList.Row(t.Title, FluentList.Join(t.Artist,
                                                           t.NoDance ? "not a dance" : t.Dance,
                                                           $"{t.Score:P0} {t.MatchedBy}{(t.Strong ? ", strong" : "")}"))
-            : new FluentList.Row(o.ToString() ?? ""));
+            : new FluentList.Row(o.ToString() ?? "", null));
         lblSummary.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         pnlPreview.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         lstTracks.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
@@ -351,8 +351,8 @@ public class frmSearchIxrarioAudio : DanceSearchFormBase
             Version = new DanceInfo { Key = candidate.VersionKey, EngName = candidate.Version?.Version.EngName ?? "" }
         };
         ConfirmAndWrite(version, sbStatus, candidate?.Version?.Version, track?.Id,
-            noDance: track?.NoDance ?? false,
-            customize: track == null || candidate != null ? null : delegate (MBTagData d)
+            notADance: track?.NoDance ?? false,
+            fillWithoutDance: track == null || candidate != null ? null : delegate (MBTagData d)
             {
                 d.Title = track.Title;
                 d.Artist = track.Artist;

@@ -13,8 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using AudioGenie;
-using RapidTagger.Models;
-using RapidTagger.Native;
 
 namespace RapidTagger
 {
@@ -718,7 +716,7 @@ namespace RapidTagger
                 try
                 {
                     byte[] cbytes = await ApiCacheManager.GetBytesAsync(
-                        $"https://coverartarchive.org/release/{res.ReleaseId}/front-250", token: token);
+                        $"https://coverartarchive.org/release/{res.ReleaseId}/front-250", ct: token);
                     // If the form was shut or another row was selected during the download, the
                     // result is ignored.
                     if (IsDisposed || request != _coverRequest) return; // shut, or superseded by a re-select
@@ -1115,7 +1113,7 @@ namespace RapidTagger
             {
                 // A false return from the workflow leaves TagUpdated as it was and keeps the
                 // dialog open.
-                if (!Native.AudioFingerprintWorkflow.WriteMBTagData(SourcePath, data))
+                if (!AudioFingerprintWorkflow.WriteMBTagData(SourcePath, data))
                 {
                     sbStatus.Text = "Tag data could not be written.";
                     return false;
@@ -1425,7 +1423,7 @@ namespace RapidTagger
             try
             {
                 byte[] bytes = await ApiCacheManager.GetBytesAsync(
-                    "https://coverartarchive.org/release/" + releaseId + "/front-250", token: _closeCts.Token);
+                    "https://coverartarchive.org/release/" + releaseId + "/front-250", ct: _closeCts.Token);
                 if (bytes != null)
                     using (MemoryStream ms = new MemoryStream(bytes))
                     using (Image full = Image.FromStream(ms)) thumb = ImageHelper.Thumbnail(full, new Size(80, 80));

@@ -1584,10 +1584,10 @@ namespace RapidTagger
                 FluentStyle.SectionHeader(header);
             lblArtistResults.ForeColor = lblReleaseResults.ForeColor = FluentStyle.Grey;
 
-            new FluentList(lstArtists, o => o is MBArtist a ? new FluentList.Row(a.Name, a.Country) : new FluentList.Row(o.ToString() ?? ""));
-            new FluentList(lstReleases, o => o is MBRelease r ? new FluentList.Row(r.Title, FluentList.Join((string?)r.Year, r.TrackCount > 0 ? r.TrackCount + " tracks" : null)) : new FluentList.Row(o.ToString() ?? ""),
+            new FluentList(lstArtists, o => o is MBArtist a ? new FluentList.Row(a.Name, a.Country) : new FluentList.Row(o.ToString() ?? "", null));
+            new FluentList(lstReleases, o => o is MBRelease r ? new FluentList.Row(r.Title, FluentList.Join((string?)r.Year, r.TrackCount > 0 ? r.TrackCount + " tracks" : null)) : new FluentList.Row(o.ToString() ?? "", null),
                 o => !(o is MBRelease r && r.Id.Length > 0) ? null : new FluentList.Cover(r.Id, $"https://coverartarchive.org/release/{r.Id}/front-250", null));
-            new FluentList(lstTracks, o => new FluentList.Row(o.ToString() ?? ""));
+            new FluentList(lstTracks, o => new FluentList.Row(o.ToString() ?? "", null));
 
             FluentStyle.PreviewCard(pnlPreview, picCoverArt, lblPreviewData);
             // The right-hand panels are widened after InitializeComponent; the Resize layout reads

@@ -31,7 +31,7 @@ namespace RapidTagger
             _acoustIdFailed = true;
             if (_acoustIdOff) return;
 
-            if (problem == FingerprintServices.ServiceProblem.Refused)
+            if (problem == FingerprintServices.ServiceProblem.BadKey)
             {
                 TurnOff("AcoustID", "its key was refused");
                 return;
@@ -47,7 +47,7 @@ namespace RapidTagger
             if (_ixrarioOff) return;
 
             // The same holds for Ixrario, which is also left out once its sign-in has ended.
-            if (problem == FingerprintServices.ServiceProblem.Refused)
+            if (problem == FingerprintServices.ServiceProblem.BadKey)
             { TurnOff("Ixrario", "its key was refused (Tools > Ixrario Account)"); return; }
 
             if (problem == FingerprintServices.ServiceProblem.SignedOut)
@@ -221,7 +221,7 @@ namespace RapidTagger
                                 fingerprint!, durationMs, title, artist, album, aidGuid, file,
                                 LogError, _cts.Token, OnIxrarioProblem);
                             if (result.HasValue)
-                            { _ixrarioUnreachable = 0; notes.Add(result.Value.Note); ixrarioToSave = result.Value.Id; ixrarioResolved = true; }
+                            { _ixrarioUnreachable = 0; notes.Add(result.Value.Status); ixrarioToSave = result.Value.TrackId; ixrarioResolved = true; }
                             else { notes.Add("DB: failed"); _ixrarioFailed = true; }
                         }
                         else if (_useIxrario && _ixrarioOff) notes.Add("DB: skipped");
