@@ -23,6 +23,12 @@ public class AppSettings
     public bool AutoTrimStrings { get; set; }
     public bool UseMBMirror { get; set; }
     public string MBMirrorServer { get; set; } = "http://localhost:5000";
+    // Addresses of the web services the program calls; the defaults are the public services.
+    public string MusicBrainzUrl { get; set; } = "https://musicbrainz.org";
+    public string CoverArtArchiveUrl { get; set; } = "https://coverartarchive.org";
+    public string AcoustIdApiUrl { get; set; } = "https://api.acoustid.org";
+    public string IxrarioCatalogUrl { get; set; } = "https://catalog.ixrario.com";
+    public string DiscogsApiUrl { get; set; } = "https://api.discogs.com";
 
     /// <summary>MusicBrainz web-service root: the mirror server when one is
     /// enabled and set, the public service otherwise.</summary>
@@ -32,7 +38,7 @@ public class AppSettings
         {
             if (UseMBMirror && !string.IsNullOrWhiteSpace(MBMirrorServer))
                 return MBMirrorServer.TrimEnd('/') + "/ws/2";
-            return "https://musicbrainz.org/ws/2";
+            return MusicBrainzUrl.TrimEnd('/') + "/ws/2";
         }
     }
 

@@ -128,7 +128,7 @@ namespace RapidTagger {
             if (string.IsNullOrEmpty(releaseId))
                 return null;
             foreach (string size in new[] { "front-1200", "front-500" }) {
-                byte[]? bytes = await FetchAsync("https://coverartarchive.org/release/" + releaseId + "/" + size, null, ct, throwOnFailure);
+                byte[]? bytes = await FetchAsync(SettingsManager.Current.CoverArtArchiveUrl + "/release/" + releaseId + "/" + size, null, ct, throwOnFailure);
                 if (bytes != null)
                     return bytes;
             }

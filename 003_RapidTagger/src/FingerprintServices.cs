@@ -244,7 +244,7 @@ namespace RapidTagger
                         var httpContent = new ByteArrayContent(body);
                         httpContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
                         httpContent.Headers.ContentEncoding.Add("gzip");
-                        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.acoustid.org/v2/lookup") { Content = httpContent };
+                        using var request = new HttpRequestMessage(HttpMethod.Post, SettingsManager.Current.AcoustIdApiUrl + "/v2/lookup") { Content = httpContent };
                         request.Headers.Add("User-Agent", AppInfo.UserAgentWithContact);
                         using var response = await _acoustIdClient.SendAsync(request, ct);
                         int code = (int)response.StatusCode;

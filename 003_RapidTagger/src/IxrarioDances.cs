@@ -9,7 +9,7 @@ public static class IxrarioDances
     /// <summary>
     /// Search appends query parameters to this URL; versions append "/{key}".
     /// </summary>
-    private const string BaseUrl = "https://catalog.ixrario.com/api/v2/dance";
+    private static string BaseUrl => SettingsManager.Current.IxrarioCatalogUrl + "/api/v2/dance";
 
     // Total match count plus one page of results for the query, from the given offset.
     public static async Task<(int Total, List<DanceInfo> Dances)> SearchAsync(string query, int offset, CancellationToken ct)

@@ -357,7 +357,7 @@ namespace RapidTagger
 
 				// No duration: an unknown uuid is reported in the body, so either answer
 				// says the key itself is fine.
-				var url = "https://api.acoustid.org/v2/lookup?client=" + Uri.EscapeDataString(key) +
+				var url = SettingsManager.Current.AcoustIdApiUrl + "/v2/lookup?client=" + Uri.EscapeDataString(key) +
 					"&trackid=9ff43b6a-4f16-427c-93c2-92307ca505e0";
 				using var response = await http.GetAsync(url);
 				var body = await response.Content.ReadAsStringAsync();

@@ -530,7 +530,7 @@ namespace RapidTagger
                 {
                     sbStatus.Text = "Querying AcoustID by ID...";
                     StepRunning("Looking up recordings by AcoustID ID");
-                    string directUrl = "https://api.acoustid.org/v2/lookup?client=" + Uri.EscapeDataString(AcoustIdKey) +
+                    string directUrl = SettingsManager.Current.AcoustIdApiUrl + "/v2/lookup?client=" + Uri.EscapeDataString(AcoustIdKey) +
                                              "&meta=recordings+releases+compress&trackid=" + Uri.EscapeDataString(txtFingerprintID.Text.Trim());
                     
                     json = await ApiCacheManager.GetJsonAsync(directUrl, CacheType.AcoustID, null, _closeCts.Token);
@@ -718,7 +718,7 @@ namespace RapidTagger
                 try
                 {
                     byte[] cbytes = await ApiCacheManager.GetBytesAsync(
-                        $"https://coverartarchive.org/release/{res.ReleaseId}/front-250", token: token);
+                        $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{res.ReleaseId}/front-250", token: token);
                     // If the form was shut or another row was selected during the download, the
                     // result is ignored.
                     if (IsDisposed || request != _coverRequest) return; // shut, or superseded by a re-select
@@ -881,7 +881,7 @@ namespace RapidTagger
             // server to gunzip it before reading the form fields.
             gzipContent.Headers.ContentEncoding.Add("gzip");
 
-            using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "https://api.acoustid.org/v2/lookup"))
+            using (var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, SettingsManager.Current.AcoustIdApiUrl + "/v2/lookup"))
             {
                 request.Content = gzipContent;
                 request.Headers.Add("User-Agent", AppInfo.UserAgentWithContact);
@@ -1425,7 +1425,7 @@ namespace RapidTagger
             try
             {
                 byte[] bytes = await ApiCacheManager.GetBytesAsync(
-                    "https://coverartarchive.org/release/" + releaseId + "/front-250", token: _closeCts.Token);
+                    SettingsManager.Current.CoverArtArchiveUrl + "/release/" + releaseId + "/front-250", token: _closeCts.Token);
                 if (bytes != null)
                     using (MemoryStream ms = new MemoryStream(bytes))
                     using (Image full = Image.FromStream(ms)) thumb = ImageHelper.Thumbnail(full, new Size(80, 80));

@@ -580,7 +580,7 @@ namespace RapidTagger
                     try
                     {
                         byte[] data = await ApiCacheManager.GetBytesAsync(
-                            "https://coverartarchive.org/release/" + track.ReleaseId + "/front-250",
+                            SettingsManager.Current.CoverArtArchiveUrl + "/release/" + track.ReleaseId + "/front-250",
                             null, null, cancellation);
                         if (IsDisposed || request != _coverRequest) { return; }
                         _currentCoverArtBytes = FullSizeCover.ShowPreview(picCoverArt, data);
@@ -905,7 +905,7 @@ namespace RapidTagger
                 var content = new ByteArrayContent(ms.ToArray());
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 content.Headers.ContentEncoding.Add("gzip");
-                using (var request = new HttpRequestMessage(HttpMethod.Post, "https://api.acoustid.org/v2/lookup") { Content = content })
+                using (var request = new HttpRequestMessage(HttpMethod.Post, SettingsManager.Current.AcoustIdApiUrl + "/v2/lookup") { Content = content })
                 {
                     request.Headers.Add("User-Agent", AppInfo.UserAgentWithContact);
                     using (var response = await _acoustIdClient.SendAsync(request, ct))

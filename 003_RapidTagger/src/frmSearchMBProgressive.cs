@@ -919,7 +919,7 @@ namespace RapidTagger
 
                 try
                 {
-                    string coverUrl = $"https://coverartarchive.org/release/{release.Id}/front-250";
+                    string coverUrl = $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{release.Id}/front-250";
                     var msImg = await ApiCacheManager.GetBytesAsync(coverUrl, null, null, ct);
                     if (IsDisposed || request != _coverRequest) return;
                     // ShowPreview returns the bytes it displayed; those are what a confirm writes
@@ -1586,7 +1586,7 @@ namespace RapidTagger
 
             new FluentList(lstArtists, o => o is MBArtist a ? new FluentList.Row(a.Name, a.Country) : new FluentList.Row(o.ToString() ?? ""));
             new FluentList(lstReleases, o => o is MBRelease r ? new FluentList.Row(r.Title, FluentList.Join((string?)r.Year, r.TrackCount > 0 ? r.TrackCount + " tracks" : null)) : new FluentList.Row(o.ToString() ?? ""),
-                o => !(o is MBRelease r && r.Id.Length > 0) ? null : new FluentList.Cover(r.Id, $"https://coverartarchive.org/release/{r.Id}/front-250", null));
+                o => !(o is MBRelease r && r.Id.Length > 0) ? null : new FluentList.Cover(r.Id, $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{r.Id}/front-250", null));
             new FluentList(lstTracks, o => new FluentList.Row(o.ToString() ?? ""));
 
             FluentStyle.PreviewCard(pnlPreview, picCoverArt, lblPreviewData);
