@@ -34,7 +34,7 @@ public sealed partial class StandIn
         int page = Math.Max(1, q.Int("page", 1)), per = Math.Max(1, q.Int("per_page", 50));
         return Json(new JsonObject
         {
-            ["pagination"] = new JsonObject { ["page"] = page, ["pages"] = Math.Max(1, (rows.Count + per - 1) / per), ["per_page"] = per, ["items"] = rows.Count, ["urls"] = new JsonObject() },
+            ["pagination"] = new JsonObject { ["page"] = page, ["pages"] = Math.Max(1, (rows.Count + per - 1) / per), ["per_page"] = per, ["items"] = rows.Count },
             [p[0] == "artists" ? "releases" : "results"] = Arr(rows.Skip((page - 1) * per).Take(per)),
         });
     }
@@ -103,7 +103,7 @@ public sealed partial class StandIn
         {
             ["id"] = (int)a[0]!, ["name"] = S(Rows(Dc, "artists").FirstOrDefault(d => S(d, "id") == a[0]!.ToString()), "name"),
             ["anv"] = a.Count > 1 ? a[1]!.ToString() : "", ["join"] = a.Count > 2 ? a[2]!.ToString() : "",
-            ["role"] = "", ["tracks"] = "", ["resource_url"] = b + "/artists/" + a[0],
+            ["resource_url"] = b + "/artists/" + a[0],
         };
     }));
 
