@@ -29,7 +29,7 @@ public static partial class AudioGenie4
     ];
 
     static AudioGenie4() => FrameFactory.AddFrameCreator((data, offset, header, version) => Raw.Contains(header.FrameId.ToString())
-        ? new UnknownFrame(header.FrameId, data.Mid(offset + (int)FrameHeader.Size(version), (int)header.FrameSize)) : null);
+        ? new UnknownFrame(data.Mid(offset, (int)(FrameHeader.Size(version) + header.FrameSize)), version) : null);
 
     // ---------- the file ----------
 
