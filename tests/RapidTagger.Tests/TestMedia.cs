@@ -37,4 +37,25 @@ internal static class TestMedia
     /// <summary>A tone MP3 with ID3v2 tags.</summary>
     public static string ToneMp3(string path, int seconds = 3, string title = "Tone", string artist = "Tester")
         => Ffmpeg(path, $"-f lavfi -i \"sine=frequency=440:duration={seconds}\" -c:a libmp3lame -b:a 128k -id3v2_version 3 -metadata title=\"{title}\" -metadata artist=\"{artist}\"");
+
+    /// <summary>A tone MP3 with no tag, or with an ID3v2.3 tag of the given frames (id, body) in that order.</summary>
+    public static string Mp3WithV23Tag(string path, params (string Id, byte[] Body)[] frames)
+    {
+        byte[] audio = File.ReadAllBytes(Ffmpeg(path, "-f lavfi -i \"sine=frequency=440:duration=2\" -c:a libmp3lame -b:a 128k -id3v2_version 0"));
+        if (frames.Length == 0) return path;
+        var tag = new List<byte>();
+        foreach (var (id, body) in frames)
+        {
+            tag.AddRange(System.Text.Encoding.ASCII.GetBytes(id));
+            tag.AddRange(new[] { (byte)(body.Length >> 24), (byte)(body.Length >> 16), (byte)(body.Length >> 8), (byte)body.Length, (byte)0, (byte)0 });
+            tag.AddRange(body);
+        }
+        int n = tag.Count;
+        byte[] head = { 0x49, 0x44, 0x33, 3, 0, 0, (byte)(n >> 21 & 0x7F), (byte)(n >> 14 & 0x7F), (byte)(n >> 7 & 0x7F), (byte)(n & 0x7F) };
+        File.WriteAllBytes(path, head.Concat(tag).Concat(audio).ToArray());
+        return path;
+    }
+
+    /// <summary>A Latin-1 frame body: the encoding byte 0, then the parts separated by NUL.</summary>
+    public static byte[] Latin1(params string[] parts) => new byte[] { 0 }.Concat(System.Text.Encoding.GetEncoding(28591).GetBytes(string.Join("\0", parts))).ToArray();
 }
