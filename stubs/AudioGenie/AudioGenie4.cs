@@ -13,8 +13,8 @@ public static partial class AudioGenie4
     static string error = "";
     static int errorNumber;
 
-    // Frames the callers only count or rename between versions are kept byte for byte, so TagLib neither
-    // reinterprets nor drops them.
+    // Kept byte for byte, so TagLib neither reinterprets nor drops them: the volume, equaliser and role-list frames,
+    // renamed between versions; a role list reads as "" as a text frame, whichever its name.
     static readonly HashSet<string> Raw = ["RVAD", "RVA2", "EQUA", "EQU2", "IPLS", "TIPL", "TMCL"];
     static readonly Dictionary<string, string> To24 = new() { ["RVAD"] = "RVA2", ["EQUA"] = "EQU2", ["IPLS"] = "TIPL" };
     static readonly Dictionary<string, string> To23 = To24.ToDictionary(kv => kv.Value, kv => kv.Key);
