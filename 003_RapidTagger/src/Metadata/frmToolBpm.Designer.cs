@@ -19,13 +19,13 @@ public partial class frmToolBpm
     {
         this.pnlRibbon = new System.Windows.Forms.Panel();
         this.tlpRibbonContent = new System.Windows.Forms.TableLayoutPanel();
-        this.btnRemoveSelected = new RapidTagger.Metadata.FluentButton();
+        this.btnRemoveSelected = new RapidTagger.FluentButton();
         this.pnlSepRemove = new System.Windows.Forms.Panel();
-        this.btnAnalyze = new RapidTagger.Metadata.FluentButton();
-        this.btnAnalyzeAll = new RapidTagger.Metadata.FluentButton();
-        this.btnSaveEstimates = new RapidTagger.Metadata.FluentButton();
-        this.btnClose = new RapidTagger.Metadata.FluentButton();
-        this.statusStrip = new RapidTagger.Metadata.FluentStatusStrip();
+        this.btnAnalyze = new RapidTagger.FluentButton();
+        this.btnAnalyzeAll = new RapidTagger.FluentButton();
+        this.btnSaveEstimates = new RapidTagger.FluentButton();
+        this.btnClose = new RapidTagger.FluentButton();
+        this.statusStrip = new RapidTagger.FluentStatusStrip();
         this.sbStatus = new System.Windows.Forms.ToolStripStatusLabel();
         this.sbFileCount = new System.Windows.Forms.ToolStripStatusLabel();
         this.gridFiles = new TenTec.Windows.iGridLib.iGrid();
@@ -176,13 +176,13 @@ public partial class frmToolBpm
 
     private System.Windows.Forms.Panel pnlRibbon;
     private System.Windows.Forms.TableLayoutPanel tlpRibbonContent;
-    private RapidTagger.Metadata.FluentButton btnRemoveSelected;
+    private RapidTagger.FluentButton btnRemoveSelected;
     private System.Windows.Forms.Panel pnlSepRemove;
-    private RapidTagger.Metadata.FluentButton btnAnalyze;
-    private RapidTagger.Metadata.FluentButton btnAnalyzeAll;
-    private RapidTagger.Metadata.FluentButton btnSaveEstimates;
-    private RapidTagger.Metadata.FluentButton btnClose;
-    private RapidTagger.Metadata.FluentStatusStrip statusStrip;
+    private RapidTagger.FluentButton btnAnalyze;
+    private RapidTagger.FluentButton btnAnalyzeAll;
+    private RapidTagger.FluentButton btnSaveEstimates;
+    private RapidTagger.FluentButton btnClose;
+    private RapidTagger.FluentStatusStrip statusStrip;
     private System.Windows.Forms.ToolStripStatusLabel sbStatus;
     private System.Windows.Forms.ToolStripStatusLabel sbFileCount;
     private TenTec.Windows.iGridLib.iGrid gridFiles;
