@@ -1,0 +1,14 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace OBBETIX.VideoPlayer
+{
+    internal static class NativeMethods
+    {
+        [DllImport("user32.dll")]
+        internal static extern bool ReleaseCapture();
+
+        [DllImport("user32.dll")]
+        internal static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+    }
+}
