@@ -85,7 +85,7 @@ namespace OBBETIX.VideoPlayer
         /// <summary>Reads the file's streams and tags with ffprobe; throws IOException when it is not playable media.</summary>
         internal static Session Open(string path, Frame frame, double imageSeconds)
         {
-            using (Process p = Start("ffprobe", "-v error -show_format -show_streams -of json " + Input(path), true))
+            using (Process p = Run("ffprobe", "-v error -show_format -show_streams -of json " + Input(path), true))
             {
                 var err = p.StandardError.ReadToEndAsync();
                 string json = p.StandardOutput.ReadToEnd();
@@ -120,7 +120,7 @@ namespace OBBETIX.VideoPlayer
         internal byte[] CoverArt()
         {
             if (_coverIndex < 0 || _cover != null) return _cover;
-            using (Process p = Start("ffmpeg", $"-nostdin -v error -i {Input(Path)} -map 0:{_coverIndex} -c copy -f image2pipe -", false))
+            using (Process p = Run("ffmpeg", $"-nostdin -v error -i {Input(Path)} -map 0:{_coverIndex} -c copy -f image2pipe -", false))
             using (var ms = new MemoryStream())
             {
                 p.StandardOutput.BaseStream.CopyTo(ms);
@@ -153,13 +153,13 @@ namespace OBBETIX.VideoPlayer
             string to = StopAt > 0 ? $"-t {Math.Max(0, StopAt - _base).ToString("0.###", Inv)} " : "";
             if (audio)
             {
-                _audio = Start("ffmpeg", from + $"-map 0:a:0 -vn -sn {to}-f f32le -ac {Channels} -ar {Rate} -", false);
+                _audio = Run("ffmpeg", from + $"-map 0:a:0 -vn -sn {to}-f f32le -ac {Channels} -ar {Rate} -", false);
                 _audioThread = new Thread(() => PumpAudio(_audio)) { IsBackground = true, Name = "ffmpeg audio" };
                 _audioThread.Start();
             }
             if (video)
             {
-                _video = Start("ffmpeg", from + $"-map 0:{_videoIndex} -an -sn {to}-r {_fps.ToString("0.###", Inv)} -f rawvideo -pix_fmt bgra -", false);
+                _video = Run("ffmpeg", from + $"-map 0:{_videoIndex} -an -sn {to}-r {_fps.ToString("0.###", Inv)} -f rawvideo -pix_fmt bgra -", false);
                 _videoThread = new Thread(() => PumpVideo(_video, gen, !audio)) { IsBackground = true, Name = "ffmpeg video" };
                 _videoThread.Start();
             }
@@ -253,7 +253,7 @@ namespace OBBETIX.VideoPlayer
 
         private static string Input(string path) => "\"file:" + path.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
-        private static Process Start(string program, string args, bool text)
+        private static Process Run(string program, string args, bool text)
         {
             var psi = new ProcessStartInfo(program, args)
             {
