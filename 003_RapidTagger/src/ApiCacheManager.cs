@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Collections.Concurrent;
-using System.Net.Http.Json;
 
 namespace RapidTagger;
 

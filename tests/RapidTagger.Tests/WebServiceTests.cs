@@ -1,0 +1,174 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json;
+using Xunit;
+
+namespace RapidTagger.Tests;
+
+/// <summary>The web stand-in (stubs/WebStandIn), started once in-process on a free port over three 12-second tones.</summary>
+internal static class StandInHost
+{
+    static readonly Lazy<(WebStandIn.StandIn Server, string Folder)> _started = new(() =>
+    {
+        string dir = TestMedia.NewFolder();
+        foreach (var (name, hz) in new[] { ("harbour-song.mp3", 440), ("paper-moon.mp3", 523), ("sol-de-noche.mp3", 659) })
+            Tone(Path.Combine(dir, name), hz);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return (WebStandIn.StandIn.Start(port, dir), dir);
+    });
+
+    /// <summary>The audio file the stand-in knows by this name.</summary>
+    public static string File(string name) => Path.Combine(_started.Value.Folder, name);
+
+    public static string Tone(string path, int hz) => TestMedia.Ffmpeg(path, $"-f lavfi -i sine=frequency={hz}:duration=12 -c:a libmp3lame");
+
+    /// <summary>Starts the stand-in if needed; loads default settings with every web service pointed at it.</summary>
+    public static AppSettings Use()
+    {
+        string url = _started.Value.Server.Url;
+        SettingsManager.Load();
+        var s = SettingsManager.Current;
+        s.UseMBMirror = true;
+        s.MBMirrorServer = s.MusicBrainzUrl = s.CoverArtArchiveUrl = s.AcoustIdApiUrl = s.IxrarioApiUrl = s.IxrarioCatalogUrl = s.DiscogsApiUrl = url;
+        s.IxrarioApiKey = "ixr-standin-key-1";
+        return s;
+    }
+
+    public static (string Fingerprint, double Duration) Fpcalc(string file)
+    {
+        var psi = new ProcessStartInfo("fpcalc", $"-json \"{file}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using var p = Process.Start(psi)!;
+        _ = p.StandardError.ReadToEndAsync();
+        using var doc = JsonDocument.Parse(p.StandardOutput.ReadToEnd());
+        return (doc.RootElement.GetProperty("fingerprint").GetString()!, doc.RootElement.GetProperty("duration").GetDouble());
+    }
+}
+
+[Collection(nameof(ProcessWide))]
+public class WebServiceTests : IDisposable
+{
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    // The settings and the Ixrario sign-in go to a fresh application-data folder (Mono reads XDG_DATA_HOME).
+    public WebServiceTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestMedia.NewFolder());
+
+    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+
+    const string SolDeNoche = "dddddddd-0000-4000-8000-000000000004", Noches = "bbbbbbbb-0000-4000-8000-000000000003";
+
+    [Fact]
+    public async Task LookupAcoustId_FindsKnownFile_AndNothingForUnknownOne()
+    {
+        StandInHost.Use();
+        var errors = new List<string>();
+        var (fp, duration) = StandInHost.Fpcalc(StandInHost.File("harbour-song.mp3"));
+        Assert.Equal("eeeeeeee-0000-4000-8000-000000000001",
+            await FingerprintServices.LookupAcoustIdAsync((long)(duration * 1000), fp, errors.Add));
+
+        var (other, otherDuration) = StandInHost.Fpcalc(StandInHost.Tone(Path.Combine(TestMedia.NewFolder(), "unknown.mp3"), 784));
+        Assert.Null(await FingerprintServices.LookupAcoustIdAsync((long)(otherDuration * 1000), other, errors.Add));
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public async Task LookupAcoustId_UnknownKey_IsRefusedAsBadKey()
+    {
+        var s = StandInHost.Use();
+        s.UseOwnAcoustIdKey = true;
+        s.AcoustIdApiKey = "not-a-key";
+        var problems = new List<FingerprintServices.ServiceProblem>();
+        Assert.Null(await FingerprintServices.LookupAcoustIdAsync(12000, "AQAA" + Guid.NewGuid().ToString("N"), _ => { }, default, problems.Add));
+        Assert.Equal(FingerprintServices.ServiceProblem.BadKey, Assert.Single(problems));
+    }
+
+    [Fact]
+    public async Task IxrarioDances_FindsDanceByName_WithItsVersions()
+    {
+        StandInHost.Use();
+        var (total, dances) = await IxrarioDances.SearchAsync(" mayim ", 0, default);
+        Assert.Equal(1, total);
+        Assert.Equal("Mayim Mayim - Else Dublon (1937)", dances.Single().ToString());
+
+        var versions = await IxrarioDances.GetVersionsAsync(dances[0].Key, default);
+        Assert.Equal(new[] { "102", "102+1021", "102+1022" }, versions!.Select(v => v.Tag));
+        Assert.Null(await IxrarioDances.GetVersionsAsync(999, default));
+    }
+
+    [Fact]
+    public async Task MusicBrainzLookups_GiveTheFieldsTheSearchFormsRead()
+    {
+        string mb = StandInHost.Use().MusicBrainzBaseUrl;
+        // The recording lookup frmSearchMBAudio's confirm parses.
+        using var rec = JsonDocument.Parse(await ApiCacheManager.GetJsonAsync(
+            $"{mb}/recording/{SolDeNoche}?inc=artists+releases+release-groups+media+genres&fmt=json", CacheType.MusicBrainz));
+        var root = rec.RootElement;
+        // MusicBrainzJson, the forms' parsing helpers, is internal.
+        object? Json(string name, params object[] args) => typeof(AppSettings).Assembly.GetType("RapidTagger.MusicBrainzJson")!.GetMethod(name)!.Invoke(null, args);
+        Assert.Equal("Sol de Noche", root.GetProperty("title").GetString());
+        Assert.Equal("Mira Sol feat. Kofi Adeyemi", Json("ArtistCredit", root));
+        Assert.Equal("2011-06-01", root.GetProperty("first-release-date").GetString());
+        var choose = new object[] { root.GetProperty("releases"), Noches, false };
+        var release = (JsonElement)Json("ChooseRelease", choose)!;
+        Assert.True((bool)choose[2]);
+        Assert.Equal("1", Json("TrackNumberOnRelease", release));
+        Assert.Equal("flamenco", Json("TopGenre", release.GetProperty("release-group").GetProperty("genres")));
+        Assert.Equal("flamenco", Json("TopGenre", root.GetProperty("genres")));
+
+        // The release lookup frmSearchMBProgressive lists the tracks from: every medium, recording ids.
+        using var rel = JsonDocument.Parse(await ApiCacheManager.GetJsonAsync($"{mb}/release/{Noches}?inc=recordings&fmt=json", CacheType.MusicBrainz));
+        var tracks = rel.RootElement.GetProperty("media").EnumerateArray().SelectMany(m => m.GetProperty("tracks").EnumerateArray())
+            .Select(t => t.GetProperty("title").GetString() + "=" + t.GetProperty("recording").GetProperty("id").GetString()).ToList();
+        Assert.Equal(new[] { "Alegrías=dddddddd-0000-4000-8000-000000000005", "Sol de Noche=" + SolDeNoche, "Accra Morning=dddddddd-0000-4000-8000-000000000006" }, tracks);
+    }
+
+    [Fact]
+    public async Task IxrarioAuth_SignsInAndOut_AndTheTokenIdentifies()
+    {
+        StandInHost.Use();
+        // The "browser": follows the authorize redirect to the program's loopback callback.
+        var browser = typeof(IxrarioAuth).GetField("OpenBrowser", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var before = browser.GetValue(null);
+        browser.SetValue(null, (Func<string, string?>)(url => { _ = new HttpClient().GetAsync(url); return null; }));
+        try
+        {
+            Assert.Null(await IxrarioAuth.SignInAsync(default));
+            Assert.Equal("Dana Tagger (Contributor)", IxrarioAuth.Describe());
+            var (token, signedOut) = await IxrarioAuth.GetAccessTokenAsync(default);
+            Assert.False(signedOut);
+            Assert.NotNull(token);
+
+            var (fp, duration) = StandInHost.Fpcalc(StandInHost.File("sol-de-noche.mp3"));
+            using var doc = await FingerprintServices.IdentifyWithIxrarioAsync(fp, duration, _ => { });
+            Assert.Equal("exact", doc!.RootElement.GetProperty("danceKeys").GetProperty("status").GetString());
+            Assert.Equal("trk-2", doc.RootElement.GetProperty("ixrario").GetProperty("matches")[0].GetProperty("track").GetProperty("id").GetString());
+        }
+        finally
+        {
+            await IxrarioAuth.SignOutAsync();
+            browser.SetValue(null, before);
+        }
+        Assert.False(IxrarioAuth.IsSignedIn);
+    }
+
+    [Fact]
+    public async Task RegisterWithIxrario_LinksByAcoustId_AddsNewTrack_RefusesReaderKey()
+    {
+        var s = StandInHost.Use();
+        var (fp, duration) = StandInHost.Fpcalc(StandInHost.File("harbour-song.mp3"));
+        long ms = (long)(duration * 1000);
+        var linked = await FingerprintServices.RegisterWithIxrarioAsync(fp, ms, "Harbour Song", "", "", Guid.Parse("eeeeeeee-0000-4000-8000-000000000001"), "a.mp3", _ => { });
+        Assert.Equal(("trk-1", "DB: linked"), (linked!.Value.TrackId, linked.Value.Status));
+        var added = await FingerprintServices.RegisterWithIxrarioAsync("AQAA" + Guid.NewGuid().ToString("N"), ms, "New", "", "", null, "b.mp3", _ => { });
+        Assert.Equal("DB: added", added!.Value.Status);
+
+        s.IxrarioApiKey = "ixr-standin-key-2";
+        var problems = new List<FingerprintServices.ServiceProblem>();
+        Assert.Null(await FingerprintServices.RegisterWithIxrarioAsync(fp, ms, "x", "", "", null, "c.mp3", _ => { }, default, problems.Add));
+        Assert.Equal(FingerprintServices.ServiceProblem.BadKey, Assert.Single(problems));
+    }
+}
