@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -39,14 +38,8 @@ internal static class StandInHost
         return s;
     }
 
-    public static (string Fingerprint, double Duration) Fpcalc(string file)
-    {
-        var psi = new ProcessStartInfo("fpcalc", $"-json \"{file}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        using var p = Process.Start(psi)!;
-        _ = p.StandardError.ReadToEndAsync();
-        using var doc = JsonDocument.Parse(p.StandardOutput.ReadToEnd());
-        return (doc.RootElement.GetProperty("fingerprint").GetString()!, doc.RootElement.GetProperty("duration").GetDouble());
-    }
+    /// <summary>The file's fingerprint, as the program takes it with fpcalc.</summary>
+    public static async Task<FingerprintServices.FpcalcResult> Print(string file) => (await FingerprintServices.RunFpcalcAsync(file)).Result!;
 }
 
 [Collection(nameof(ProcessWide))]
@@ -66,12 +59,11 @@ public class WebServiceTests : IDisposable
     {
         StandInHost.Use();
         var errors = new List<string>();
-        var (fp, duration) = StandInHost.Fpcalc(StandInHost.File("harbour-song.mp3"));
-        Assert.Equal("eeeeeeee-0000-4000-8000-000000000001",
-            await FingerprintServices.LookupAcoustIdAsync((long)(duration * 1000), fp, errors.Add));
+        var known = await StandInHost.Print(StandInHost.File("harbour-song.mp3"));
+        Assert.Equal("eeeeeeee-0000-4000-8000-000000000001", await FingerprintServices.LookupAcoustIdAsync(known.DurationMs, known.Fingerprint, errors.Add));
 
-        var (other, otherDuration) = StandInHost.Fpcalc(StandInHost.Tone(Path.Combine(TestMedia.NewFolder(), "unknown.mp3"), 784));
-        Assert.Null(await FingerprintServices.LookupAcoustIdAsync((long)(otherDuration * 1000), other, errors.Add));
+        var other = await StandInHost.Print(StandInHost.Tone(Path.Combine(TestMedia.NewFolder(), "unknown.mp3"), 784));
+        Assert.Null(await FingerprintServices.LookupAcoustIdAsync(other.DurationMs, other.Fingerprint, errors.Add));
         Assert.Empty(errors);
     }
 
@@ -142,8 +134,8 @@ public class WebServiceTests : IDisposable
             Assert.False(signedOut);
             Assert.NotNull(token);
 
-            var (fp, duration) = StandInHost.Fpcalc(StandInHost.File("sol-de-noche.mp3"));
-            using var doc = await FingerprintServices.IdentifyWithIxrarioAsync(fp, duration, _ => { });
+            var print = await StandInHost.Print(StandInHost.File("sol-de-noche.mp3"));
+            using var doc = await FingerprintServices.IdentifyWithIxrarioAsync(print.Fingerprint, print.Duration, _ => { });
             Assert.Equal("exact", doc!.RootElement.GetProperty("danceKeys").GetProperty("status").GetString());
             Assert.Equal("trk-2", doc.RootElement.GetProperty("ixrario").GetProperty("matches")[0].GetProperty("track").GetProperty("id").GetString());
         }
@@ -159,8 +151,9 @@ public class WebServiceTests : IDisposable
     public async Task RegisterWithIxrario_LinksByAcoustId_AddsNewTrack_RefusesReaderKey()
     {
         var s = StandInHost.Use();
-        var (fp, duration) = StandInHost.Fpcalc(StandInHost.File("harbour-song.mp3"));
-        long ms = (long)(duration * 1000);
+        var print = await StandInHost.Print(StandInHost.File("harbour-song.mp3"));
+        string fp = print.Fingerprint;
+        long ms = print.DurationMs;
         var linked = await FingerprintServices.RegisterWithIxrarioAsync(fp, ms, "Harbour Song", "", "", Guid.Parse("eeeeeeee-0000-4000-8000-000000000001"), "a.mp3", _ => { });
         Assert.Equal(("trk-1", "DB: linked"), (linked!.Value.TrackId, linked.Value.Status));
         var added = await FingerprintServices.RegisterWithIxrarioAsync("AQAA" + Guid.NewGuid().ToString("N"), ms, "New", "", "", null, "b.mp3", _ => { });
