@@ -1,0 +1,306 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using AudioGenie;
+using TenTec.Windows.iGridLib;
+using Xunit;
+using static RapidTagger.Tests.TestMedia;
+
+namespace RapidTagger.Tests;
+
+// The tag dialogs, opened as their callers open them and driven through their controls.
+[Collection(nameof(ProcessWide))]
+public class DialogTests : IDisposable
+{
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public DialogTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
+        SettingsManager.Load();
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+
+    [Fact]
+    public void ConfirmTagWrite_WritesNothingItself_AndCancelLeavesTheFile()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        string[]? shown = null;
+        string? titleWhileOpen = null;
+        var status = new ToolStripStatusLabel();
+        bool written = false;
+        Ui(() =>
+        {
+            using var picker = new Picker(mp3);
+            Drive(() => picker.Confirm(status),
+                When<frmConfirmTagWrite>(d =>
+                {
+                    shown = d.Controls.OfType<ListView>().Single().Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
+                    titleWhileOpen = Tags(mp3).Title;
+                    ((Button)d.CancelButton).PerformClick();
+                }));
+            Assert.Equal("Tag write cancelled by user.", status.Text);
+            Assert.Equal("Tone", Tags(mp3).Title);
+
+            Drive(() => picker.Confirm(status), When<frmConfirmTagWrite>(d => ((Button)d.AcceptButton).PerformClick()));
+            written = picker.SelectedTagData != null;
+        });
+        Assert.Equal(new[] { "Title", "Tone", "New Title" }, shown);
+        Assert.Equal("Tone", titleWhileOpen);
+        Assert.True(written);
+        Assert.Equal("New Title", Tags(mp3).Title);
+    }
+
+    [Fact]
+    public void AddFrame_WritesATxxx_AndADuplicateDescriptionAborts()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        frmAddFrame? first = null, second = null;
+        string? selectedAfterAdd = null, selectedAfterDuplicate = null;
+        Ui(() =>
+        {
+            using var surgery = new frmSurgery(mp3, SystemColors.Control, SystemColors.ControlText, "Light");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Drive(() => surgery.ShowDialog(),
+                When<frmSurgery>(s => Field<ToolStripButton>(s, "btnAddFrame").PerformClick()),
+                When<frmAddFrame>(d => { first = d; AddTxxx(d, "Mood", "Calm"); }),
+                When<frmSurgery>(s => { selectedAfterAdd = SelectedValue(s); clock.Restart(); }),
+                // Surgery drops a second click within the double-click time of the first write.
+                When<frmSurgery>(s => Field<ToolStripButton>(s, "btnAddFrame").PerformClick(), () => clock.ElapsedMilliseconds > SystemInformation.DoubleClickTime + 200),
+                When<frmAddFrame>(d => { second = d; AddTxxx(d, "mood", "Other"); }),
+                When<frmFancyMessage>(m => ((Button)m.AcceptButton).PerformClick()),
+                When<frmSurgery>(s => { selectedAfterDuplicate = SelectedValue(s); s.Close(); }));
+        });
+        Assert.Equal((DialogResult.OK, "TXXX", "Mood"), (first!.DialogResult, first.AddedFrameId, first.AddedFrameDescription));
+        Assert.Equal((DialogResult.Abort, "TXXX", "mood"), (second!.DialogResult, second.DuplicateFrameId, second.DuplicateDescription));
+        Assert.Equal(("Calm", "Calm"), (selectedAfterAdd, selectedAfterDuplicate));
+        Assert.Equal(new[] { ("Mood", "Calm") }, Tags(mp3).UserTexts);
+    }
+
+    [Fact]
+    public void Surgery_EditsAFrame_ThenDeletesAnother()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        Ui(() =>
+        {
+            using var surgery = new frmSurgery(mp3, SystemColors.Control, SystemColors.ControlText, "Light");
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Drive(() => surgery.ShowDialog(),
+                When<frmSurgery>(s =>
+                {
+                    Select(s, "TIT2");
+                    Field<TextBox>(s, "txtValue").Text = "Edited";
+                    Field<Button>(s, "btnUpdateValue").PerformClick();
+                    clock.Restart();
+                }),
+                When<frmSurgery>(s => { Select(s, "TSSE"); Field<Button>(s, "btnRemoveFrame").PerformClick(); s.Close(); },
+                    () => clock.ElapsedMilliseconds > SystemInformation.DoubleClickTime + 200));
+        });
+        var tags = Tags(mp3);
+        Assert.Equal(("Edited", "Tester", ""), (tags.Title, tags.Artist, tags.Encoder));
+    }
+
+    [Fact]
+    public void ConvertTag_FromV23ToV24()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        DialogResult result = DialogResult.None;
+        Ui(() =>
+        {
+            using var dialog = new frmConvertTag(mp3, SystemColors.Control, SystemColors.ControlText, "Light");
+            Drive(() => result = dialog.ShowDialog(), When<frmConvertTag>(d => Field<Button>(d, "btnSave").PerformClick()));
+        });
+        Assert.Equal(DialogResult.OK, result);
+        Assert.Equal(("2.4.0", "Tone", "Tester"), (Tags(mp3).Version, Tags(mp3).Title, Tags(mp3).Artist));
+    }
+
+    [Fact]
+    public void EraseFingerprints_RemovesOnlyTheChosenFrames()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        Edit(mp3, () =>
+        {
+            foreach (var (desc, value) in new[] { ("CHROMAPRINT_FINGERPRINT", "AQAA"), ("Acoustid Id", "aid"), ("Ixrario Track Id", "7"), ("Other", "x") })
+                AudioGenie4.ID3V2AddUserText(desc, value);
+        });
+        var paths = new List<string> { mp3 };
+        Ui(() =>
+        {
+            using var confirm = new frmToolEraseConfirm(paths.Count);
+            Drive(() => confirm.ShowDialog(), When<frmToolEraseConfirm>(d =>
+            {
+                d.Controls.OfType<CheckBox>().Single(c => c.Text.StartsWith("AcoustID")).Checked = false;
+                ((Button)d.AcceptButton).PerformClick();
+            }));
+            Assert.Equal((DialogResult.OK, true, false, true), (confirm.DialogResult, confirm.EraseChromaprint, confirm.EraseAcoustId, confirm.EraseIxrarioId));
+            using var progress = new frmToolEraseProgress(paths, confirm.EraseChromaprint, confirm.EraseAcoustId, confirm.EraseIxrarioId);
+            Drive(() => progress.ShowDialog(), CloseWhenDone<frmToolEraseProgress>());
+        });
+        Assert.Equal(new[] { ("Acoustid Id", "aid"), ("Other", "x") }, Tags(mp3).UserTexts);
+    }
+
+    [Fact]
+    public void EraseArt_RemovesTheMp3sPictures()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        byte[] png = File.ReadAllBytes(Ffmpeg(Path.Combine(NewFolder(), "c.png"), "-f lavfi -i color=c=red:s=8x8 -frames:v 1"));
+        Edit(mp3, () =>
+        {
+            AudioGenie4.ID3V2AddPictureArray(png, "Cover front", 3);
+            AudioGenie4.ID3V2AddPictureArray(png, "Back", 4);
+        });
+        var paths = new List<string> { mp3 };
+        Ui(() =>
+        {
+            using var confirm = new frmEraseArt(paths);
+            Drive(() => confirm.ShowDialog(), When<frmEraseArt>(d => ((Button)d.AcceptButton).PerformClick()));
+            Assert.Equal(DialogResult.OK, confirm.DialogResult);
+            using var progress = new frmEraseArtProgress(paths);
+            Drive(() => progress.ShowDialog(), CloseWhenDone<frmEraseArtProgress>());
+        });
+        Assert.Equal((0, "Tone"), (Tags(mp3).Pictures, Tags(mp3).Title));
+    }
+
+    // ---- helpers ----
+
+    // A dance picker as the dance dialogs are: it confirms, then writes through the shared base.
+    private sealed class Picker : DanceSearchFormBase
+    {
+        public Picker(string path) => SourcePath = path;
+        public void Confirm(ToolStripStatusLabel status) => ConfirmAndWrite(null, status, null, fillWithoutDance: d => d.Title = "New Title");
+    }
+
+    private record TagsRead(string Version, string Title, string Artist, string Encoder, int Pictures, (string, string)[] UserTexts);
+
+    private static TagsRead Tags(string mp3)
+    {
+        lock (AudioGenieGate.Sync)
+        {
+            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
+            int n = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX);
+            var texts = Enumerable.Range(1, n).Select(i => (AudioGenie4.ID3V2GetUserTextDescription((short)i), AudioGenie4.ID3V2GetUserText((short)i))).ToArray();
+            return new TagsRead(AudioGenie4.ID3V2GetVersion(), AudioGenie4.ID3V2Title, AudioGenie4.ID3V2Artist,
+                AudioGenie4.ID3V2GetTextFrame(ID3V2FRAMES.ID3F_TSSE),                 AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_APIC), texts);
+        }
+    }
+
+    private static void Edit(string mp3, Action edit)
+    {
+        lock (AudioGenieGate.Sync)
+        {
+            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
+            edit();
+            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
+        }
+    }
+
+    private static void AddTxxx(frmAddFrame dialog, string description, string value)
+    {
+        var frames = Field<ComboBox>(dialog, "cmbFrame");
+        frames.SelectedIndex = frames.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.StartsWith("TXXX "));
+        Field<TextBox>(dialog, "txtDesc").Text = description;
+        Field<TextBox>(dialog, "txtValue").Text = value;
+        Field<Button>(dialog, "btnOK").PerformClick();
+    }
+
+    private static iGrid Grid(frmSurgery surgery) => Field<iGrid>(surgery, "gridFrames");
+
+    private static string SelectedValue(frmSurgery surgery) => Grid(surgery).CurRow?.Cells["Value"].Value?.ToString() ?? "";
+
+    private static void Select(frmSurgery surgery, string frameId) =>
+        Grid(surgery).CurRow = Grid(surgery).Rows.Cast<iGRow>().Single(r => r.Cells["FrameId"].Value?.ToString() == frameId);
+
+    private static T Field<T>(object form, string name) =>
+        (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+
+    // A step: once the newest open window is a T (and the condition holds), act on it.
+    private static (Func<bool> Ready, Action Act) When<T>(Action<T> act, Func<bool>? also = null) where T : Form =>
+        (() => Top() is T && (also?.Invoke() ?? true), () => act((T)Top()!));
+
+    private static (Func<bool>, Action) CloseWhenDone<T>() where T : Form =>
+        When<T>(f => f.Close(), () => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible));
+
+    private static Form? Top() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !f.IsDisposed);
+
+    // Opens a window with start, and runs the steps in order, each once it is ready; a step may open a modal window,
+    // and the following steps then run inside that window's loop. Any failure closes the windows.
+    private static void Drive(Action start, params (Func<bool> Ready, Action Act)[] steps)
+    {
+        int next = 0;
+        Exception? failure = null;
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        void Fail(Exception ex)
+        {
+            failure ??= ex;
+            next = steps.Length;
+            foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
+        }
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            try
+            {
+                if (clock.ElapsedMilliseconds > 60000) throw new TimeoutException($"Step {next + 1} never became ready");
+                if (next >= steps.Length || !steps[next].Ready()) return;
+                Action act = steps[next++].Act;
+                // Posted, so the tick ends first: Mono's timer does not tick again while its handler runs.
+                UiHost.Value.BeginInvoke(new Action(() =>
+                {
+                    try { act(); }
+                    catch (Exception ex) { Fail(ex); }
+                }));
+            }
+            catch (Exception ex) { Fail(ex); }
+        };
+        timer.Start();
+        start();
+        timer.Stop();
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        Assert.Equal(steps.Length, next);
+    }
+
+    // Windows Forms work runs on one UI thread of its own, shared by these tests.
+    private static readonly Lazy<Control> UiHost = new(() =>
+    {
+        Control? host = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            host = new Control();
+            host.CreateControl();
+            RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return host!;
+    });
+
+    // Mono's Windows Forms context posts every await's continuation to one control, made on the first thread that
+    // used Windows Forms in the process (maybe another test's, long ended); while these tests run it is UiHost.
+    private static readonly FieldInfo PostTarget = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+    private static void Ui(Action action)
+    {
+        Exception? failure = null;
+        var done = new ManualResetEventSlim();
+        Control host = UiHost.Value;
+        object? previous = PostTarget.GetValue(null);
+        PostTarget.SetValue(null, host);
+        try
+        {
+            host.BeginInvoke(new Action(() =>
+            {
+                try { action(); }
+                catch (Exception ex) { failure = ex; }
+                finally { done.Set(); }
+            }));
+            Assert.True(done.Wait(120000), "The windows did not close");
+        }
+        finally { PostTarget.SetValue(null, previous); }
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+}
