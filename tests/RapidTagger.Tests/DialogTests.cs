@@ -162,6 +162,33 @@ public class DialogTests : IDisposable
         Assert.Equal((0, "Tone"), (Tags(mp3).Pictures, Tags(mp3).Title));
     }
 
+    [Fact]
+    public void ExploreMB_LooksUpARecording_AndShowsTheJson()
+    {
+        string server = StandInHost.Use().MusicBrainzBaseUrl;
+        string json = "", url = "";
+        frmExploreMB? explorer = null;
+        Ui(() =>
+        {
+            // Modeless, as Tools opens it: the window is shown, then pumped until it has closed.
+            explorer = new frmExploreMB();
+            Drive(() => { explorer.Show(); while (!explorer.IsDisposed) { Application.DoEvents(); Thread.Sleep(10); } },
+                When<frmExploreMB>(f =>
+                {
+                    Field<ComboBox>(f, "cmbEntity").Text = "recording";
+                    Field<TextBox>(f, "txtQuery").Text = "dddddddd-0000-4000-8000-000000000001";
+                    Field<TextBox>(f, "txtInc").Text = "artists";
+                    ((Button)f.AcceptButton).PerformClick();
+                }),
+                When<frmExploreMB>(f => { json = Field<RichTextBox>(f, "rtbJson").Text; url = Field<TextBox>(f, "txtUrl").Text; f.Close(); },
+                    () => Field<Label>(Top()!, "lblStatus").Text.EndsWith("characters")));
+        });
+        Assert.Equal(server + "/recording/dddddddd-0000-4000-8000-000000000001?inc=artists&fmt=json", url);
+        Assert.Contains("\"title\": \"Harbour Song\"", json);
+        Assert.Contains("The Lanterns", json);
+        Assert.True(explorer!.IsDisposed);
+    }
+
     // ---- helpers ----
 
     // A dance picker as the dance dialogs are: it confirms, then writes through the shared base.
