@@ -147,10 +147,13 @@ public class PlayerTests : IClassFixture<PlayerUi>
         _ui.Do(() => P.FullScreen(true, FullScreenMode.Window));
         Assert.True(_ui.Do(() => form.FormBorderStyle == FormBorderStyle.None && form.Bounds == Screen.FromControl(form).Bounds
             && video.Parent == form && video.Dock == DockStyle.Fill));
-        Thread.Sleep(300); // lets the X server's resize notices arrive, as between a user's two clicks
+        Thread.Sleep(1000); // lets the X server's resize notices arrive, as between a user's two clicks
 
         _ui.Do(() => P.FullScreen(false, FullScreenMode.Window));
-        Assert.Equal(before, _ui.Do(() => (form.Bounds, form.FormBorderStyle, video.Bounds, video.Anchor, _ui.Host.Controls.GetChildIndex(video))));
+        var after = before;
+        for (int i = 0; i < 20 && (after = _ui.Do(() => (form.Bounds, form.FormBorderStyle, video.Bounds, video.Anchor, _ui.Host.Controls.GetChildIndex(video)))) != before; i++)
+            Thread.Sleep(100);
+        Assert.Equal(before, after);
         Assert.True(_ui.Do(() => video.Parent == _ui.Host && video.Dock == DockStyle.None));
     }
 }
