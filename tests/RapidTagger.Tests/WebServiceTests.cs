@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using Xunit;
 
@@ -99,17 +98,14 @@ public class WebServiceTests : IDisposable
         using var rec = JsonDocument.Parse(await ApiCacheManager.GetJsonAsync(
             $"{mb}/recording/{SolDeNoche}?inc=artists+releases+release-groups+media+genres&fmt=json", CacheType.MusicBrainz));
         var root = rec.RootElement;
-        // MusicBrainzJson, the forms' parsing helpers, is internal.
-        object? Json(string name, params object[] args) => typeof(AppSettings).Assembly.GetType("RapidTagger.MusicBrainzJson")!.GetMethod(name)!.Invoke(null, args);
         Assert.Equal("Sol de Noche", root.GetProperty("title").GetString());
-        Assert.Equal("Mira Sol feat. Kofi Adeyemi", Json("ArtistCredit", root));
+        Assert.Equal("Mira Sol feat. Kofi Adeyemi", MusicBrainzJson.ArtistCredit(root));
         Assert.Equal("2011-06-01", root.GetProperty("first-release-date").GetString());
-        var choose = new object[] { root.GetProperty("releases"), Noches, false };
-        var release = (JsonElement)Json("ChooseRelease", choose)!;
-        Assert.True((bool)choose[2]);
-        Assert.Equal("1", Json("TrackNumberOnRelease", release));
-        Assert.Equal("flamenco", Json("TopGenre", release.GetProperty("release-group").GetProperty("genres")));
-        Assert.Equal("flamenco", Json("TopGenre", root.GetProperty("genres")));
+        var release = MusicBrainzJson.ChooseRelease(root.GetProperty("releases"), Noches, out bool matched);
+        Assert.True(matched);
+        Assert.Equal("1", MusicBrainzJson.TrackNumberOnRelease(release));
+        Assert.Equal("flamenco", MusicBrainzJson.TopGenre(release.GetProperty("release-group").GetProperty("genres")));
+        Assert.Equal("flamenco", MusicBrainzJson.TopGenre(root.GetProperty("genres")));
 
         // The release lookup frmSearchMBProgressive lists the tracks from: every medium, recording ids.
         using var rel = JsonDocument.Parse(await ApiCacheManager.GetJsonAsync($"{mb}/release/{Noches}?inc=recordings&fmt=json", CacheType.MusicBrainz));
@@ -123,9 +119,8 @@ public class WebServiceTests : IDisposable
     {
         StandInHost.Use();
         // The "browser": follows the authorize redirect to the program's loopback callback.
-        var browser = typeof(IxrarioAuth).GetField("OpenBrowser", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var before = browser.GetValue(null);
-        browser.SetValue(null, (Func<string, string?>)(url => { _ = new HttpClient().GetAsync(url); return null; }));
+        var before = IxrarioAuth.OpenBrowser;
+        IxrarioAuth.OpenBrowser = url => { _ = new HttpClient().GetAsync(url); return null; };
         try
         {
             Assert.Null(await IxrarioAuth.SignInAsync(default));
@@ -142,7 +137,7 @@ public class WebServiceTests : IDisposable
         finally
         {
             await IxrarioAuth.SignOutAsync();
-            browser.SetValue(null, before);
+            IxrarioAuth.OpenBrowser = before;
         }
         Assert.False(IxrarioAuth.IsSignedIn);
     }
