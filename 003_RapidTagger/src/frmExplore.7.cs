@@ -34,7 +34,7 @@ public partial class frmExplore : ZoomForm
         fGrid.RequestEdit += FGrid_RequestEdit;
         fGrid.CellDoubleClick += FGrid_CellDoubleClick;
         fGrid.CellDynamicContents += FGrid_CellDynamicContents;
-        fGrid.ColHdrClick += (s, e) => SortBy(fGrid.Cols[e.ColIndex].Key, (ModifierKeys & Keys.Control) != 0);
+        fGrid.ColHdrClick += (s, e) => SortBy(fGrid.Cols[e.ColIndex].Key, (e.ModifierKeys & Keys.Control) != 0);
         // Files and folders dropped on the list open as a launch's would.
         fGrid.DragEnter += (s, e) =>
             e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
