@@ -18,10 +18,10 @@ namespace RapidTagger
         public const string AcoustIdTag = "Acoustid Id";
         public const string IxrarioTag = "Ixrario Track Id";
 
-        public static readonly IReadOnlySet<string> FingerprintDescriptions =
+        public static readonly HashSet<string> FingerprintDescriptions =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "CHROMAPRINT_FINGERPRINT", "Acoustid Fingerprint" };
 
-        public static readonly IReadOnlySet<string> FingerprintFrameDescriptions =
+        public static readonly HashSet<string> FingerprintFrameDescriptions =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "CHROMAPRINT_FINGERPRINT", "Acoustid Fingerprint",
@@ -88,6 +88,8 @@ namespace RapidTagger
             var psi = new ProcessStartInfo(exe) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add("-json");
             psi.ArgumentList.Add(file);
+            // Mono re-splits Arguments shell-style: each argument goes in double quotes so a quote or space in the path stays in one.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) psi.Arguments = string.Join(" ", psi.ArgumentList.Select(a => "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"[\\""$`]", @"\$0") + "\""));
             using var process = new Process { StartInfo = psi };
             try { process.Start(); }
             catch (Exception ex) { return (null, "fpcalc could not be started: " + ex.Message); }
@@ -244,7 +246,7 @@ namespace RapidTagger
                         var httpContent = new ByteArrayContent(body);
                         httpContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/x-www-form-urlencoded");
                         httpContent.Headers.ContentEncoding.Add("gzip");
-                        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.acoustid.org/v2/lookup") { Content = httpContent };
+                        using var request = new HttpRequestMessage(HttpMethod.Post, SettingsManager.Current.AcoustIdApiUrl + "/v2/lookup") { Content = httpContent };
                         request.Headers.Add("User-Agent", AppInfo.UserAgentWithContact);
                         using var response = await _acoustIdClient.SendAsync(request, ct);
                         int code = (int)response.StatusCode;
