@@ -294,11 +294,12 @@ public class iGrid : Control, ISupportInitialize
         var inner = (st?.ContentIndent ?? DefIndent).Apply(b);
         var align = st?.ImageAlign ?? iGContentAlignment.MiddleLeft;
         int img = -1;
+        object? value = cell?.Value;
         if (CellDynamicContents != null)
         {
-            var e = new iGCellDynamicContentsEventArgs(row.Index, ci);
+            var e = new iGCellDynamicContentsEventArgs(row.Index, ci) { Value = value };
             CellDynamicContents(this, e);
-            img = e.ImageIndex;
+            (img, value) = (e.ImageIndex, e.Value);
         }
         if (st?.Type == iGCellType.Check)
         {
@@ -316,7 +317,7 @@ public class iGrid : Control, ISupportInitialize
             images.Draw(g, ir.Location, img);
             if (align == iGContentAlignment.MiddleLeft) inner = Rectangle.FromLTRB(Math.Min(inner.Right, ir.Right + 2), inner.Y, inner.Right, inner.Bottom);
         }
-        var text = cell?.Value?.ToString();
+        var text = value?.ToString();
         if (!string.IsNullOrEmpty(text))
             using (var fb = new SolidBrush(fore)) g.DrawString(text, Font, fb, inner, Fmt);
         if (GridLines.Mode != iGGridLinesMode.None)

@@ -131,7 +131,12 @@ public class iGCellEventArgs : EventArgs
 public class iGRequestEditEventArgs(int row, int col) : iGCellEventArgs(row, col) { public bool DoDefault { get; set; } = true; }
 public class iGAfterCommitEditEventArgs(int row, int col) : iGCellEventArgs(row, col);
 public class iGCellDoubleClickEventArgs(int row, int col) : iGCellEventArgs(row, col);
-public class iGCellDynamicContentsEventArgs(int row, int col) : iGCellEventArgs(row, col) { public int ImageIndex { get; set; } = -1; }
+public class iGCellDynamicContentsEventArgs(int row, int col) : iGCellEventArgs(row, col)
+{
+    public int ImageIndex { get; set; } = -1;
+    /// <summary>What the cell shows: its stored value, unless the handler gives another (a virtual list).</summary>
+    public object? Value { get; set; }
+}
 public class iGCellMouseEventArgs(int row, int col, MouseButtons button) : iGCellEventArgs(row, col) { public MouseButtons Button { get; } = button; }
 public class iGCustomDrawCellEventArgs(Graphics g, Rectangle bounds, int row, int col, bool rowSelected) : iGCellEventArgs(row, col)
 {
