@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using RapidTagger.Explore.Panes;
 using TenTec.Windows.iGridLib;
 
 namespace RapidTagger;
