@@ -89,7 +89,7 @@ public partial class frmExplore : ZoomForm
         "Album" => file.Album,
         "Track" => file.Track,
         "Comments" => file.Comments,
-        "BPM" => file.Bpm,
+        "BPM" => file.BPM,
         _ => null
     };
 
