@@ -38,19 +38,52 @@ public static partial class AudioGenie4
     static TagLib.Ogg.XiphComment? Xiph => file?.GetTag(TagTypes.Xiph) as TagLib.Ogg.XiphComment;
     public static string FLACGetItemKeys() => Keys(Xiph);
     public static string FLACGetUserItem(string key) => Join(Xiph?.GetField(key));
+
+    // "" removes the item.
+    public static short FLACSetUserItem(string key, string value)
+    {
+        ((TagLib.Ogg.XiphComment)file!.GetTag(TagTypes.Xiph, true)).SetField(key, List(value));
+        return 1;
+    }
     public static short FLACGetPictureCount() => PictureCount();
     public static byte[]? FLACGetPictureArray(short i) => Picture(i)?.Data.Data;
     public static string FLACGetPictureMime(short i) => Picture(i)?.MimeType ?? "";
     public static string FLACGetPictureTypeText(short i) => TypeText(Picture(i)?.Type);
     public static string OGGGetItemKeys() => Keys(Xiph);
     public static string OGGGetUserItem(string key) => Join(Xiph?.GetField(key));
+    public static short OGGSetUserItem(string key, string value) => FLACSetUserItem(key, value);
     public static string OGGVendor => Xiph?.VendorId ?? "";
 
     // ---------- WMA ----------
 
+    // Title, Author, Description and Copyright live in the content description; other keys are extended descriptors.
     static TagLib.Asf.Tag? Asf => file?.GetTag(TagTypes.Asf) as TagLib.Asf.Tag;
-    public static string WMAGetItemKeys() => Keys(Asf?.Select(d => d.Name));
-    public static string WMAGetUserItem(string key) => Asf?.GetDescriptorString(key) ?? "";
+    static readonly string[] Described = ["Title", "Author", "Description", "Copyright"];
+    public static string WMAGetItemKeys() => Keys(Described.Where(k => WMAGetUserItem(k).Length > 0).Concat(Asf?.Select(d => d.Name) ?? []));
+
+    public static string WMAGetUserItem(string key) => key switch
+    {
+        "Title" => Asf?.Title, "Author" => Asf?.FirstPerformer, "Description" => Asf?.Comment, "Copyright" => Asf?.Copyright,
+        _ => Asf?.GetDescriptorString(key)
+    } ?? "";
+
+    // "" removes the item.
+    public static short WMASetUserItem(string key, string value)
+    {
+        var asf = Asf!;
+        switch (key)
+        {
+            case "Title": asf.Title = value; break;
+            case "Author": asf.Performers = List(value); break;
+            case "Description": asf.Comment = value; break;
+            case "Copyright": asf.Copyright = value; break;
+            default:
+                if (string.IsNullOrEmpty(value)) asf.RemoveDescriptors(key);
+                else asf.SetDescriptorString(value, key);
+                break;
+        }
+        return 1;
+    }
     public static short WMAGetPictureCount() => PictureCount();
     public static byte[]? WMAGetPictureArray(short i) => Picture(i)?.Data.Data;
     public static string WMAGetPictureMime(short i) => Picture(i)?.MimeType ?? "";
@@ -58,15 +91,20 @@ public static partial class AudioGenie4
     // ---------- MP4 ----------
 
     static TagLib.Mpeg4.AppleTag? Apple => file?.GetTag(TagTypes.Apple) as TagLib.Mpeg4.AppleTag;
-    public static string MP4Title => Apple?.Title ?? "";
-    public static string MP4Artist => Apple?.FirstPerformer ?? "";
-    public static string MP4Album => Apple?.Album ?? "";
+    static TagLib.Mpeg4.AppleTag NewApple => (TagLib.Mpeg4.AppleTag)file!.GetTag(TagTypes.Apple, true);
+    public static string MP4Title { get => Apple?.Title ?? ""; set => NewApple.Title = value; }
+    public static string MP4Artist { get => Apple?.FirstPerformer ?? ""; set => NewApple.Performers = List(value); }
+    public static string MP4Album { get => Apple?.Album ?? ""; set => NewApple.Album = value; }
     public static string MP4Date => MP4GetTextFrame(MP4FRAMES.MP4_DAY);
-    public static string MP4Track => Pair(Apple?.Track, Apple?.TrackCount);
-    public static string MP4Genre => Apple?.JoinedGenres ?? "";
-    public static string MP4Composer => Apple?.FirstComposer ?? "";
-    public static string MP4BeatsPerMinute => Apple?.BeatsPerMinute is > 0 and var bpm ? bpm.ToString() : "";
-    public static string MP4Comment => Apple?.Comment ?? "";
+    public static string MP4Genre { get => Apple?.JoinedGenres ?? ""; set => NewApple.Genres = List(value); }
+    public static string MP4Composer { get => Apple?.FirstComposer ?? ""; set => NewApple.Composers = List(value); }
+    public static string MP4BeatsPerMinute { get => Number(Apple?.BeatsPerMinute); set => NewApple.BeatsPerMinute = Number(value); }
+    public static string MP4Comment { get => Apple?.Comment ?? ""; set => NewApple.Comment = value; }
+
+    public static string MP4Track { get => Pair(Apple?.Track, Apple?.TrackCount); set { var tag = NewApple; (tag.Track, tag.TrackCount) = Numbers(value); } }
+
+    // "n" or "n/total" as its two numbers, 0 where one is missing.
+    static (uint, uint) Numbers(string text) => (Number(text.Split('/')[0]), Number(text.Split('/').ElementAtOrDefault(1) ?? ""));
     public static string MP4Encoder => MP4GetTextFrame(MP4FRAMES.MP4_ENCODER);
     public static short MP4GetPictureCount() => PictureCount();
     public static byte[]? MP4GetPictureArray(short i) => Picture(i)?.Data.Data;
@@ -74,4 +112,13 @@ public static partial class AudioGenie4
 
     public static string MP4GetTextFrame(MP4FRAMES id) => id == MP4FRAMES.MP4_DISCNUMBER
         ? Pair(Apple?.Disc, Apple?.DiscCount) : Join(Apple?.GetText(ByteVector.FromUInt((uint)id)));
+
+    // "" removes the item; the disc number is "n" or "n/total".
+    public static short MP4SetTextFrame(MP4FRAMES id, string text)
+    {
+        var tag = NewApple;
+        if (id == MP4FRAMES.MP4_DISCNUMBER) (tag.Disc, tag.DiscCount) = Numbers(text);
+        else tag.SetText(ByteVector.FromUInt((uint)id), text);
+        return 1;
+    }
 }

@@ -36,6 +36,7 @@ public static partial class AudioGenie4
     public static AnalyzeResult AUDIOAnalyzeFile(string path)
     {
         file = null;
+        v1Edited = false;
         try
         {
             var f = File.Create(path);
@@ -105,8 +106,8 @@ public static partial class AudioGenie4
         try
         {
             // TagLib keeps empty ID3v1 and ID3v2 tags in memory; no tag is written that the file did not have,
-            // except an ID3v2 tag that now holds frames.
-            if (!OnDisk(TagTypes.Id3v1)) file!.RemoveTags(TagTypes.Id3v1);
+            // except an ID3v2 tag that now holds frames and an ID3v1 tag given a field.
+            if (!OnDisk(TagTypes.Id3v1) && !v1Edited) file!.RemoveTags(TagTypes.Id3v1);
             if (!OnDisk(TagTypes.Id3v2) && Id3?.GetFrames().Any() != true) file!.RemoveTags(TagTypes.Id3v2);
             file!.Save();
             return true;
@@ -116,6 +117,14 @@ public static partial class AudioGenie4
             Fail(ex.Message, ex.HResult);
             return false;
         }
+    }
+
+    // Writes every in-memory edit of the file analysed last to it; 0 on failure.
+    public static short AUDIOSaveChangesToFile(string path)
+    {
+        if (file == null || Path.GetFullPath(path) != Path.GetFullPath(file.Name))
+            return (short)Fail("Not the file analysed last: " + path);
+        return Save() ? (short)1 : (short)0;
     }
 
     public static string AUDIOGetLastErrorText() => error;
@@ -140,8 +149,27 @@ public static partial class AudioGenie4
     public static string AUDIOTitle => file?.Tag.Title ?? "";
     public static string AUDIOArtist => file?.Tag.FirstPerformer ?? "";
     public static string AUDIOAlbum => file?.Tag.Album ?? "";
-    public static string ID3V1Title => (file?.GetTag(TagTypes.Id3v1) as TagLib.Id3v1.Tag)?.Title ?? "";
-    public static string ID3V1Artist => (file?.GetTag(TagTypes.Id3v1) as TagLib.Id3v1.Tag)?.FirstPerformer ?? "";
+
+    // ---------- ID3v1 ----------
+
+    // A setter makes the tag where the file has none; the next save then writes it.
+    static bool v1Edited;
+    static TagLib.Id3v1.Tag? V1 => file?.GetTag(TagTypes.Id3v1) as TagLib.Id3v1.Tag;
+    static TagLib.Id3v1.Tag NewV1 { get { v1Edited = true; return (TagLib.Id3v1.Tag)file!.GetTag(TagTypes.Id3v1, true); } }
+    static string[] List(string value) => string.IsNullOrEmpty(value) ? [] : [value];
+    static string Number(uint? n) => n is null or 0 ? "" : n.ToString();
+    static uint Number(string text) => uint.TryParse(text, out uint n) ? n : 0;
+
+    public static bool ID3V1Exists() => OnDisk(TagTypes.Id3v1);
+    // The genre names an ID3v1 tag can hold, by their number.
+    public static string[] ID3V1GenreText => Genres.Audio;
+    public static string ID3V1Title { get => V1?.Title ?? ""; set => NewV1.Title = value; }
+    public static string ID3V1Artist { get => V1?.FirstPerformer ?? ""; set => NewV1.Performers = List(value); }
+    public static string ID3V1Album { get => V1?.Album ?? ""; set => NewV1.Album = value; }
+    public static string ID3V1Year { get => Number(V1?.Year); set => NewV1.Year = Number(value); }
+    public static string ID3V1Track { get => Number(V1?.Track); set => NewV1.Track = Number(value); }
+    public static string ID3V1Genre { get => V1?.FirstGenre ?? ""; set => NewV1.Genres = List(value); }
+    public static string ID3V1Comment { get => V1?.Comment ?? ""; set => NewV1.Comment = value; }
 
     // ---------- ID3v2: the tag ----------
 
@@ -175,12 +203,7 @@ public static partial class AudioGenie4
         return 1;
     }
 
-    public static short ID3V2SaveChangesToFile(string path)
-    {
-        if (file == null || Path.GetFullPath(path) != Path.GetFullPath(file.Name))
-            return (short)Fail("Not the file analysed last: " + path);
-        return Save() ? (short)1 : (short)0;
-    }
+    public static short ID3V2SaveChangesToFile(string path) => AUDIOSaveChangesToFile(path);
 
     public static short ID3V2GetFrameCount(ID3V2FRAMES id) => (short)(Id3?.GetFrames(Fid(id)).Count() ?? 0);
 
