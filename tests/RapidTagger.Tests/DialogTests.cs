@@ -1,10 +1,8 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using AudioGenie;
 using TenTec.Windows.iGridLib;
 using Xunit;
 using static RapidTagger.Tests.TestMedia;
+using static RapidTagger.Tests.UiThread;
 
 namespace RapidTagger.Tests;
 
@@ -237,97 +235,4 @@ public class DialogTests : IDisposable
 
     private static void Select(frmSurgery surgery, string frameId) =>
         Grid(surgery).CurRow = Grid(surgery).Rows.Cast<iGRow>().Single(r => r.Cells["FrameId"].Value?.ToString() == frameId);
-
-    private static T Field<T>(object form, string name) =>
-        (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
-
-    // A step: once the newest open window is a T (and the condition holds), act on it.
-    private static (Func<bool> Ready, Action Act) When<T>(Action<T> act, Func<bool>? also = null) where T : Form =>
-        (() => Top() is T && (also?.Invoke() ?? true), () => act((T)Top()!));
-
-    private static (Func<bool>, Action) CloseWhenDone<T>() where T : Form =>
-        When<T>(f => f.Close(), () => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible));
-
-    private static Form? Top() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !f.IsDisposed);
-
-    // Opens a window with start, and runs the steps in order, each once it is ready; a step may open a modal window,
-    // and the following steps then run inside that window's loop. Any failure closes the windows.
-    private static void Drive(Action start, params (Func<bool> Ready, Action Act)[] steps)
-    {
-        int next = 0;
-        Exception? failure = null;
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        void Fail(Exception ex)
-        {
-            failure ??= ex;
-            next = steps.Length;
-            foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
-        }
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            try
-            {
-                if (clock.ElapsedMilliseconds > 60000) throw new TimeoutException($"Step {next + 1} never became ready");
-                if (next >= steps.Length || !steps[next].Ready()) return;
-                Action act = steps[next++].Act;
-                // Posted, so the tick ends first: Mono's timer does not tick again while its handler runs.
-                UiHost.Value.BeginInvoke(new Action(() =>
-                {
-                    try { act(); }
-                    catch (Exception ex) { Fail(ex); }
-                }));
-            }
-            catch (Exception ex) { Fail(ex); }
-        };
-        timer.Start();
-        start();
-        timer.Stop();
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-        Assert.Equal(steps.Length, next);
-    }
-
-    // Windows Forms work runs on one UI thread of its own, shared by these tests.
-    private static readonly Lazy<Control> UiHost = new(() =>
-    {
-        Control? host = null;
-        var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
-        {
-            host = new Control();
-            host.CreateControl();
-            RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        ready.Wait();
-        return host!;
-    });
-
-    // Mono's Windows Forms context posts every await's continuation to one control, made on the first thread that
-    // used Windows Forms in the process (maybe another test's, long ended); while these tests run it is UiHost.
-    private static readonly FieldInfo PostTarget = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
-
-    private static void Ui(Action action)
-    {
-        Exception? failure = null;
-        var done = new ManualResetEventSlim();
-        Control host = UiHost.Value;
-        object? previous = PostTarget.GetValue(null);
-        PostTarget.SetValue(null, host);
-        try
-        {
-            host.BeginInvoke(new Action(() =>
-            {
-                try { action(); }
-                catch (Exception ex) { failure = ex; }
-                finally { done.Set(); }
-            }));
-            Assert.True(done.Wait(120000), "The windows did not close");
-        }
-        finally { PostTarget.SetValue(null, previous); }
-        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
-    }
 }
