@@ -17,7 +17,7 @@ public static class ApiCacheManager
         Timeout = TimeSpan.FromSeconds(30) // Add a 30-second timeout for all requests
     };
 
-    public static readonly string BaseCacheDirectory = @"C:\ProgramData\RapidTagger\cache\";
+    public static readonly string BaseCacheDirectory = Path.Combine(Environment.GetFolderPath(Path.DirectorySeparatorChar == '\\' ? Environment.SpecialFolder.CommonApplicationData : Environment.SpecialFolder.LocalApplicationData), "RapidTagger", "cache");
     private static readonly TimeSpan CacheDuration = TimeSpan.FromHours(12); // default TTL
     private static readonly TimeSpan AcoustIDCacheDuration = TimeSpan.FromMinutes(60); // AcoustID fingerprint matches
     private static readonly TimeSpan ThumbnailCacheDuration = TimeSpan.FromHours(24); // cover art
