@@ -132,6 +132,39 @@ public class ToolWindowTests : IDisposable
         Assert.Equal(("Test Album", "Tone", "2.3"), Read(mp3, () => (AudioGenie4.ID3V2Album, AudioGenie4.ID3V2Title, AudioGenie4.ID3V2GetVersion()[..3])));
     }
 
+    [Fact]
+    public void GenerateFingerprints_SavesFingerprintAcoustIdAndIxrarioFrames()
+    {
+        var s = StandInHost.Use();
+        s.UseOwnIxrarioKey = true;
+        string dir = NewFolder(), known = Path.Combine(dir, "known.mp3");
+        File.Copy(StandInHost.File("harbour-song.mp3"), known);
+        string unknown = StandInHost.Tone(Path.Combine(dir, "unknown.mp3"), 740);
+        var paths = new List<string> { known, unknown };
+        string log = "";
+        Ui(() =>
+        {
+            // As File Batch Tools opens them: the options, then the run.
+            using var options = new frmToolAnalyze(paths.Count);
+            Drive(() => options.ShowDialog(), When<frmToolAnalyze>(d =>
+            {
+                d.Controls.OfType<CheckBox>().Single(c => c.Text.StartsWith("Register with Ixrario")).Checked = true;
+                ((Button)d.AcceptButton).PerformClick();
+            }));
+            Assert.Equal((DialogResult.OK, true, true, true), (options.DialogResult, options.SaveFingerprint, options.SaveAcoustId, options.UseIxrario));
+            using var progress = new frmToolProgress(paths, options.SaveFingerprint, options.SaveAcoustId, options.UseIxrario);
+            Drive(() => progress.ShowDialog(), When<frmToolProgress>(p => { log = Field<RichTextBox>(p, "rtbSuccess").Text; p.Close(); },
+                () => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible)));
+        });
+        Assert.Contains("known.mp3  [AID: eeeeeeee-0000-4000-8000-000000000001, DB: linked]", log);
+        Assert.Contains("unknown.mp3  [AID: not found, DB: added]", log);
+        var frames = new[] { known, unknown }.Select(f => Read(f, () => Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX))
+            .ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i)))).ToArray();
+        Assert.Equal(("eeeeeeee-0000-4000-8000-000000000001", "trk-1"), (frames[0]["Acoustid Id"], frames[0]["Ixrario Track Id"]));
+        Assert.Equal(new[] { "CHROMAPRINT_FINGERPRINT", "Ixrario Track Id" }, frames[1].Keys.OrderBy(k => k));
+        Assert.StartsWith("AQAA", frames[0]["CHROMAPRINT_FINGERPRINT"]);
+    }
+
     // ---- helpers ----
 
     private static string Status(string label) => Field<ToolStripStatusLabel>(Top()!, label).Text ?? "";
