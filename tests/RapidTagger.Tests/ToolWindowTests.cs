@@ -171,17 +171,7 @@ public class ToolWindowTests : IDisposable
 
     private static IEnumerable<Button> Buttons(Control form) => All(form).OfType<Button>();
 
-    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
-
     private static TextBox Key(Control form) => All(form).OfType<TextBox>().First();
-
-    // Notes what the message says, then answers it with the named button.
-    internal static (Func<bool>, Action) Answer(string button, List<string>? said = null) =>
-        When<frmFancyMessage>(m =>
-        {
-            said?.Add(Field<Control>(m, "body").Text);
-            m.Controls.OfType<FluentButton>().Single(b => b.Text == button).PerformClick();
-        });
 
     internal static T Read<T>(string file, Func<T> get)
     {

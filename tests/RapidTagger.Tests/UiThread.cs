@@ -18,6 +18,17 @@ internal static class UiThread
     public static (Func<bool>, Action) CloseWhenDone<T>() where T : Form =>
         When<T>(f => f.Close(), () => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible));
 
+    // Notes what the message says, then answers it with the named button.
+    public static (Func<bool>, Action) Answer(string button, List<string>? said = null) =>
+        When<frmFancyMessage>(m =>
+        {
+            said?.Add(Field<Control>(m, "body").Text);
+            m.Controls.OfType<FluentButton>().Single(b => b.Text == button).PerformClick();
+        });
+
+    // A window's controls, nested ones included.
+    public static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
     public static Form? Top() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !f.IsDisposed);
 
     // Opens a window with start, and runs the steps in order, each once it is ready; a step may open a modal window,
