@@ -74,6 +74,34 @@ public class SearchWindowTests : IDisposable
         Assert.Equal("dddddddd-0000-4000-8000-000000000005", tags.Texts["MusicBrainz Recording Id"]);
     }
 
+    [Fact]
+    public void BatchAudioSearch_FingerprintsAll_ThenTagsTheFirstAndMovesOn()
+    {
+        string dir = NewFolder(), first = Path.Combine(dir, "1.mp3"), second = Path.Combine(dir, "2.mp3");
+        File.Copy(StandInHost.File("harbour-song.mp3"), first);
+        File.Copy(StandInHost.File("paper-moon.mp3"), second);
+        var paused = new List<string>();
+        string secondFile = "";
+        List<string>? updated = null;
+        Ui(() =>
+        {
+            using var frm = new frmSearchMBAudioBatch(new List<string> { first, second }, p => { paused.Add(Path.GetFileName(p)); return -1; }, (_, _) => { });
+            Button Named(string name) => Field<Button>(Top()!, name);
+            Drive(() => frm.ShowDialog(),
+                When<frmSearchMBAudioBatch>(f => Named("btnProcess").PerformClick(), () => Named("btnProcess").Enabled),
+                When<frmSearchMBAudioBatch>(f => { Field<ListBox>(f, "lstMBResults").SelectedIndex = 0; Named("btnConfirmTrack").PerformClick(); }, () => Named("btnConfirmTrack").Enabled),
+                When<frmConfirmTagWrite>(d => ((Button)d.AcceptButton).PerformClick()),
+                When<frmSearchMBAudioBatch>(f => { secondFile = Field<Label>(f, "lblCurrentFile").Text; f.Close(); }, () => Named("btnProcess").Enabled));
+            updated = frm.UpdatedFiles;
+        });
+        Assert.Equal("2.mp3", secondFile);
+        Assert.Equal(new[] { first, second }, updated);
+        Assert.Equal(new[] { "1.mp3", "2.mp3", "1.mp3", "1.mp3" }, paused);
+        var tags = Tags(first);
+        Assert.Equal(("Harbour Song", "The Lanterns", "eeeeeeee-0000-4000-8000-000000000001"), (tags.Title, tags.Artist, tags.Texts["Acoustid Id"]));
+        Assert.Equal(new[] { "CHROMAPRINT_FINGERPRINT" }, Tags(second).Texts.Keys);
+    }
+
     // ---- helpers ----
 
     private long Pause() { _player.Add("pause"); return 5; }
