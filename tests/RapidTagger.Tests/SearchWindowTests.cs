@@ -102,6 +102,50 @@ public class SearchWindowTests : IDisposable
         Assert.Equal(new[] { "CHROMAPRINT_FINGERPRINT" }, Tags(second).Texts.Keys);
     }
 
+    [Fact]
+    public void SearchDances_FindsTheTitlesDance_AndWritesItInHebrew()
+    {
+        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"), title: "hora");
+        DialogResult result = DialogResult.None;
+        Ui(() =>
+        {
+            using var frm = new frmSearchDances(mp3) { PausePlayer = Pause, ResumePlayer = Resume };
+            ListBox Versions() => Field<ListBox>(Top()!, "lstVersions");
+            Drive(() => result = frm.ShowDialog(),
+                When<frmSearchDances>(f =>
+                {
+                    Field<CheckBox>(f, "chkHebrew").Checked = true;
+                    Versions().SelectedIndex = 0;
+                    Field<RoundedButton>(f, "btnConfirm").PerformClick();
+                }, () => Versions().Items.Count == 2),
+                When<frmConfirmTagWrite>(d => ((Button)d.AcceptButton).PerformClick()));
+        });
+        Assert.Equal(DialogResult.OK, result);
+        Assert.Equal(new[] { "pause", "resume at 5" }, _player);
+        var tags = Tags(mp3);
+        Assert.Equal(("הורה מדורה", "רבקה שטורמן", "1951", "101"), (tags.Title, tags.Artist, tags.Year, tags.Texts["ID_DK"]));
+    }
+
+    [Fact]
+    public void AudioSearchIxrario_IdentifiesTheFile_AndWritesItsDanceAndTrack()
+    {
+        string mp3 = Path.Combine(NewFolder(), "track.mp3");
+        File.Copy(StandInHost.File("sol-de-noche.mp3"), mp3);
+        string summary = "";
+        DialogResult result = DialogResult.None;
+        Ui(() =>
+        {
+            using var frm = new frmSearchIxrarioAudio(mp3) { PausePlayer = Pause, ResumePlayer = Resume };
+            Drive(() => result = frm.ShowDialog(),
+                When<frmSearchIxrarioAudio>(f => { summary = Field<Label>(f, "lblSummary").Text; Field<RoundedButton>(f, "btnConfirm").PerformClick(); },
+                    () => Field<RoundedButton>(Top()!, "btnConfirm").Enabled),
+                When<frmConfirmTagWrite>(d => ((Button)d.AcceptButton).PerformClick()));
+        });
+        Assert.Equal((DialogResult.OK, "Ixrario knows this track."), (result, summary));
+        var tags = Tags(mp3);
+        Assert.Equal(("Mayim Mayim (line)", "102+1022", "trk-2"), (tags.Title, tags.Texts["ID_DK"], tags.Texts["Ixrario Track Id"]));
+    }
+
     // ---- helpers ----
 
     private long Pause() { _player.Add("pause"); return 5; }
