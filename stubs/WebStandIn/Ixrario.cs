@@ -1,4 +1,4 @@
-// Web stand-in, Ixrario: the v1 API (identify, submit, me), the OAuth2 sign-in (authorize, token, revoke) and the dance catalogue, from standin-data.json.
+// Web stand-in, Ixrario: the v1 API (identify, submit, me), the OAuth2 sign-in (authorize, token, revoke), the dance and DJ-track catalogue, from standin-data.json.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -137,6 +137,26 @@ public sealed partial class StandIn
         }
         var hits = Rows(_data, "dances").Where(d => Has(new[] { "eng", "heb", "choreo", "choreoHeb" }.Select(k => S(d, k)), q["query"])).ToList();
         return Json(new JsonObject { ["count"] = hits.Count, ["dances"] = Arr(hits.Skip(q.Int("offset", 0)).Take(50).Select(d => DanceJson(d, d))) });
+    }
+
+    /// <summary>DJ-track catalogue /api/v2/track?query= (50 a page from offset=): the tracks, with the dance most voted for
+    /// as idVk (dance key) and idDk (version key, -1 for no dance).</summary>
+    Reply DjTracks(Req q)
+    {
+        var hits = Rows(Ix, "tracks").Where(t => Has(new[] { "title", "artist", "album" }.Select(k => S(t, k)), q["query"])).ToList();
+        return Json(new JsonObject
+        {
+            ["count"] = hits.Count,
+            ["tracks"] = Arr(hits.Skip(q.Int("offset", 0)).Take(50).Select(t =>
+            {
+                var top = Rows(t, "dances").OrderByDescending(d => (int)d[2]!).FirstOrDefault();
+                return new JsonObject
+                {
+                    ["id"] = S(t, "id"), ["title"] = S(t, "title"), ["artist"] = S(t, "artist"), ["album"] = S(t, "album"), ["year"] = S(t, "year"),
+                    ["idDk"] = t["noDance"]?.GetValue<bool>() == true ? "-1" : top?[1]?.ToString() ?? "", ["idVk"] = top?[0]?.ToString() ?? "",
+                };
+            })),
+        });
     }
 
     /// <summary>A dance or one of its versions; a version takes the fields it lacks from its dance.</summary>

@@ -6,7 +6,7 @@ namespace WebStandIn;
 
 public sealed partial class StandIn
 {
-    /// <summary>MusicBrainz: lookups by id with their inc= parts, release browse by artist, artist and recording search.</summary>
+    /// <summary>MusicBrainz: lookups by id with their inc= parts, release browse by artist, artist, release and recording search.</summary>
     Reply MusicBrainz(Req q)
     {
         string entity = q.Path[2];
@@ -31,7 +31,7 @@ public sealed partial class StandIn
                 ["releases"] = Arr(browsed.Skip(offset).Take(limit).Select(r => ReleaseJson(r, inc))),
             });
         }
-        if (entity is not ("artist" or "recording")) return NotFound();
+        if (entity is not ("artist" or "release" or "recording")) return NotFound();
         // Lucene field clauses as the program writes them: name:(escaped value); bare text searches the entity's name.
         var clauses = Regex.Matches(q["query"], @"(\w+):\(((?:\\.|[^\\)])*)\)").Cast<Match>()
             .Select(m => (Field: m.Groups[1].Value, Value: Regex.Replace(m.Groups[2].Value, @"\\(.)", "$1"))).ToList();
@@ -42,7 +42,8 @@ public sealed partial class StandIn
             ["created"] = DateTime.UtcNow.ToString("s") + "Z", ["count"] = hits.Count, ["offset"] = offset,
             [entity + "s"] = Arr(hits.Skip(offset).Take(limit).Select(e =>
             {
-                var o = entity == "artist" ? ArtistJson(e, inc) : RecordingJson(e, new[] { "artists", "releases", "release-groups", "media" });
+                var o = entity == "artist" ? ArtistJson(e, inc) : entity == "release" ? ReleaseJson(e, new[] { "artists", "release-groups", "media" })
+                    : RecordingJson(e, new[] { "artists", "releases", "release-groups", "media" });
                 o["score"] = 100;
                 return o;
             })),
@@ -54,8 +55,8 @@ public sealed partial class StandIn
     {
         ("artist", "artist" or "name" or "alias") => A(e, "aliases").Select(x => x!.ToString()).Append(S(e, "name")),
         ("artist", "country") => new[] { S(e, "country") },
-        ("recording", "recording" or "title") => new[] { S(e, "title") },
-        ("recording", "artist") => Credit(e).Select(c => S(c, "name")),
+        ("recording", "recording" or "title") or ("release", "release" or "title") => new[] { S(e, "title") },
+        ("recording" or "release", "artist") => Credit(e).Select(c => S(c, "name")),
         ("recording", "release") => ReleasesOf(S(e, "id")).Select(r => S(r, "title")),
         _ => null,
     };

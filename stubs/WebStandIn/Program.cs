@@ -101,6 +101,7 @@ public sealed partial class StandIn : IDisposable
         ["api", "v1", var what] => Ixrario(q, what),
         ["connect", var what] => Connect(q, what),
         ["api", "v2", "dance", ..] => Dances(q),
+        ["api", "v2", "track"] => DjTracks(q),
         ["database", "search"] or ["releases", _] or ["artists", _, "releases"] or ["images", _] => Discogs(q),
         _ => NotFound(),
     };

@@ -242,7 +242,7 @@ public class DialogTests : IDisposable
         (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
 
     // A step: once the newest open window is a T (and the condition holds), act on it.
-    private static (Func<bool> Ready, Action Act) When<T>(Action<T> act, Func<bool>? also = null) where T : Form =>
+    internal static (Func<bool> Ready, Action Act) When<T>(Action<T> act, Func<bool>? also = null) where T : Form =>
         (() => Top() is T && (also?.Invoke() ?? true), () => act((T)Top()!));
 
     private static (Func<bool>, Action) CloseWhenDone<T>() where T : Form =>
@@ -252,7 +252,7 @@ public class DialogTests : IDisposable
 
     // Opens a window with start, and runs the steps in order, each once it is ready; a step may open a modal window,
     // and the following steps then run inside that window's loop. Any failure closes the windows.
-    private static void Drive(Action start, params (Func<bool> Ready, Action Act)[] steps)
+    internal static void Drive(Action start, params (Func<bool> Ready, Action Act)[] steps)
     {
         int next = 0;
         Exception? failure = null;
@@ -310,7 +310,7 @@ public class DialogTests : IDisposable
     // used Windows Forms in the process (maybe another test's, long ended); while these tests run it is UiHost.
     private static readonly FieldInfo PostTarget = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
 
-    private static void Ui(Action action)
+    internal static void Ui(Action action)
     {
         Exception? failure = null;
         var done = new ManualResetEventSlim();
