@@ -68,7 +68,7 @@ public sealed class frmToolConvert : ZoomForm
     {
         string Opt(string key) => _options.TryGetValue(key, out string? v) ? v ?? "" : "";
         // "320 kbps" → "320k", "24-bit" → "24", "V2 (~190k)" → "2".
-        string Number(string key) => new(Opt(key).SkipWhile(c => c == 'V').TakeWhile(c => char.IsDigit(c) || c == '-').ToArray());
+        string Number(string key) => System.Text.RegularExpressions.Regex.Match(Opt(key), @"-?\d+").Value;
         switch (_format)
         {
             case "MP3":
