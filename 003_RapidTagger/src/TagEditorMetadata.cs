@@ -11,11 +11,11 @@ namespace RapidTagger;
 public class TagEditorMetadata : TagFieldsEditor
 {
     private static readonly string[] Extensions = { ".flac", ".ogg", ".wma", ".m4a", ".mp4" };
-    private static readonly string[] Labels = { "Title", "Artist", "Album Artist", "Album", "Date", "Track", "Disc", "Genre", "Composer", "BPM", "Comment" };
-    private static readonly string[] VorbisKeys = { "TITLE", "ARTIST", "ALBUMARTIST", "ALBUM", "DATE", "TRACKNUMBER", "DISCNUMBER", "GENRE", "COMPOSER", "BPM", "COMMENT" };
-    private static readonly string[] WmaKeys = { "Title", "Author", "WM/AlbumArtist", "WM/AlbumTitle", "WM/Year", "WM/TrackNumber", "WM/PartOfSet", "WM/Genre", "WM/Composer", "WM/BeatsPerMinute", "Description" };
+    private static readonly string[] Labels = { "Title", "Artist", "Album Artist", "Album", "Date", "Track", "Disc", "Genre", "Composer", "BPM", "Comment", "Encoder" };
+    private static readonly string[] VorbisKeys = { "TITLE", "ARTIST", "ALBUMARTIST", "ALBUM", "DATE", "TRACKNUMBER", "DISCNUMBER", "GENRE", "COMPOSER", "BPM", "COMMENT", "ENCODER" };
+    private static readonly string[] WmaKeys = { "Title", "Author", "WM/AlbumArtist", "WM/AlbumTitle", "WM/Year", "WM/TrackNumber", "WM/PartOfSet", "WM/Genre", "WM/Composer", "WM/BeatsPerMinute", "Description", "WM/EncodedBy" };
 
-    // MP4 keeps its fields in atoms of their own; the card's list of them, keyed by label.
+    // MP4 keeps the same fields in atoms of their own, keyed here by label.
     private static readonly (string Label, Func<string> Get, Action<string> Set)[] Mp4Fields =
     {
         ("Title", () => AudioGenie4.MP4Title, v => AudioGenie4.MP4Title = v),

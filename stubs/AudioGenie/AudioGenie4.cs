@@ -308,7 +308,8 @@ public static partial class AudioGenie4
 
     // ---------- ID3v2: pictures and binary frames ----------
 
-    static AttachedPictureFrame? Apic(short i) => At<AttachedPictureFrame>("APIC", i);
+    // TagLib reads a picture frame as an AttachmentFrame and makes one as an AttachedPictureFrame, its subclass.
+    static AttachmentFrame? Apic(short i) => At<AttachmentFrame>("APIC", i);
     public static byte[]? ID3V2GetPictureArray(short i) => Apic(i)?.Data.Data;
     public static short ID3V2GetPictureType(short i) => (short)(Apic(i)?.Type ?? 0);
     public static string ID3V2GetPictureTypeText(short i) => TypeText(Apic(i)?.Type);
@@ -316,7 +317,7 @@ public static partial class AudioGenie4
     public static string ID3V2GetPictureMime(short i) => Apic(i)?.MimeType ?? "";
     public static int ID3V2GetPictureSize(short i) => Apic(i)?.Data.Count ?? 0;
 
-    public static short ID3V2AddPictureArray(byte[] data, string desc, short type) => Replace<AttachedPictureFrame>("APIC",
+    public static short ID3V2AddPictureArray(byte[] data, string desc, short type) => Replace<AttachmentFrame>("APIC",
         f => Same(f.Description, desc), new AttachedPictureFrame
         {
             TextEncoding = Tag.DefaultEncoding, Type = (TagLib.PictureType)type, Description = desc, MimeType = Mime(data), Data = data
