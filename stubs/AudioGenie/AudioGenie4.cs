@@ -308,6 +308,7 @@ public static partial class AudioGenie4
 
     // ---------- ID3v2: pictures and binary frames ----------
 
+    // TagLib reads a picture frame as an AttachmentFrame and makes one as an AttachedPictureFrame, its subclass.
     static AttachmentFrame? Apic(short i) => At<AttachmentFrame>("APIC", i);
     public static byte[]? ID3V2GetPictureArray(short i) => Apic(i)?.Data.Data;
     public static short ID3V2GetPictureType(short i) => (short)(Apic(i)?.Type ?? 0);
