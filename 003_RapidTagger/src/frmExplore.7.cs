@@ -43,7 +43,7 @@ public partial class frmExplore : ZoomForm
                 await OpenLaunchFilesAsync(dropped);
         };
         pnlFileList.Controls.Add(fGrid);
-        lblFileInfo = new PaneHeader { Title = "Files", Dock = DockStyle.Top, Height = ListRowHeight };
+        lblFileInfo = new PaneHeader { Dock = DockStyle.Top, Height = ListRowHeight };
         pnlFileList.Controls.Add(lblFileInfo);
         lblFileInfo.SendToBack();
         fGrid.BringToFront();
@@ -223,7 +223,7 @@ public partial class frmExplore : ZoomForm
         if (_activeLoads > 0 && _loadAdded < _loadTotal)
             count += $", reading {_loadAdded:N0} of {_loadTotal:N0}";
         string folder = pnlFolderList.Visible && _listedFolderNode?.Tag is string p && p != "ROOT" ? p : "";
-        lblFileInfo.Title = "Files (" + count + ")";
+        lblFileInfo.Title = count;
         lblFileInfo.Detail = folder;
         ttFolderInfo?.SetToolTip(lblFileInfo, folder);
     }
