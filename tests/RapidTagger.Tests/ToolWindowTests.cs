@@ -120,11 +120,14 @@ public class ToolWindowTests : IDisposable
                 When<frmTagTest>(d => Field<FluentButton>(d, "btnBrowse").PerformClick()),
                 When<Form>(open =>
                 {
-                    // Mono's file dialog: the file name box is the plain, empty combo box.
+                    // Mono's file dialog: the file name box is the plain, empty combo box; with no file listed as selected,
+                    // Open takes the name typed.
+                    All(open).OfType<ListView>().Single().SelectedItems.Clear();
                     All(open).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text.Length == 0).Text = mp3;
                     All(open).OfType<Button>().Single(b => b.Text == "Open").PerformClick();
                 }, () => Top() is not frmTagTest),
-                When<frmTagTest>(d => { Field<FluentButton>(d, "btnLock").PerformClick(); Field<TextBox>(d, "txtAlbum").Text = "Test Album"; Field<FluentButton>(d, "btnApply").PerformClick(); }),
+                When<frmTagTest>(d => { Field<FluentButton>(d, "btnLock").PerformClick(); Field<TextBox>(d, "txtAlbum").Text = "Test Album"; Field<FluentButton>(d, "btnApply").PerformClick(); },
+                    () => Field<TextBox>(Top()!, "txtFile").Text == mp3),
                 When<frmTagTest>(d => { status = Status("lblStatus"); d.Close(); }));
         });
         Assert.Equal("Save OK - a.mp3 [ID3v2.3]", status);

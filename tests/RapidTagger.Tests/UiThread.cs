@@ -49,7 +49,8 @@ internal static class UiThread
         {
             try
             {
-                if (clock.ElapsedMilliseconds > 60000) throw new TimeoutException($"Step {next + 1} never became ready");
+                if (clock.ElapsedMilliseconds > 60000) throw new TimeoutException($"Step {next + 1} never became ready; the top window is {Top()?.GetType().Name}: "
+                    + string.Join(" | ", All(Top()!).OfType<Label>().Select(l => l.Text).Where(t => t.Length > 0)));
                 if (next >= steps.Length || !steps[next].Ready()) return;
                 Action act = steps[next++].Act;
                 // Posted, so the tick ends first: Mono's timer does not tick again while its handler runs.
