@@ -9,31 +9,9 @@ namespace RapidTagger.Tests;
 /// </summary>
 internal sealed class ExploreHost : IDisposable
 {
-    private static readonly Control Pump = StartPump();
+    private static readonly Control Pump = UiThread.Host;
     private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     public readonly frmExplore Form;
-
-    // Mono's WinForms hands every await's continuation to one control, made on the first thread that
-    // made a control; it is pointed at this thread, which keeps pumping messages.
-    private static Control StartPump()
-    {
-        Control? pump = null;
-        var ready = new ManualResetEventSlim();
-        var ui = new Thread(() =>
-        {
-            Application.EnableVisualStyles();
-            pump = new Control();
-            pump.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)
-                ?.SetValue(null, pump);
-            ready.Set();
-            Application.Run();
-        }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        ready.Wait();
-        return pump!;
-    }
 
     public ExploreHost(params string[] args)
     {

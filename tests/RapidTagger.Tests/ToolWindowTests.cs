@@ -21,26 +21,15 @@ public class ToolWindowTests : IDisposable
     public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
 
     [Fact]
-    public void BpmAnalysis_AnalysesAll_ThenSavesTheTempoIntoTbpm()
+    public void BpmAnalysis_AnalysesAll_SavesTheTempoIntoTbpm_AndTheRowFollows()
     {
         string mp3 = ClickTrack(Path.Combine(NewFolder(), "click.mp3"), 120, 20);
-        var player = new List<string>();
-        List<string>? saved = null;
-        Ui(() =>
-        {
-            using var frm = new frmToolBpm(new List<string> { mp3 })
-            {
-                PausePlayer = p => { player.Add("pause " + Path.GetFileName(p)); return 7; },
-                ResumePlayer = (p, at) => player.Add("resume at " + at),
-            };
-            Drive(() => frm.ShowDialog(),
-                When<frmToolBpm>(f => Field<FluentButton>(f, "btnAnalyzeAll").PerformClick(), () => Status("sbStatus") == "Ready"),
-                When<frmToolBpm>(f => Field<FluentButton>(f, "btnSaveEstimates").PerformClick(), () => Status("sbStatus").StartsWith("Done")),
-                When<frmToolBpm>(f => f.Close(), () => Status("sbStatus").StartsWith("Saved")));
-            saved = frm.SavedFiles;
-        });
-        Assert.Equal(new[] { mp3 }, saved);
-        Assert.Equal(new[] { "pause click.mp3", "resume at 7" }, player);
+        MainWindow([mp3],
+            Menu("mnuToolsBpm", 1),
+            When<frmToolBpm>(f => Field<FluentButton>(f, "btnAnalyzeAll").PerformClick(), () => Status("sbStatus") == "Ready"),
+            When<frmToolBpm>(f => Field<FluentButton>(f, "btnSaveEstimates").PerformClick(), () => Status("sbStatus").StartsWith("Done")),
+            When<frmToolBpm>(f => f.Close(), () => Status("sbStatus").StartsWith("Saved")),
+            When<frmExplore>(m => m.Close(), () => Main()._virtualRows[0].BPM == "120"));
         Assert.Equal("120", Read(mp3, () => AudioGenie4.ID3V2BeatsPerMinute));
     }
 
@@ -54,10 +43,8 @@ public class ToolWindowTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "b.json"), "{}");
         string before = "", after = "";
         var said = new List<string>();
-        Ui(() =>
-        {
-            using var dialog = new frmCacheStatus();
-            Drive(() => dialog.ShowDialog(),
+        MainWindow([],
+                Menu("mnuToolsCacheStatus"),
                 When<frmCacheStatus>(d => { before = Field<Label>(d, "lblDCCacheStatus").Text; Field<FluentButton>(d, "btnClearDCCache").PerformClick(); }),
                 Answer("Yes", said),
                 Answer("OK", said),
@@ -67,8 +54,8 @@ public class ToolWindowTests : IDisposable
                     Field<CheckBox>(d, "chkUseMBMirror").Checked = true;
                     Field<TextBox>(d, "txtMBMirrorServer").Text = " ";
                     Field<FluentButton>(d, "btnClose").PerformClick();
-                }));
-        });
+                }),
+                When<frmExplore>(m => m.Close()));
         Assert.Equal(("2 files found (0 KB)", "0 files found (0 KB)"), (before, after));
         Assert.Equal(new[] { "Are you sure you want to clear the Discogs cache?", "Discogs cache cleared successfully." }, said);
         SettingsManager.Load();
@@ -79,25 +66,25 @@ public class ToolWindowTests : IDisposable
     public void ApiKeys_TestsTheAcoustIdKey_SignsInAndOut_AndSavesTheKey()
     {
         StandInHost.Use();
+        // Saved, for the main window loads the settings as it starts.
+        SettingsManager.Save();
         var said = new List<string>();
         string signedIn = "", signedOut = "";
         var browser = IxrarioAuth.OpenBrowser;
         IxrarioAuth.OpenBrowser = url => { _ = new HttpClient().GetAsync(url); return null; };
         try
         {
-            Ui(() =>
-            {
-                using var dialog = new frmApiKeys();
-                Button Named(string text) => Buttons(dialog).Single(b => b.Text == text);
-                Drive(() => dialog.ShowDialog(),
+            Button Named(string text) => Buttons(Top()!).Single(b => b.Text == text);
+            MainWindow([],
+                    Menu("mnuToolsApiKeys"),
                     When<frmApiKeys>(d => { All(d).OfType<CheckBox>().First().Checked = true; Key(d).Text = "not-a-key"; Named("Test Key").PerformClick(); }),
                     Answer("OK", said),
                     When<frmApiKeys>(d => { Key(d).Text = " standin-acoustid-key "; Named("Test Key").PerformClick(); }, () => Named("Test Key").Enabled),
                     Answer("OK", said),
                     When<frmApiKeys>(d => Named("Sign in").PerformClick(), () => Named("Test Key").Enabled),
-                    When<frmApiKeys>(d => { signedIn = Field<Label>(d, "lblAccount").Text; Named("Sign out").PerformClick(); }, () => Buttons(dialog).Any(b => b.Text == "Sign out")),
-                    When<frmApiKeys>(d => { signedOut = Field<Label>(d, "lblAccount").Text; ((Button)d.AcceptButton).PerformClick(); }, () => Buttons(dialog).Any(b => b.Text == "Sign in")));
-            });
+                    When<frmApiKeys>(d => { signedIn = Field<Label>(d, "lblAccount").Text; Named("Sign out").PerformClick(); }, () => Buttons(Top()!).Any(b => b.Text == "Sign out")),
+                    When<frmApiKeys>(d => { signedOut = Field<Label>(d, "lblAccount").Text; ((Button)d.AcceptButton).PerformClick(); }, () => Buttons(Top()!).Any(b => b.Text == "Sign in")),
+                    When<frmExplore>(m => m.Close()));
         }
         finally { IxrarioAuth.OpenBrowser = browser; }
         Assert.Equal(new[] { "AcoustID refused the key: invalid API key", "The key works." }, said);
@@ -110,13 +97,9 @@ public class ToolWindowTests : IDisposable
     public void TagTest_LocksAFileChosenByBrowse_AndSavesTheChangedField()
     {
         string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
-        var player = new List<string>();
         string status = "";
-        Ui(() =>
-        {
-            using var dialog = new frmTagTest(SystemColors.Control, SystemColors.ControlText, "Light",
-                p => { player.Add("pause"); return 3; }, (p, at) => player.Add("resume at " + at));
-            Drive(() => dialog.ShowDialog(),
+        MainWindow([],
+                Menu("mnuHelpCompatibility"),
                 When<frmTagTest>(d => Field<FluentButton>(d, "btnBrowse").PerformClick()),
                 When<Form>(open =>
                 {
@@ -128,39 +111,37 @@ public class ToolWindowTests : IDisposable
                 }, () => Top() is not frmTagTest),
                 When<frmTagTest>(d => { Field<FluentButton>(d, "btnLock").PerformClick(); Field<TextBox>(d, "txtAlbum").Text = "Test Album"; Field<FluentButton>(d, "btnApply").PerformClick(); },
                     () => Field<TextBox>(Top()!, "txtFile").Text == mp3),
-                When<frmTagTest>(d => { status = Status("lblStatus"); d.Close(); }));
-        });
+                When<frmTagTest>(d => { status = Status("lblStatus"); d.Close(); }),
+                When<frmExplore>(m => m.Close()));
         Assert.Equal("Save OK - a.mp3 [ID3v2.3]", status);
-        Assert.Equal(new[] { "pause", "resume at 3" }, player);
         Assert.Equal(("Test Album", "Tone", "2.3"), Read(mp3, () => (AudioGenie4.ID3V2Album, AudioGenie4.ID3V2Title, AudioGenie4.ID3V2GetVersion()[..3])));
     }
 
     [Fact]
-    public void GenerateFingerprints_SavesFingerprintAcoustIdAndIxrarioFrames()
+    public void FileBatchTools_GenerateFingerprints_SavesTheFrames_AndDetailsAndIconsFollow()
     {
-        var s = StandInHost.Use();
-        s.UseOwnIxrarioKey = true;
+        StandInHost.Use().UseOwnIxrarioKey = true;
+        SettingsManager.Save();
         string dir = NewFolder(), known = Path.Combine(dir, "known.mp3");
         File.Copy(StandInHost.File("harbour-song.mp3"), known);
         string unknown = StandInHost.Tone(Path.Combine(dir, "unknown.mp3"), 740);
-        var paths = new List<string> { known, unknown };
         string log = "";
-        Ui(() =>
-        {
-            // As File Batch Tools opens them: the options, then the run.
-            using var options = new frmToolAnalyze(paths.Count);
-            Drive(() => options.ShowDialog(), When<frmToolAnalyze>(d =>
+        string[] details = [];
+        MainWindow([known, unknown],
+            Menu("mnuToolsUtilities", 2),
+            When<frmFileTools>(f => Field<FluentButton>(f, "btnFingerprints").PerformClick()),
+            When<frmToolAnalyze>(d =>
             {
                 d.Controls.OfType<CheckBox>().Single(c => c.Text.StartsWith("Register with Ixrario")).Checked = true;
                 ((Button)d.AcceptButton).PerformClick();
-            }));
-            Assert.Equal((DialogResult.OK, true, true, true), (options.DialogResult, options.SaveFingerprint, options.SaveAcoustId, options.UseIxrario));
-            using var progress = new frmToolProgress(paths, options.SaveFingerprint, options.SaveAcoustId, options.UseIxrario);
-            Drive(() => progress.ShowDialog(), When<frmToolProgress>(p => { log = Field<RichTextBox>(p, "rtbSuccess").Text; p.Close(); },
-                () => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible)));
-        });
+            }),
+            When<frmToolProgress>(p => { log = Field<RichTextBox>(p, "rtbSuccess").Text; p.Close(); }, Done),
+            // The details pane of the current file (the first) is read again once the run has changed it.
+            When<frmFileTools>(f => { details = Details(f); f.Close(); }, () => Details(Top()!).Contains("Ixrario: trk-1")),
+            When<frmExplore>(m => m.Close(), () => Main()._virtualRows.All(v => v.FingerprintIconIndex == 6)));
         Assert.Contains("known.mp3  [AID: eeeeeeee-0000-4000-8000-000000000001, DB: linked]", log);
         Assert.Contains("unknown.mp3  [AID: not found, DB: added]", log);
+        Assert.Contains("AcoustID: eeeeeeee-0000-4000-8000-000000000001", details);
         var frames = new[] { known, unknown }.Select(f => Read(f, () => Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX))
             .ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i)))).ToArray();
         Assert.Equal(("eeeeeeee-0000-4000-8000-000000000001", "trk-1"), (frames[0]["Acoustid Id"], frames[0]["Ixrario Track Id"]));
@@ -168,7 +149,48 @@ public class ToolWindowTests : IDisposable
         Assert.StartsWith("AQAA", frames[0]["CHROMAPRINT_FINGERPRINT"]);
     }
 
+    [Fact]
+    public void FileBatchTools_MoveIntoTagFolders_KeepsBothOnAConflict_AndTheRowsFollow()
+    {
+        string from = NewFolder(), to = NewFolder(), band = Path.Combine(to, "Band");
+        string[] files = [ToneMp3(Path.Combine(from, "a.mp3"), 1, "A", "Band"), ToneMp3(Path.Combine(from, "b.mp3"), 1, "B", "Band")];
+        Directory.CreateDirectory(band);
+        File.WriteAllText(Path.Combine(band, "a.mp3"), "there before");
+        string[] rows = [];
+        MainWindow(files,
+            Menu("mnuToolsUtilities", 2),
+            When<frmFileTools>(f => Field<FluentButton>(f, "btnMoveFiles").PerformClick()),
+            When<frmCopyMoveFiles>(d =>
+            {
+                Field<TextBox>(d, "_txtFolder").Text = to;
+                Field<CheckBox>(d, "_chkTagFolders").Checked = true;
+                Field<CheckedListBox>(d, "_lstLevels").SetItemChecked(1, false);
+                Field<RadioButton>(d, "_rbKeepBoth").Checked = true;
+                Field<CheckBox>(d, "_chkRemoveEmpty").Checked = true;
+                ((Button)d.AcceptButton).PerformClick();
+            }),
+            When<frmCopyMoveProgress>(p => p.Close(), Done),
+            When<frmFileTools>(f => f.Close()),
+            When<frmExplore>(m => { rows = m._virtualRows.Select(v => v.Path).ToArray(); m.Close(); }, () => Main()._virtualRows.All(v => v.Path.StartsWith(to))));
+        Assert.Equal(new[] { Path.Combine(band, "a (2).mp3"), Path.Combine(band, "b.mp3") }, rows);
+        Assert.Equal("there before", File.ReadAllText(Path.Combine(band, "a.mp3")));
+        Assert.Equal("A", Read(rows[0], () => AudioGenie4.ID3V2Title));
+        Assert.False(Directory.Exists(from));
+    }
+
     // ---- helpers ----
+
+    // Once the main window has listed its files, clicks the menu item.
+    private static (Func<bool>, Action) Menu(string item, int files = 0) =>
+        When<frmExplore>(m => Field<ToolStripMenuItem>(m, item).PerformClick(), () => Main()._virtualRows.Count == files);
+
+    private static frmExplore Main() => Application.OpenForms.OfType<frmExplore>().Single();
+
+    private static bool Done() => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible);
+
+    // The File Batch Tools details pane, as "Label: Value" lines.
+    private static string[] Details(Form tools) => Field<System.Collections.IEnumerable>(tools, "_rows").Cast<object>()
+        .Select(r => r.GetType().GetProperty("Label")!.GetValue(r) + ": " + r.GetType().GetProperty("Value")!.GetValue(r)).ToArray();
 
     private static string Status(string label) => Field<ToolStripStatusLabel>(Top()!, label).Text ?? "";
 

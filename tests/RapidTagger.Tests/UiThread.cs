@@ -54,7 +54,7 @@ internal static class UiThread
                 if (next >= steps.Length || !steps[next].Ready()) return;
                 Action act = steps[next++].Act;
                 // Posted, so the tick ends first: Mono's timer does not tick again while its handler runs.
-                UiHost.Value.BeginInvoke(new Action(() =>
+                Host.BeginInvoke(new Action(() =>
                 {
                     try { act(); }
                     catch (Exception ex) { Fail(ex); }
@@ -69,16 +69,20 @@ internal static class UiThread
         Assert.Equal(steps.Length, next);
     }
 
-    // Windows Forms work runs on one UI thread of its own, shared by these tests.
+    // Windows Forms work runs on one UI thread of its own, shared by these tests and the main window's (ExploreHost).
+    // Mono's Windows Forms context posts every await's continuation to one control, made on the first thread that
+    // used Windows Forms in the process (maybe another test's, long ended); it is pointed at this thread's host.
     private static readonly Lazy<Control> UiHost = new(() =>
     {
         Control? host = null;
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
+            Application.EnableVisualStyles();
             host = new Control();
             host.CreateControl();
             RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, host);
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
@@ -88,28 +92,35 @@ internal static class UiThread
         return host!;
     });
 
-    // Mono's Windows Forms context posts every await's continuation to one control, made on the first thread that
-    // used Windows Forms in the process (maybe another test's, long ended); while these tests run it is UiHost.
-    private static readonly FieldInfo PostTarget = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
+    public static Control Host => UiHost.Value;
 
+    // Runs the action on the UI thread and waits for it.
     public static void Ui(Action action)
     {
         Exception? failure = null;
         var done = new ManualResetEventSlim();
-        Control host = UiHost.Value;
-        object? previous = PostTarget.GetValue(null);
-        PostTarget.SetValue(null, host);
-        try
+        Host.BeginInvoke(new Action(() =>
         {
-            host.BeginInvoke(new Action(() =>
-            {
-                try { action(); }
-                catch (Exception ex) { failure = ex; }
-                finally { done.Set(); }
-            }));
-            Assert.True(done.Wait(120000), "The windows did not close");
-        }
-        finally { PostTarget.SetValue(null, previous); }
+            try { action(); }
+            catch (Exception ex) { failure = ex; }
+            finally { done.Set(); }
+        }));
+        Assert.True(done.Wait(120000), "The windows did not close");
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
+
+    // Opens the main window as Main does (settings loaded, then the window with the command line's files) and runs the
+    // steps while it is open; the last step closes it.
+    public static void MainWindow(string[] args, params (Func<bool> Ready, Action Act)[] steps) => Ui(() =>
+    {
+        SettingsManager.Load();
+        var main = new frmExplore(args);
+        try { Drive(() => { main.Show(); while (!main.IsDisposed) { Application.DoEvents(); Thread.Sleep(10); } }, steps); }
+        finally
+        {
+            if (!main.IsDisposed) main.Close();
+            // The window set itself as the receiver of later launches; with it gone, they wait again.
+            SingleInstance.SetReceiver(null!);
+        }
+    });
 }
