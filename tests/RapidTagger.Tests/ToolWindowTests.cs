@@ -1,3 +1,4 @@
+using System.Reflection;
 using AudioGenie;
 using RapidTagger.Metadata;
 using Xunit;
@@ -178,13 +179,50 @@ public class ToolWindowTests : IDisposable
         Assert.False(Directory.Exists(from));
     }
 
+    [Fact]
+    public void UnhandledUiException_IsLogged_AndTheErrorDialogSaysWhere()
+    {
+        string failure = "Test failure " + Guid.NewGuid().ToString("N"), said = "";
+        // Main's handlers stay for the process; they are put back as they were afterwards.
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        var handlers = new (FieldInfo Field, object? Owner)[]
+        {
+            (typeof(Application).GetField("ThreadException", Private)!, null),
+            (typeof(AppDomain).GetField("UnhandledException", Private)!, AppDomain.CurrentDomain),
+            (typeof(TaskScheduler).GetField("_unobservedTaskException", Private)!, null),
+        };
+        var before = handlers.Select(h => h.Field.GetValue(h.Owner)).ToArray();
+        try
+        {
+            OwnThread(() => Drive(() => typeof(frmExplore).GetMethod("Main", Private)!.Invoke(null, [Array.Empty<string>()]),
+                // A paint handler that fails once, as a fault in the window's own code would.
+                When<frmExplore>(m =>
+                {
+                    var body = Field<Panel>(m, "pnlBody");
+                    PaintEventHandler fail = null!;
+                    fail = (_, _) => { body.Paint -= fail; throw new InvalidOperationException(failure); };
+                    body.Paint += fail;
+                    body.Invalidate();
+                }),
+                When<frmFancyMessage>(d => { said = Field<Control>(d, "body").Text; ((Button)d.AcceptButton).PerformClick(); }),
+                When<frmExplore>(m => m.Close())));
+        }
+        finally
+        {
+            for (int i = 0; i < handlers.Length; i++) handlers[i].Field.SetValue(handlers[i].Owner, before[i]);
+            SingleInstance.SetReceiver(null!);
+        }
+        Assert.StartsWith("An unexpected error occurred: " + failure + "\n\nDetails were saved to:\n", said);
+        string log = File.ReadAllText(said.Split('\n').Last());
+        Assert.Contains("Unhandled UI exception", log);
+        Assert.Contains("System.InvalidOperationException: " + failure, log);
+    }
+
     // ---- helpers ----
 
     // Once the main window has listed its files, clicks the menu item.
     private static (Func<bool>, Action) Menu(string item, int files = 0) =>
         When<frmExplore>(m => Field<ToolStripMenuItem>(m, item).PerformClick(), () => Main()._virtualRows.Count == files);
-
-    private static frmExplore Main() => Application.OpenForms.OfType<frmExplore>().Single();
 
     private static bool Done() => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible);
 

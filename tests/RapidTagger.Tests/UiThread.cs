@@ -44,6 +44,8 @@ internal static class UiThread
             next = steps.Length;
             foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
         }
+        using var poster = new Control();
+        poster.CreateControl();
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
@@ -54,7 +56,7 @@ internal static class UiThread
                 if (next >= steps.Length || !steps[next].Ready()) return;
                 Action act = steps[next++].Act;
                 // Posted, so the tick ends first: Mono's timer does not tick again while its handler runs.
-                Host.BeginInvoke(new Action(() =>
+                poster.BeginInvoke(new Action(() =>
                 {
                     try { act(); }
                     catch (Exception ex) { Fail(ex); }
@@ -82,7 +84,7 @@ internal static class UiThread
             host = new Control();
             host.CreateControl();
             RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, host);
+            PostTarget.SetValue(null, host);
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
@@ -93,6 +95,15 @@ internal static class UiThread
     });
 
     public static Control Host => UiHost.Value;
+
+    private static readonly FieldInfo PostTarget = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+    // The main window MainWindow opened.
+    public static frmExplore Main() => Application.OpenForms.OfType<frmExplore>().Single();
+
+    // Clicks the control as the user's click does, whether or not it can take the focus.
+    public static void Press(Control control) =>
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [EventArgs.Empty]);
 
     // Runs the action on the UI thread and waits for it.
     public static void Ui(Action action)
@@ -106,6 +117,27 @@ internal static class UiThread
             finally { done.Set(); }
         }));
         Assert.True(done.Wait(120000), "The windows did not close");
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    // Runs the action on a UI thread of its own, as a program's first thread, with the awaits' continuations posted to
+    // it: for code that runs a message loop of its own (its end takes the thread's Windows Forms state with it).
+    public static void OwnThread(Action action)
+    {
+        Exception? failure = null;
+        Control host = Host;
+        var thread = new Thread(() =>
+        {
+            using var poster = new Control();
+            poster.CreateControl();
+            PostTarget.SetValue(null, poster);
+            try { action(); }
+            catch (Exception ex) { failure = ex; }
+            finally { PostTarget.SetValue(null, host); }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(120000), "The windows did not close");
         if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
