@@ -5,8 +5,12 @@ using Xunit;
 
 namespace RapidTagger.Tests;
 
-/// <summary>The main window's metadata cards of the selected file, and its side tag editors.</summary>
-[Collection("MainWindow")]
+/// <summary>
+/// The main window's metadata cards of the selected file, and its side tag editors. Alone, as the
+/// window's settings folder is the process's: a window test beside the player's full-screen test
+/// can make that one miss its resize notices.
+/// </summary>
+[Collection(nameof(ProcessWide))]
 public class ExploreTagCardsTests
 {
     // An MP3 with an ID3v2.3 tag and a red cover, an ID3v1 tag and an APE tag; and a tagged FLAC.
