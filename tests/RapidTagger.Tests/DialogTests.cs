@@ -65,12 +65,13 @@ public class DialogTests : IDisposable
             Drive(() => surgery.ShowDialog(),
                 When<frmSurgery>(s => Field<ToolStripButton>(s, "btnAddFrame").PerformClick()),
                 When<frmAddFrame>(d => { first = d; AddTxxx(d, "Mood", "Calm"); }),
-                When<frmSurgery>(s => { selectedAfterAdd = SelectedValue(s); clock.Restart(); }),
+                // Surgery selects the added frame once the add window's ShowDialog has returned, before it disposes it.
+                When<frmSurgery>(s => { selectedAfterAdd = SelectedValue(s); clock.Restart(); }, () => first!.IsDisposed),
                 // Surgery drops a second click within the double-click time of the first write.
                 When<frmSurgery>(s => Field<ToolStripButton>(s, "btnAddFrame").PerformClick(), () => clock.ElapsedMilliseconds > SystemInformation.DoubleClickTime + 200),
                 When<frmAddFrame>(d => { second = d; AddTxxx(d, "mood", "Other"); }),
                 When<frmFancyMessage>(m => ((Button)m.AcceptButton).PerformClick()),
-                When<frmSurgery>(s => { selectedAfterDuplicate = SelectedValue(s); s.Close(); }));
+                When<frmSurgery>(s => { selectedAfterDuplicate = SelectedValue(s); s.Close(); }, () => second!.IsDisposed));
         });
         Assert.Equal((DialogResult.OK, "TXXX", "Mood"), (first!.DialogResult, first.AddedFrameId, first.AddedFrameDescription));
         Assert.Equal((DialogResult.Abort, "TXXX", "mood"), (second!.DialogResult, second.DuplicateFrameId, second.DuplicateDescription));
