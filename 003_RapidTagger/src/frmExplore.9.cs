@@ -193,14 +193,14 @@ public partial class frmExplore : ZoomForm
     // signed in the account name opens the account menu.
     private Control CreateSearchAccountStrip()
     {
-        pnlSearchAccount = new Panel { Height = 44, Padding = new Padding(0, 8, 0, 8) };
+        pnlSearchAccount = new Panel { Height = 44, Padding = new Padding(0, 14, 0, 8) };
         lblAccountIcon = new Label
         {
-            Dock = DockStyle.Left, Width = 24, TextAlign = ContentAlignment.MiddleCenter,
+            Dock = DockStyle.Left, Width = 24, TextAlign = ContentAlignment.TopCenter,
             Font = Fluent.GlyphFont(11f), Text = FluentIcons.Available ? "\uE77B" : ""
         };
-        lnkAccount = new LinkLabel { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true };
-        lnkAccountCancel = new LinkLabel { Text = "Cancel", Dock = DockStyle.Right, Width = 50, TextAlign = ContentAlignment.MiddleRight, Visible = false };
+        lnkAccount = new LinkLabel { Dock = DockStyle.Fill, AutoEllipsis = true };
+        lnkAccountCancel = new LinkLabel { Text = "Cancel", Dock = DockStyle.Right, Width = 50, TextAlign = ContentAlignment.TopRight, Visible = false };
         Fluent.StyleLink(lnkAccount);
         Fluent.StyleLink(lnkAccountCancel);
         pnlSearchAccount.Controls.Add(lnkAccount);
