@@ -282,7 +282,7 @@ public partial class frmExplore : ZoomForm
     {
         mnuViewThemeDark.Checked = theme == "Dark";
         mnuViewThemeLight.Checked = theme != "Dark";
-        BackColor = Fluent.PageBack;
+        BackColor = menuStrip1.BackColor = statusStrip1.BackColor = Fluent.PageBack;
         ForeColor = Fluent.TextPrimary;
         txtSelected.BackColor = Fluent.InputBack;
         txtSelected.ForeColor = Fluent.TextPrimary;
