@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
+using AudioGenie;
 using Xunit;
 
 namespace RapidTagger.Tests;
@@ -159,4 +161,118 @@ public class WebServiceTests : IDisposable
         Assert.Null(await FingerprintServices.RegisterWithIxrarioAsync(fp, ms, "x", "", "", null, "c.mp3", _ => { }, default, problems.Add));
         Assert.Equal(FingerprintServices.ServiceProblem.BadKey, Assert.Single(problems));
     }
+
+    /// <summary>Runs the form on its own UI thread; every 100 ms <paramref name="tick"/> drives it and an open
+    /// frmConfirmTagWrite is accepted, until the form closes.</summary>
+    static void RunForm(Func<Form> make, Action<Form> tick)
+    {
+        Exception? error = null;
+        var ui = new Thread(() =>
+        {
+            // Mono sends every WindowsFormsSynchronizationContext's posts to the process's first UI thread,
+            // so this thread's awaits resume through a control of its own.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            using var marshal = new Control();
+            _ = marshal.Handle;
+            SynchronizationContext.SetSynchronizationContext(new UiContext(marshal));
+            ThreadExceptionEventHandler failed = (_, e) => error ??= e.Exception;
+            Application.ThreadException += failed;
+            using var form = make();
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.OfType<frmConfirmTagWrite>().FirstOrDefault(d => d.Visible) is { } confirm) confirm.AcceptButton!.PerformClick();
+                else tick(form);
+            };
+            timer.Start();
+            try { Application.Run(form); }
+            finally
+            {
+                Application.ThreadException -= failed;
+                WindowsFormsSynchronizationContext.AutoInstall = true;
+            }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(TimeSpan.FromSeconds(60)), "the form did not finish");
+        Assert.Null(error);
+    }
+
+    static object Field(Form form, string name) => form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+    static void Click(Form form, string button) => ((Button)Field(form, button)).PerformClick();
+
+    /// <summary>Title, artist, album, genre, track, the TXXX frames and whether a front cover is there.</summary>
+    static (string, string, string, string, string, Dictionary<string, string>, bool) Tags(string mp3)
+    {
+        lock (AudioGenieGate.Sync)
+        {
+            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
+            var txxx = Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX))
+                .ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i));
+            // The front cover is read with TagLib: the AudioGenie stand-in reads no picture back yet.
+            using var file = TagLib.File.Create(mp3);
+            bool cover = file.Tag.Pictures.Any(p => p.Type == TagLib.PictureType.FrontCover && p.Data.Count > 0);
+            return (AudioGenie4.ID3V2Title, AudioGenie4.ID3V2Artist, AudioGenie4.ID3V2Album, AudioGenie4.ID3V2Genre, AudioGenie4.ID3V2Track, txxx, cover);
+        }
+    }
+
+    [Fact]
+    public void SearchByAudio_ListsTheFileRecordings_AndWritesTheChosenOne()
+    {
+        StandInHost.Use();
+        string mp3 = Path.Combine(TestMedia.NewFolder(), "song.mp3");
+        File.Copy(StandInHost.File("sol-de-noche.mp3"), mp3);
+        string[] rows = [];
+        RunForm(() => new frmSearchMBAudio(mp3), form =>
+        {
+            var list = (ListBox)Field(form, "lstMBResults");
+            if (rows.Length > 0 || list.Items.Count == 0) return;
+            rows = list.Items.Cast<MBResultAudio>().Select(r => $"{r.Title}|{r.ArtistName}|{r.AlbumTitle}|{r.Year}|{r.ReleaseId}").ToArray();
+            Click(form, "btnConfirmTrack");
+        });
+
+        Assert.Equal(new[] { "Sol de Noche|Mira Sol|Noches|2011|" + Noches, "Alegrías|Mira Sol|Noches|2011|" + Noches }, rows);
+        var (title, artist, album, genre, track, txxx, cover) = Tags(mp3);
+        Assert.Equal(("Sol de Noche", "Mira Sol feat. Kofi Adeyemi", "Noches", "flamenco", "1"), (title, artist, album, genre, track));
+        Assert.Equal("eeeeeeee-0000-4000-8000-000000000003", txxx["Acoustid Id"]);
+        Assert.Equal((SolDeNoche, "cccccccc-0000-4000-8000-000000000003"), (txxx["MusicBrainz Recording Id"], txxx["MusicBrainz Release Group Id"]));
+        Assert.True(cover);
+    }
+
+    [Fact]
+    public void ProgressiveSearch_StepsArtistReleaseTrack_AndWritesTheTrack()
+    {
+        StandInHost.Use();
+        string mp3 = TestMedia.ToneMp3(Path.Combine(TestMedia.NewFolder(), "t.mp3"), title: "?", artist: "The Lanterns");
+        int step = 0;
+        string[] tracks = [];
+        RunForm(() => new frmSearchMBProgressive(mp3), form =>
+        {
+            var list = (ListBox)Field(form, "lstTracks");
+            if (step == 0) Click(form, "btnSearchArtist");
+            else if (step == 1 && list.Items.Count > 0)
+            {
+                tracks = list.Items.Cast<MBTrack>().Select(t => t.Title + "=" + t.Id).ToArray();
+                Click(form, "btnConfirmArtist");
+            }
+            else if (step == 2 && ((Button)Field(form, "btnConfirmRelease")).Enabled) Click(form, "btnConfirmRelease");
+            else if (step == 3 && ((Button)Field(form, "btnConfirmTrack")).Enabled) Click(form, "btnConfirmTrack");
+            else return;
+            step++;
+        });
+
+        Assert.Equal(new[] { "Harbour Song=dddddddd-0000-4000-8000-000000000001", "Paper Moon=dddddddd-0000-4000-8000-000000000002",
+            "Low Tide=dddddddd-0000-4000-8000-000000000003" }, tracks);
+        var (title, artist, album, genre, _, txxx, cover) = Tags(mp3);
+        Assert.Equal(("Harbour Song", "The Lanterns", "Night Lights", "indie pop"), (title, artist, album, genre));
+        Assert.Equal(("bbbbbbbb-0000-4000-8000-000000000001", "cccccccc-0000-4000-8000-000000000001"),
+            (txxx["MusicBrainz Release Id"], txxx["MusicBrainz Release Group Id"]));
+        Assert.True(cover);
+    }
+}
+
+sealed class UiContext(Control control) : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) => control.BeginInvoke(d, state);
+    public override void Send(SendOrPostCallback d, object? state) => control.Invoke(d, state);
 }
