@@ -1,7 +1,7 @@
 using System.Reflection;
 using AudioGenie;
 using Xunit;
-using static RapidTagger.Tests.DialogTests;
+using static RapidTagger.Tests.UiThread;
 
 namespace RapidTagger.Tests;
 
