@@ -6,6 +6,7 @@ namespace RapidTagger;
 /// Shared run of the File Batch Tools' erase windows: off the UI thread, file by file, it takes frames out of each
 /// MP3's ID3v2 tag under AudioGenieGate.Sync and saves the file when something was removed, logging every file. The
 /// batch can be cancelled between files; closing the window while it runs cancels it and waits for it to stop.
+/// frmToolConvert shares the window and runs its own batch.
 /// </summary>
 public abstract class ToolProgressFormBase : ZoomForm
 {
@@ -20,7 +21,8 @@ public abstract class ToolProgressFormBase : ZoomForm
     private bool _isRunning;
 
     /// <param name="what">What is removed, for the log ("fingerprint frame(s)", "picture(s)").</param>
-    protected ToolProgressFormBase(List<string> files, string title, string what)
+    /// <param name="cancelNote">Logged when Cancel is pressed, after "Cancellation requested — ".</param>
+    protected ToolProgressFormBase(List<string> files, string title, string what = "", string cancelNote = "finishing current file...")
     {
         _files = files;
         _what = what;
@@ -51,14 +53,17 @@ public abstract class ToolProgressFormBase : ZoomForm
             _cts.Cancel();
             _btnCancel.Enabled = false;
             _btnCancel.Text = "Cancelling...";
-            Log("Cancellation requested — finishing current file...");
+            Log("Cancellation requested — " + cancelNote);
         };
         _btnClose.Click += (_, _) => Close();
         Shown += OnShownRun;
     }
 
     /// <summary>Runs under AudioGenieGate.Sync on the analysed file; removes the frames and returns how many.</summary>
-    protected abstract int RemoveFrames();
+    protected virtual int RemoveFrames() => 0;
+
+    protected List<string> Files => _files;
+    protected CancellationToken Token => _cts.Token;
 
     protected override void OnLoad(EventArgs e)
     {
@@ -70,10 +75,17 @@ public abstract class ToolProgressFormBase : ZoomForm
     {
         _progressBar.Maximum = Math.Max(1, _files.Count);
         _progressBar.Value = 0;
+        await RunAsync();
+        _btnCancel.Visible = false;
+        _btnClose.Visible = true;
+    }
+
+    /// <summary>The batch; by default the erase run, file by file with RemoveFrames.</summary>
+    protected virtual async Task RunAsync()
+    {
         Log($"Erasing {_what} from {_files.Count} file{(_files.Count != 1 ? "s" : "")}.");
 
         int started = 0, changed = 0, unchanged = 0, skipped = 0, errors = 0;
-        _isRunning = true;
         await RunGuardedAsync(Task.Run(() =>
         {
             for (int i = 0; i < _files.Count; i++)
@@ -110,12 +122,15 @@ public abstract class ToolProgressFormBase : ZoomForm
             }
         }));
 
+        LogSummary(started, $"Changed: {changed}, Unchanged: {unchanged}, Skipped: {skipped}, Errors: {errors}");
+    }
+
+    /// <summary>Shows where the batch stopped and logs its counts.</summary>
+    protected void LogSummary(int started, string counts)
+    {
         bool cancelled = _cts.Token.IsCancellationRequested;
         UpdateProgress(started, cancelled ? "Cancelled" : "Finished");
-        Log($"\n{(cancelled ? "Cancelled" : "Done")}! Processed {started} of {_files.Count} files. Changed: {changed}, Unchanged: {unchanged}, Skipped: {skipped}, Errors: {errors}");
-        _isRunning = false;
-        _btnCancel.Visible = false;
-        _btnClose.Visible = true;
+        Log($"\n{(cancelled ? "Cancelled" : "Done")}! Processed {started} of {_files.Count} files. {counts}");
     }
 
     private void SafeInvoke(Action action)
@@ -130,14 +145,16 @@ public abstract class ToolProgressFormBase : ZoomForm
         catch (InvalidOperationException) { }
     }
 
-    private void UpdateProgress(int count, string text) => SafeInvoke(() =>
+    protected void UpdateProgress(int count, string text) => SafeInvoke(() =>
     {
         _progressBar.Value = count;
         _lblStatus.Text = $"{count}/{_files.Count} - {Path.GetFileName(text)}";
     });
 
-    private async Task RunGuardedAsync(Task batch)
+    // A batch that crashed midway is logged rather than left to take the process down from the async handler.
+    protected async Task RunGuardedAsync(Task batch)
     {
+        _isRunning = true;
         try
         {
             await batch;
@@ -153,13 +170,14 @@ public abstract class ToolProgressFormBase : ZoomForm
         }
     }
 
-    private void Log(string text) => SafeInvoke(() =>
+    protected void Log(string text) => SafeInvoke(() =>
     {
         _txtLog.AppendText(text + Environment.NewLine);
         _txtLog.SelectionStart = _txtLog.Text.Length;
         _txtLog.ScrollToCaret();
     });
 
+    // Closing while the batch runs cancels it, and the window closes once it has stopped.
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
         if (_isRunning)

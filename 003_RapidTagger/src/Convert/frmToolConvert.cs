@@ -6,61 +6,16 @@ namespace RapidTagger.Convert;
 /// is set. With copyMeta the tags go along: ffmpeg carries them, and an MP3's tags are put on an MP3 target whole by
 /// Mp3TagClone.CloneTags. Each file is written beside its target first, so a failed or cancelled one leaves nothing.
 /// </summary>
-public sealed class frmToolConvert : ZoomForm
+public sealed class frmToolConvert : ToolProgressFormBase
 {
-    private readonly List<string> _files;
     private readonly string _format, _folder;
     private readonly Dictionary<string, string> _options;
     private readonly bool _overwrite, _copyMeta;
 
-    private readonly Label _lblStatus;
-    private readonly ModernProgressBar _progressBar;
-    private readonly RichTextBox _txtLog;
-    private readonly FluentButton _btnCancel, _btnClose;
-    private readonly CancellationTokenSource _cts = new();
-    private bool _isRunning;
-
     public frmToolConvert(List<string> files, string format, Dictionary<string, string> options, string folder, bool overwrite, bool copyMeta)
+        : base(files, "Converting to " + format, cancelNote: "stopping the current file...")
     {
-        (_files, _format, _options, _folder, _overwrite, _copyMeta) = (files, format, options, folder, overwrite, copyMeta);
-
-        Text = "Converting to " + format;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(584, 361);
-
-        _lblStatus = new Label { AutoSize = true, Location = new Point(12, 13), Text = "Starting..." };
-        _progressBar = new ModernProgressBar { Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(12, 34, 560, 6) };
-        _txtLog = new RichTextBox
-        {
-            Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-            Bounds = new Rectangle(12, 50, 560, 266),
-            ReadOnly = true,
-        };
-        _btnCancel = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Cancel", Bounds = new Rectangle(497, 326, 75, 23) };
-        _btnClose = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Close", Bounds = new Rectangle(497, 326, 75, 23), Visible = false };
-
-        Controls.AddRange(new Control[] { _txtLog, _btnCancel, _btnClose, _progressBar, _lblStatus });
-        FluentStyle.ProgressWindow(this, _btnCancel, _btnClose, _progressBar);
-        FluentStyle.LogCard(_txtLog, FluentStyle.Text);
-
-        _btnCancel.Click += (_, _) =>
-        {
-            _cts.Cancel();
-            _btnCancel.Enabled = false;
-            _btnCancel.Text = "Cancelling...";
-            Log("Cancellation requested — stopping the current file...");
-        };
-        _btnClose.Click += (_, _) => Close();
-        Shown += OnShownRun;
-    }
-
-    protected override void OnLoad(EventArgs e)
-    {
-        base.OnLoad(e);
-        FormPlacement.CenterOnOwner(this);
+        (_format, _options, _folder, _overwrite, _copyMeta) = (format, options, folder, overwrite, copyMeta);
     }
 
     /// <summary>The target's extension, ffmpeg's muxer for it and the encoder arguments for frmTranscode's options.</summary>
@@ -87,28 +42,23 @@ public sealed class frmToolConvert : ZoomForm
         }
     }
 
-    private async void OnShownRun(object? sender, EventArgs e)
+    protected override async Task RunAsync()
     {
-        _progressBar.Maximum = Math.Max(1, _files.Count);
-        _progressBar.Value = 0;
         string? ffmpeg = ExternalTool.Find("ffmpeg.exe");
         if (ffmpeg == null)
         {
             Log("ffmpeg.exe not found! Processing aborted.");
-            _btnCancel.Visible = false;
-            _btnClose.Visible = true;
             return;
         }
 
         var (extension, encoder) = Encoder();
-        Log($"Converting {_files.Count} file{(_files.Count != 1 ? "s" : "")} to {_format} in {_folder}.");
+        Log($"Converting {Files.Count} file{(Files.Count != 1 ? "s" : "")} to {_format} in {_folder}.");
         int started = 0, ok = 0, skipped = 0, errors = 0;
-        _isRunning = true;
         await RunGuardedAsync(Task.Run(async () =>
         {
-            for (int i = 0; i < _files.Count && !_cts.Token.IsCancellationRequested; i++)
+            for (int i = 0; i < Files.Count && !Token.IsCancellationRequested; i++)
             {
-                string file = _files[i], name = Path.GetFileName(file);
+                string file = Files[i], name = Path.GetFileName(file);
                 started = i + 1;
                 UpdateProgress(started, file);
                 string target = Path.Combine(_folder, Path.GetFileNameWithoutExtension(file) + extension);
@@ -126,7 +76,7 @@ public sealed class frmToolConvert : ZoomForm
                 {
                     var (code, _, messages) = await ExternalTool.RunAsync(ffmpeg,
                         ["-nostdin", "-hide_banner", "-loglevel", "error", "-y", "-i", file, "-vn", "-map_metadata", _copyMeta && !clone ? "0" : "-1", .. encoder, temp],
-                        _cts.Token);
+                        Token);
                     if (code != 0) { errors++; Log($"Error on {name}: {ExternalTool.FirstLine(messages)}"); continue; }
                     string note = "";
                     if (clone && Mp3TagClone.CloneTags(file, temp) is { Ok: false } cloned) note = " (tags not copied: " + cloned.Message + ")";
@@ -141,72 +91,6 @@ public sealed class frmToolConvert : ZoomForm
             }
         }));
 
-        bool cancelled = _cts.Token.IsCancellationRequested;
-        UpdateProgress(started, cancelled ? "Cancelled" : "Finished");
-        Log($"\n{(cancelled ? "Cancelled" : "Done")}! Processed {started} of {_files.Count} files. Converted: {ok}, Skipped: {skipped}, Errors: {errors}");
-        _btnCancel.Visible = false;
-        _btnClose.Visible = true;
-    }
-
-    private void SafeInvoke(Action action)
-    {
-        try
-        {
-            if (IsDisposed || !IsHandleCreated) return;
-            if (InvokeRequired) Invoke(action);
-            else action();
-        }
-        catch (ObjectDisposedException) { }
-        catch (InvalidOperationException) { }
-    }
-
-    private void UpdateProgress(int count, string text) => SafeInvoke(() =>
-    {
-        _progressBar.Value = count;
-        _lblStatus.Text = $"{count}/{_files.Count} - {Path.GetFileName(text)}";
-    });
-
-    // A batch that crashed midway is logged rather than left to take the process down from the async handler.
-    private async Task RunGuardedAsync(Task batch)
-    {
-        try { await batch; }
-        catch (Exception ex)
-        {
-            CrashLog.Write("Batch tool stopped", ex);
-            Log("Stopped: " + ex.Message);
-        }
-        finally { _isRunning = false; }
-    }
-
-    private void Log(string text) => SafeInvoke(() =>
-    {
-        _txtLog.AppendText(text + Environment.NewLine);
-        _txtLog.SelectionStart = _txtLog.Text.Length;
-        _txtLog.ScrollToCaret();
-    });
-
-    // Closing while the batch runs cancels it, and the window closes once it has stopped.
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        if (_isRunning)
-        {
-            _cts.Cancel();
-            _btnCancel.Enabled = false;
-            _btnCancel.Text = "Closing...";
-            e.Cancel = true;
-            _ = Task.Run(async () =>
-            {
-                while (_isRunning) await Task.Delay(100);
-                SafeInvoke(() => Close());
-            });
-            return;
-        }
-        base.OnFormClosing(e);
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing) _cts.Dispose();
-        base.Dispose(disposing);
+        LogSummary(started, $"Converted: {ok}, Skipped: {skipped}, Errors: {errors}");
     }
 }
