@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Text.Json;
+using AudioGenie;
 
 namespace RapidTagger;
 
@@ -90,6 +91,58 @@ public class OnlineSearchFormBase : ZoomForm
         cts.Dispose();
         cts = CancellationTokenSource.CreateLinkedTokenSource(CloseCts.Token);
         return cts.Token;
+    }
+
+    // The quick searches' title and artist row above their lists, preloaded from the file's tags; Enter or
+    // Search runs the search. The query is ready from the tags, so it runs as soon as the window is up.
+    protected void AddQueryRow(TextBox txtTitle, TextBox txtArtist, Button btnSearch, Action search)
+    {
+        Controls.AddRange(new Control[]
+        {
+            new Label { Text = "Title:", Location = new Point(12, 18), AutoSize = true },
+            txtTitle,
+            new Label { Text = "Artist:", Location = new Point(340, 18), AutoSize = true },
+            txtArtist, btnSearch
+        });
+        txtTitle.Bounds = new Rectangle(60, 14, 264, 23);
+        txtArtist.Bounds = new Rectangle(392, 14, 240, 23);
+        btnSearch.Bounds = new Rectangle(648, 11, 100, 30);
+        btnSearch.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        btnSearch.Click += (_, _) => search();
+        foreach (var box in new[] { txtTitle, txtArtist })
+            box.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; search(); } };
+        PreloadTags(txtTitle, txtArtist);
+        Shown += (_, _) => { if (txtTitle.Text.Length + txtArtist.Text.Length > 0) search(); };
+    }
+
+    void PreloadTags(TextBox txtTitle, TextBox txtArtist)
+    {
+        try
+        {
+            if (!File.Exists(SourcePath)) return;
+            // AudioGenie4 exposes the analysed file through static properties, so the analyse
+            // call and the reads happen under the same lock. ID3v1 stands in for a blank v2 field.
+            lock (AudioGenieGate.Sync)
+                if (AudioGenie4.AUDIOAnalyzeFile(SourcePath) > 0)
+                {
+                    txtTitle.Text = (string.IsNullOrWhiteSpace(AudioGenie4.ID3V2Title) ? AudioGenie4.ID3V1Title : AudioGenie4.ID3V2Title).Trim();
+                    txtArtist.Text = (string.IsNullOrWhiteSpace(AudioGenie4.ID3V2Artist) ? AudioGenie4.ID3V1Artist : AudioGenie4.ID3V2Artist).Trim();
+                }
+        }
+        catch { }
+        if (txtTitle.Text.Length == 0) txtTitle.Text = Path.GetFileNameWithoutExtension(SourcePath);
+    }
+
+    // False, with the reason on the status line, while there is no query or no connection.
+    protected bool CanSearch(TextBox txtTitle, TextBox txtArtist)
+    {
+        if (string.IsNullOrWhiteSpace(txtTitle.Text) && string.IsNullOrWhiteSpace(txtArtist.Text))
+        {
+            sbStatus.Text = "Enter a title or an artist.";
+            return false;
+        }
+        if (!Connectivity.Require(this)) { sbStatus.Text = "No internet connection."; return false; }
+        return true;
     }
 
     // The subclass's Write step for the selected hit.

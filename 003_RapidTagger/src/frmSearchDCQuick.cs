@@ -1,5 +1,4 @@
 using System.Text.Json;
-using AudioGenie;
 
 namespace RapidTagger;
 
@@ -18,63 +17,30 @@ public class frmSearchDCQuick : OnlineSearchFormBase
 
     public frmSearchDCQuick(string sourcePath) : base(sourcePath, "Quick Discogs Search")
     {
+        AddQueryRow(txtTitle, txtArtist, btnSearch, Search);
         var bold = new Font("Segoe UI", 9F, FontStyle.Bold);
         Controls.AddRange(new Control[]
         {
-            new Label { Text = "Title:", Location = new Point(12, 18), AutoSize = true },
-            txtTitle,
-            new Label { Text = "Artist:", Location = new Point(340, 18), AutoSize = true },
-            txtArtist, btnSearch,
             new Label { Text = "Releases", Location = new Point(12, 56), AutoSize = true, Font = bold },
             new Label { Text = "Tracks", Location = new Point(390, 56), AutoSize = true, Font = bold },
             lstReleases, lstTracks
         });
-        txtTitle.Bounds = new Rectangle(60, 14, 264, 23);
-        txtArtist.Bounds = new Rectangle(392, 14, 240, 23);
-        btnSearch.Bounds = new Rectangle(648, 11, 100, 30);
         lstReleases.Bounds = new Rectangle(12, 84, 366, 284);
         lstTracks.Bounds = new Rectangle(390, 84, 358, 284);
         lstReleases.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
         lstTracks.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-        btnSearch.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 
         new FluentList(lstReleases, o => o is DCQuickResult r ? new FluentList.Row(r.AlbumTitle, FluentList.Join(r.ArtistName, r.Year)) : new FluentList.Row(o?.ToString() ?? "", null),
             o => o is DCQuickResult r && r.Thumb.Length > 0 ? new FluentList.Cover("dc" + r.Id, r.Thumb, null) : null);
         new FluentList(lstTracks, o => o is DCQuickTrackResult t ? new FluentList.Row(t.ToString(), t.Artist) : new FluentList.Row(o?.ToString() ?? "", null));
-        btnSearch.Click += (_, _) => Search();
-        foreach (var box in new[] { txtTitle, txtArtist })
-            box.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Search(); } };
         lstReleases.SelectedIndexChanged += (_, _) => LoadTracks();
         lstTracks.SelectedIndexChanged += (_, _) => ShowTrack();
         lstTracks.DoubleClick += (_, _) => Confirm();
-        PreloadTags();
-        Shown += (_, _) => { if (txtTitle.Text.Length + txtArtist.Text.Length > 0) Search(); };
-    }
-
-    void PreloadTags()
-    {
-        try
-        {
-            if (!File.Exists(SourcePath)) return;
-            lock (AudioGenieGate.Sync)
-                if (AudioGenie4.AUDIOAnalyzeFile(SourcePath) > 0)
-                {
-                    txtTitle.Text = (string.IsNullOrWhiteSpace(AudioGenie4.ID3V2Title) ? AudioGenie4.ID3V1Title : AudioGenie4.ID3V2Title).Trim();
-                    txtArtist.Text = (string.IsNullOrWhiteSpace(AudioGenie4.ID3V2Artist) ? AudioGenie4.ID3V1Artist : AudioGenie4.ID3V2Artist).Trim();
-                }
-        }
-        catch { }
-        if (txtTitle.Text.Length == 0) txtTitle.Text = Path.GetFileNameWithoutExtension(SourcePath);
     }
 
     async void Search()
     {
-        if (string.IsNullOrWhiteSpace(txtTitle.Text) && string.IsNullOrWhiteSpace(txtArtist.Text))
-        {
-            sbStatus.Text = "Enter a title or an artist.";
-            return;
-        }
-        if (!Connectivity.Require(this)) { sbStatus.Text = "No internet connection."; return; }
+        if (!CanSearch(txtTitle, txtArtist)) return;
         int request = ++_searchRequest;
         var ct = Renew(ref _searchCts);
         lstReleases.Items.Clear();

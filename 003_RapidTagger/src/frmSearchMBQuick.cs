@@ -1,5 +1,4 @@
 using System.Text.Json;
-using AudioGenie;
 
 namespace RapidTagger;
 
@@ -18,61 +17,25 @@ public class frmSearchMBQuick : OnlineSearchFormBase
 
     public frmSearchMBQuick(string sourcePath) : base(sourcePath, "Quick MusicBrainz Search")
     {
+        AddQueryRow(txtTitle, txtArtist, btnSearch, Search);
         var bold = new Font("Segoe UI", 9F, FontStyle.Bold);
         Controls.AddRange(new Control[]
         {
-            new Label { Text = "Title:", Location = new Point(12, 18), AutoSize = true },
-            txtTitle,
-            new Label { Text = "Artist:", Location = new Point(340, 18), AutoSize = true },
-            txtArtist, btnSearch,
             new Label { Text = "Recordings", Location = new Point(12, 56), AutoSize = true, Font = bold },
             lstResults
         });
-        txtTitle.Bounds = new Rectangle(60, 14, 264, 23);
-        txtArtist.Bounds = new Rectangle(392, 14, 240, 23);
-        btnSearch.Bounds = new Rectangle(648, 11, 100, 30);
         lstResults.Bounds = new Rectangle(12, 84, 736, 284);
         lstResults.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-        btnSearch.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 
         new FluentList(lstResults, o => o is MBResultAudio r ? new FluentList.Row(r.Title, FluentList.Join(r.ArtistName, r.AlbumTitle, r.Year)) : new FluentList.Row(o?.ToString() ?? "", null),
             o => o is MBResultAudio r && r.ReleaseId.Length > 0 ? new FluentList.Cover(r.ReleaseId, $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{r.ReleaseId}/front-250", null) : null);
-        btnSearch.Click += (_, _) => Search();
-        foreach (var box in new[] { txtTitle, txtArtist })
-            box.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Search(); } };
         lstResults.SelectedIndexChanged += (_, _) => ShowHit();
         lstResults.DoubleClick += (_, _) => Confirm();
-        PreloadTags();
-        // The query is ready from the tags, so the search runs as soon as the window is up.
-        Shown += (_, _) => { if (txtTitle.Text.Length + txtArtist.Text.Length > 0) Search(); };
-    }
-
-    void PreloadTags()
-    {
-        try
-        {
-            if (!File.Exists(SourcePath)) return;
-            // AudioGenie4 exposes the analysed file through static properties, so the analyse
-            // call and the reads happen under the same lock. ID3v1 stands in for a blank v2 field.
-            lock (AudioGenieGate.Sync)
-                if (AudioGenie4.AUDIOAnalyzeFile(SourcePath) > 0)
-                {
-                    txtTitle.Text = (string.IsNullOrWhiteSpace(AudioGenie4.ID3V2Title) ? AudioGenie4.ID3V1Title : AudioGenie4.ID3V2Title).Trim();
-                    txtArtist.Text = (string.IsNullOrWhiteSpace(AudioGenie4.ID3V2Artist) ? AudioGenie4.ID3V1Artist : AudioGenie4.ID3V2Artist).Trim();
-                }
-        }
-        catch { }
-        if (txtTitle.Text.Length == 0) txtTitle.Text = Path.GetFileNameWithoutExtension(SourcePath);
     }
 
     async void Search()
     {
-        if (string.IsNullOrWhiteSpace(txtTitle.Text) && string.IsNullOrWhiteSpace(txtArtist.Text))
-        {
-            sbStatus.Text = "Enter a title or an artist.";
-            return;
-        }
-        if (!Connectivity.Require(this)) { sbStatus.Text = "No internet connection."; return; }
+        if (!CanSearch(txtTitle, txtArtist)) return;
         int request = ++_searchRequest;
         var ct = Renew(ref _searchCts);
         lstResults.Items.Clear();
