@@ -147,7 +147,15 @@ public class PlayerTests : IClassFixture<PlayerUi>
         _ui.Do(() => P.FullScreen(true, FullScreenMode.Window));
         Assert.True(_ui.Do(() => form.FormBorderStyle == FormBorderStyle.None && form.Bounds == Screen.FromControl(form).Bounds
             && video.Parent == form && video.Dock == DockStyle.Fill));
-        Thread.Sleep(1000); // lets the X server's resize notices arrive, as between a user's two clicks
+        // Lets the X server's resize notices arrive, as between a user's two clicks: the full-screen layout holds for 1 s.
+        var full = _ui.Do(() => (form.Bounds, video.Bounds));
+        for (int stable = 0, i = 0; stable < 10 && i < 100; i++)
+        {
+            Thread.Sleep(100);
+            var now = _ui.Do(() => (form.Bounds, video.Bounds));
+            stable = now == full ? stable + 1 : 0;
+            full = now;
+        }
 
         _ui.Do(() => P.FullScreen(false, FullScreenMode.Window));
         var after = before;
