@@ -33,7 +33,9 @@ public class SearchWindowTests : IDisposable
             When<frmSearchMBProgressive>(f => Field<Button>(f, "btnSearchArtist").PerformClick()),
             When<frmSearchMBProgressive>(f => Confirm("Artist").PerformClick(), () => Tracks().Items.Count == 3),
             When<frmSearchMBProgressive>(f => Confirm("Release").PerformClick(), () => Confirm("Release").Enabled),
-            When<frmSearchMBProgressive>(f => { Tracks().SelectedIndex = 1; Confirm("Track").PerformClick(); }, () => Confirm("Track").Enabled),
+            When<frmSearchMBProgressive>(f => Tracks().SelectedIndex = 1, () => Confirm("Track").Enabled),
+            // Confirmed once the track's cover preview has arrived, as a user sees it before confirming.
+            When<frmSearchMBProgressive>(f => Confirm("Track").PerformClick(), () => Field<PictureBox>(Top()!, "picCoverArt").Image != null),
             Accept,
             RowShows("Sol de Noche"));
         var tags = Tags(mp3);
