@@ -3,10 +3,11 @@ using AudioGenie;
 namespace RapidTagger;
 
 /// <summary>
-/// Shared run of the File Batch Tools' erase windows: off the UI thread, file by file, it takes frames out of each
-/// MP3's ID3v2 tag under AudioGenieGate.Sync and saves the file when something was removed, logging every file. The
-/// batch can be cancelled between files; closing the window while it runs cancels it and waits for it to stop.
-/// frmToolConvert shares the window and runs its own batch.
+/// The File Batch Tools' progress window: a batch runs off the UI thread with a progress bar and a log, can be
+/// cancelled between files, and closing the window while it runs cancels it and waits for it to stop. By default the
+/// batch is the erase windows' run: file by file, it takes frames out of each MP3's ID3v2 tag under
+/// AudioGenieGate.Sync and saves the file when something was removed, logging every file. frmCopyMoveProgress and
+/// frmToolConvert run batches of their own in it.
 /// </summary>
 public abstract class ToolProgressFormBase : ZoomForm
 {
@@ -41,7 +42,7 @@ public abstract class ToolProgressFormBase : ZoomForm
             Bounds = new Rectangle(12, 50, 560, 266),
             ReadOnly = true,
         };
-        _btnCancel = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Cancel", Bounds = new Rectangle(497, 326, 75, 23) };
+        _btnCancel = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Cancel", Bounds = new Rectangle(410, 326, 75, 23) };
         _btnClose = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Close", Bounds = new Rectangle(497, 326, 75, 23), Visible = false };
 
         Controls.AddRange(new Control[] { _txtLog, _btnCancel, _btnClose, _progressBar, _lblStatus });

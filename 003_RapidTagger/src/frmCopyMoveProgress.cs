@@ -14,80 +14,28 @@ namespace RapidTagger;
 /// <remarks>
 /// Closing the window while the batch is still running cancels it and waits for it to stop before closing.
 /// </remarks>
-internal sealed class frmCopyMoveProgress : ZoomForm
+internal sealed class frmCopyMoveProgress : ToolProgressFormBase
 {
     private readonly IReadOnlyList<FileRelocation.Item> _items;
     private readonly FileRelocation.Options _options;
-
-    private readonly Label _lblStatus;
-    private readonly ModernProgressBar _progressBar;
-    private readonly RichTextBox _txtLog;
-    private readonly FluentButton _btnCancel;
-    private readonly FluentButton _btnClose;
-
-    private readonly CancellationTokenSource _cts = new();
-    private bool _isRunning;
 
     /// <summary>The files actually moved, as (source, destination) paths. Only meaningful for a Move.</summary>
     public IReadOnlyList<KeyValuePair<string, string>> Moved => _moved;
     private readonly List<KeyValuePair<string, string>> _moved = new();
 
     public frmCopyMoveProgress(IReadOnlyList<FileRelocation.Item> items, FileRelocation.Options options)
+        : base(items.Select(item => item.Path).ToList(), options.Move ? "Moving Files" : "Copying Files")
     {
         _items = items;
         _options = options;
-
-        Text = options.Move ? "Moving Files" : "Copying Files";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(584, 361);
-
-        _lblStatus = new Label { AutoSize = true, Location = new Point(12, 13), Text = "Starting..." };
-        _progressBar = new ModernProgressBar { Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right, Bounds = new Rectangle(12, 34, 560, 6) };
-        _txtLog = new RichTextBox
-        {
-            Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
-            Bounds = new Rectangle(12, 50, 560, 266),
-            ReadOnly = true,
-        };
-        _btnCancel = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Cancel", Bounds = new Rectangle(410, 326, 75, 23) };
-        _btnClose = new FluentButton { Anchor = AnchorStyles.Bottom | AnchorStyles.Right, Text = "Close", Bounds = new Rectangle(497, 326, 75, 23), Visible = false };
-
-        Controls.AddRange(new Control[] { _txtLog, _btnCancel, _btnClose, _progressBar, _lblStatus });
-        FluentStyle.ProgressWindow(this, _btnCancel, _btnClose, _progressBar);
-        FluentStyle.LogCard(_txtLog, FluentStyle.Text);
-
-        _btnCancel.Click += (_, _) =>
-        {
-            _cts.Cancel();
-            _btnCancel.Enabled = false;
-            _btnCancel.Text = "Cancelling...";
-            Log("Cancellation requested — finishing current file...");
-        };
-        _btnClose.Click += (_, _) => Close();
-
-        Shown += OnShownRun;
-    }
-
-    protected override void OnLoad(EventArgs e)
-    {
-        base.OnLoad(e);
-        FormPlacement.CenterOnOwner(this);
     }
 
     // ---------------------------------------------------------------------
     // The run
     // ---------------------------------------------------------------------
 
-    private async void OnShownRun(object? sender, EventArgs e)
+    protected override async Task RunAsync()
     {
-        _btnClose.Enabled = false;
-        // At least 1, so an empty batch still gives the bar a valid range.
-        _progressBar.Maximum = Math.Max(1, _items.Count);
-        _progressBar.Value = 0;
-
         bool move = _options.Move;
         string done = move ? "Moved" : "Copied";
         Log($"{(move ? "Moving" : "Copying")} {_items.Count} file{(_items.Count != 1 ? "s" : "")} to {_options.Folder}"
@@ -108,7 +56,6 @@ internal sealed class frmCopyMoveProgress : ZoomForm
         // The source paths are reserved up front, so no target can be handed a name that belongs
         // to a file still waiting to be processed.
         foreach (FileRelocation.Item item in _items) reserved.Add(FileRelocation.FullPath(item.Path));
-        _isRunning = true;
 
         await RunGuardedAsync(Task.Run(() =>
         {
@@ -116,7 +63,7 @@ internal sealed class frmCopyMoveProgress : ZoomForm
             {
                 // Cancellation is checked only between files, so the file in progress always
                 // finishes.
-                if (_cts.Token.IsCancellationRequested)
+                if (Token.IsCancellationRequested)
                 {
                     break;
                 }
@@ -177,8 +124,6 @@ internal sealed class frmCopyMoveProgress : ZoomForm
             }
         }));
 
-        bool cancelled = _cts.Token.IsCancellationRequested;
-
         var removed = new List<string>();
         // The cleanup also runs after a cancel, for the folders emptied so far, but is skipped
         // once the window is disposed because it needs Handle.
@@ -193,108 +138,7 @@ internal sealed class frmCopyMoveProgress : ZoomForm
             }
         }
 
-        UpdateProgress(started, cancelled ? "Cancelled" : "Finished");
-        Log($"\n{(cancelled ? "Cancelled" : "Done")}! Processed {started} of {_items.Count} files. {done}: {ok}, Skipped: {skipped}, Errors: {errors}"
+        LogSummary(started, $"{done}: {ok}, Skipped: {skipped}, Errors: {errors}"
             + (removed.Count > 0 ? $", Empty folders removed: {removed.Count}" : ""));
-        // Cleared here as well as in RunGuardedAsync because the cleanup above runs after the
-        // batch, and a close during it must still wait.
-        _isRunning = false;
-        _btnCancel.Visible = false;
-        _btnClose.Visible = true;
-        _btnClose.Enabled = true;
-    }
-
-    /// <summary>
-    /// Runs an update on the UI thread, and does nothing once the window has been disposed or its handle is
-    /// gone.
-    /// </summary>
-    private void SafeInvoke(Action action)
-    {
-        try
-        {
-            // Progress and log calls arrive from the worker after the window may be closing, so a
-            // missing handle makes them no-ops rather than throws.
-            if (IsDisposed || !IsHandleCreated) return;
-            if (InvokeRequired) Invoke(action);
-            else action();
-        }
-        catch (ObjectDisposedException) { }
-        catch (InvalidOperationException) { }
-    }
-
-    private void UpdateProgress(int count, string text) =>
-        SafeInvoke(() =>
-        {
-            _progressBar.Value = count;
-            // Path.GetFileName also returns status words such as "Finished" unchanged, since they
-            // contain no separator.
-            _lblStatus.Text = $"{count}/{_items.Count} - {Path.GetFileName(text)}";
-        });
-
-    /// <summary>
-    /// Awaits the batch, logging a fault, and always clears <c>_isRunning</c> so that
-    /// <see cref="OnFormClosing"/> does not wait forever.
-    /// </summary>
-    private async Task RunGuardedAsync(Task batch)
-    {
-        try
-        {
-            await batch;
-        }
-        catch (Exception ex)
-        {
-            // Faults other than the path errors caught per file end the batch; they are logged and
-            // the summary still follows.
-            CrashLog.Write("Batch tool stopped", ex);
-            Log("Stopped: " + ex.Message);
-        }
-        finally
-        {
-            _isRunning = false;
-        }
-    }
-
-    private void Log(string text) => SafeInvoke(() =>
-    {
-        _txtLog.AppendText(text + Environment.NewLine);
-        // The caret is moved to the end before scrolling so the newest line stays in view.
-        _txtLog.SelectionStart = _txtLog.Text.Length;
-        _txtLog.ScrollToCaret();
-    });
-
-    // ---------------------------------------------------------------------
-    // Window lifecycle
-    // ---------------------------------------------------------------------
-
-    /// <remarks>
-    /// A batch that is still in flight is asked to cancel and the window closes once it has stopped.
-    /// </remarks>
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        if (_isRunning)
-        {
-            _cts.Cancel();
-            _btnCancel.Enabled = false;
-            _btnCancel.Text = "Closing...";
-            // The close is refused for now and a poll retries it every 100 ms; the retry passes
-            // once _isRunning is false and closes the window for real.
-            e.Cancel = true;
-            _ = Task.Run(async () =>
-            {
-                while (_isRunning) await Task.Delay(100);
-                SafeInvoke(() => Close());
-            });
-            return;
-        }
-
-        base.OnFormClosing(e);
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        // The token source lives as long as the window because the Cancel button and closing both
-        // signal it.
-        if (disposing) _cts.Dispose();
-        base.Dispose(disposing);
     }
 }
