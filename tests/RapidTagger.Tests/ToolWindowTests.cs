@@ -27,7 +27,9 @@ public class ToolWindowTests : IDisposable
         string mp3 = ClickTrack(Path.Combine(NewFolder(), "click.mp3"), 120, 20);
         MainWindow([mp3],
             Menu("mnuToolsBpm", 1),
-            When<frmToolBpm>(f => Field<FluentButton>(f, "btnAnalyzeAll").PerformClick(), () => Status("sbStatus") == "Ready"),
+            // Clicked once the file's tags have loaded: the status line says "Ready" before loading starts as well.
+            When<frmToolBpm>(f => Field<FluentButton>(f, "btnAnalyzeAll").PerformClick(),
+                () => Field<TenTec.Windows.iGridLib.iGrid>(Top()!, "gridFiles").Rows[0].Cells[5].Value as string == "Pending"),
             When<frmToolBpm>(f => Field<FluentButton>(f, "btnSaveEstimates").PerformClick(), () => Status("sbStatus").StartsWith("Done")),
             When<frmToolBpm>(f => f.Close(), () => Status("sbStatus").StartsWith("Saved")),
             When<frmExplore>(m => m.Close(), () => Main()._virtualRows[0].BPM == "120"));
