@@ -127,7 +127,7 @@ public sealed partial class StandIn
 
     JsonNode? Dance(int key) => Rows(_data, "dances").FirstOrDefault(d => (int)d["key"]! == key);
 
-    /// <summary>Dance catalogue /api/v2/dance: ?query= (50 a page from offset=) and /{key} with its sub-versions.</summary>
+    /// <summary>Dance catalogue /api/v2/dance: ?query= (25 a page from offset=) and /{key} with its sub-versions.</summary>
     Reply Dances(Req q)
     {
         if (q.Path.Length == 4)
@@ -136,7 +136,7 @@ public sealed partial class StandIn
             return d == null ? NotFound() : Json(new JsonObject { ["primary"] = DanceJson(d, d), ["subVersions"] = Arr(Rows(d, "versions").Select(v => DanceJson(d, v))) });
         }
         var hits = Rows(_data, "dances").Where(d => Has(new[] { "eng", "heb", "choreo", "choreoHeb" }.Select(k => S(d, k)), q["query"])).ToList();
-        return Json(new JsonObject { ["count"] = hits.Count, ["dances"] = Arr(hits.Skip(q.Int("offset", 0)).Take(50).Select(d => DanceJson(d, d))) });
+        return Json(new JsonObject { ["count"] = hits.Count, ["dances"] = Arr(hits.Skip(q.Int("offset", 0)).Take(25).Select(d => DanceJson(d, d))) });
     }
 
     /// <summary>DJ-track catalogue /api/v2/track?query= (50 a page from offset=): the tracks, with the dance most voted for
