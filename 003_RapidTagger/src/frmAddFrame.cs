@@ -19,7 +19,7 @@ public class frmAddFrame : ZoomForm
     private readonly TextBox txtDesc = new() { Bounds = new Rectangle(20, 90, 270, 23), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
     private readonly TextBox txtLang = new() { Bounds = new Rectangle(300, 90, 100, 23), Anchor = AnchorStyles.Top | AnchorStyles.Right, MaxLength = 3, Text = "eng" };
     private readonly TextBox txtValue = new() { Bounds = new Rectangle(20, 145, 380, 110), Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right, Multiline = true, ScrollBars = ScrollBars.Vertical };
-    private readonly Panel pnlBottom = new() { Dock = DockStyle.Bottom, Height = 50 };
+    private readonly Panel pnlBottom = new() { Dock = DockStyle.Bottom, Size = new Size(420, 50) };
     private readonly FluentButton btnOK = new() { Text = "Add", Bounds = new Rectangle(216, 10, 90, 30), Anchor = AnchorStyles.Top | AnchorStyles.Right };
     private readonly FluentButton btnCancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(312, 10, 90, 30), Anchor = AnchorStyles.Top | AnchorStyles.Right };
 

@@ -227,6 +227,7 @@ public class DialogTests : IDisposable
         frames.SelectedIndex = frames.Items.Cast<object>().ToList().FindIndex(i => i.ToString()!.StartsWith("TXXX "));
         Field<TextBox>(dialog, "txtDesc").Text = description;
         Field<TextBox>(dialog, "txtValue").Text = value;
+        Assert.InRange(Field<Button>(dialog, "btnCancel").Right, 0, dialog.ClientSize.Width);
         Field<Button>(dialog, "btnOK").PerformClick();
     }
 
