@@ -88,14 +88,14 @@ public class GainAndConvertTests
     public void Convert_WritesPlayableFlacAndOgg_CopyingTagsWhenAsked_KeepingATargetUnlessOverwrite()
     {
         string source = TestMedia.ToneMp3(Path.Combine(TestMedia.NewFolder(), "tone.mp3"), title: "Harbour Song");
-        string folder = TestMedia.NewFolder(), flac = Path.Combine(folder, "tone.flac"), ogg = Path.Combine(folder, "tone.ogg");
-        File.WriteAllText(ogg, "kept");
+        string folder = Path.Combine(TestMedia.NewFolder(), "not made yet"), flac = Path.Combine(folder, "tone.flac"), ogg = Path.Combine(folder, "tone.ogg");
         var options = new Dictionary<string, string> { ["flacCompression"] = "5", ["oggQuality"] = "3" };
         void Run(string format, bool overwrite, bool copyMeta) => Drive(
             () => new frmToolConvert([source], format, options, folder, overwrite, copyMeta), f => Button(f, "Close").Visible);
         string Title(string path) { lock (AudioGenieGate.Sync) return AudioGenie4.AUDIOAnalyzeFile(path) > 0 ? AudioGenie4.AUDIOTitle : "unreadable"; }
 
         Run("FLAC", overwrite: false, copyMeta: true);
+        File.WriteAllText(ogg, "kept");
         Run("OGG", overwrite: false, copyMeta: false);
         Assert.Equal("kept", File.ReadAllText(ogg));
         Run("OGG", overwrite: true, copyMeta: false);

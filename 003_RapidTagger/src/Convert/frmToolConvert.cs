@@ -51,6 +51,13 @@ public sealed class frmToolConvert : ToolProgressFormBase
             return;
         }
 
+        try { Directory.CreateDirectory(_folder); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Log($"Cannot create {_folder}: {ex.Message} Processing aborted.");
+            return;
+        }
+
         var (extension, encoder) = Encoder();
         Log($"Converting {Files.Count} file{(Files.Count != 1 ? "s" : "")} to {_format} in {_folder}.");
         int started = 0, ok = 0, skipped = 0, errors = 0;
