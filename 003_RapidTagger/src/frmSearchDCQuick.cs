@@ -154,7 +154,8 @@ public class frmSearchDCQuick : OnlineSearchFormBase
     internal static async Task<MBTagData> TagDataAsync(DCQuickTrackResult t, byte[]? preview, CancellationToken ct) => new MBTagData
     {
         Title = t.Title, Artist = t.Artist, Album = t.ParentRelease.AlbumTitle, Year = t.ParentRelease.Year, Date = t.ParentRelease.Year,
-        TrackNumber = MusicBrainzJson.NumericTrack(t.Position), Genre = t.ReleaseGenre, DiscogsReleaseId = t.ParentRelease.Id,
+        // A position with no number ("A2") clears the file's old track number.
+        TrackNumber = MusicBrainzJson.NumericTrack(t.Position), ClearFields = { "TrackNumber" }, Genre = t.ReleaseGenre, DiscogsReleaseId = t.ParentRelease.Id,
         CoverArtData = await FullSizeCover.DiscogsAsync(t.ParentRelease.CoverUri, null, ct) ?? preview
     };
 }

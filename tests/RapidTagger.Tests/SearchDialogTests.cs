@@ -57,7 +57,8 @@ public class SearchDialogTests : IDisposable
             ("Discogs Release Id", "2001"), ("Cover", "front"));
 
         // Progressive: artist, release, then a movement of a work (titled with the work) on a release without images.
-        mp3 = Mp3("Sol de Noche", "Mira Sol");
+        // The file's old track number goes, as position A2 gives none.
+        mp3 = Mp3("Sol de Noche", "Mira Sol", track: "7");
         string link = "";
         result = Show(() => Bound(new frmSearchDCProgressive(mp3) { LinkImage = new Bitmap(16, 16) }), f => new[]
         {
@@ -119,8 +120,8 @@ public class SearchDialogTests : IDisposable
 
     // ---- opening and driving a window (DialogTests' UI thread and steps) -------------------
 
-    static string Mp3(string title, string artist, string album = "") => TestMedia.Ffmpeg(Path.Combine(TestMedia.NewFolder(), title.Replace(' ', '-') + ".mp3"),
-        $"-f lavfi -i sine=frequency=440:duration=2 -c:a libmp3lame -id3v2_version 3 -metadata title=\"{title}\" -metadata artist=\"{artist}\" -metadata album=\"{album}\"");
+    static string Mp3(string title, string artist, string album = "", string track = "") => TestMedia.Ffmpeg(Path.Combine(TestMedia.NewFolder(), title.Replace(' ', '-') + ".mp3"),
+        $"-f lavfi -i sine=frequency=440:duration=2 -c:a libmp3lame -id3v2_version 3 -metadata title=\"{title}\" -metadata artist=\"{artist}\" -metadata album=\"{album}\" -metadata track=\"{track}\"");
 
     // The one-file windows get the player's pause and resume bound to the file, as frmExplore binds them.
     T Bound<T>(T form) where T : Form
