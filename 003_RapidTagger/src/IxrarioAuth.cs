@@ -42,10 +42,10 @@ public static class IxrarioAuth
     private static readonly SemaphoreSlim _refreshGate = new(1, 1);
     /// Guards every access to _account, which several threads share.
     private static readonly object _stateLock = new();
-    /// Opens a URL in the browser; returns an error message, or null on success.
+    /// Opens a URL in the browser (off Windows with xdg-open); returns an error message, or null on success.
     internal static Func<string, string?> OpenBrowser = url =>
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); return null; }
+        try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true }); return null; }
         catch (Exception ex) { return ex.Message; }
     };
 

@@ -208,7 +208,7 @@ namespace RapidTagger
 			{
 				// Failure to start a browser is swallowed; the link text still shows the site
 				// name.
-				try { Process.Start(new ProcessStartInfo("https://acoustid.org/new-application") { UseShellExecute = true }); } catch { }
+				IxrarioAuth.OpenBrowser("https://acoustid.org/new-application");
 			};
 			btnOK.Click += BtnOK_Click;
 			btnSignIn.Click += BtnSignIn_Click;

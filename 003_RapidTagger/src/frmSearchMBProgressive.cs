@@ -1085,9 +1085,8 @@ namespace RapidTagger
         {
             if (e.Link?.LinkData is string url && !string.IsNullOrEmpty(url))
             {
-                // UseShellExecute must be true to open a URL in the default browser on .NET.
                 // Failures to launch are ignored.
-                try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+                IxrarioAuth.OpenBrowser(url);
             }
         }
 
@@ -1095,7 +1094,7 @@ namespace RapidTagger
         {
             if (e.Link?.LinkData is string url && !string.IsNullOrEmpty(url))
             {
-                try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
+                IxrarioAuth.OpenBrowser(url);
             }
         }
 

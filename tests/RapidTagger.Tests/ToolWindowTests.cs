@@ -73,23 +73,17 @@ public class ToolWindowTests : IDisposable
         SettingsManager.Save();
         var said = new List<string>();
         string signedIn = "", signedOut = "";
-        var browser = IxrarioAuth.OpenBrowser;
-        IxrarioAuth.OpenBrowser = url => { _ = new HttpClient().GetAsync(url); return null; };
-        try
-        {
-            Button Named(string text) => Buttons(Top()!).Single(b => b.Text == text);
-            MainWindow([],
-                    Menu("mnuToolsApiKeys"),
-                    When<frmApiKeys>(d => { All(d).OfType<CheckBox>().First().Checked = true; Key(d).Text = "not-a-key"; Named("Test Key").PerformClick(); }),
-                    Answer("OK", said),
-                    When<frmApiKeys>(d => { Key(d).Text = " standin-acoustid-key "; Named("Test Key").PerformClick(); }, () => Named("Test Key").Enabled),
-                    Answer("OK", said),
-                    When<frmApiKeys>(d => Named("Sign in").PerformClick(), () => Named("Test Key").Enabled),
-                    When<frmApiKeys>(d => { signedIn = Field<Label>(d, "lblAccount").Text; Named("Sign out").PerformClick(); }, () => Buttons(Top()!).Any(b => b.Text == "Sign out")),
-                    When<frmApiKeys>(d => { signedOut = Field<Label>(d, "lblAccount").Text; ((Button)d.AcceptButton).PerformClick(); }, () => Buttons(Top()!).Any(b => b.Text == "Sign in")),
-                    When<frmExplore>(m => m.Close()));
-        }
-        finally { IxrarioAuth.OpenBrowser = browser; }
+        Button Named(string text) => Buttons(Top()!).Single(b => b.Text == text);
+        MainWindow([],
+                Menu("mnuToolsApiKeys"),
+                When<frmApiKeys>(d => { All(d).OfType<CheckBox>().First().Checked = true; Key(d).Text = "not-a-key"; Named("Test Key").PerformClick(); }),
+                Answer("OK", said),
+                When<frmApiKeys>(d => { Key(d).Text = " standin-acoustid-key "; Named("Test Key").PerformClick(); }, () => Named("Test Key").Enabled),
+                Answer("OK", said),
+                When<frmApiKeys>(d => Named("Sign in").PerformClick(), () => Named("Test Key").Enabled),
+                When<frmApiKeys>(d => { signedIn = Field<Label>(d, "lblAccount").Text; Named("Sign out").PerformClick(); }, () => Buttons(Top()!).Any(b => b.Text == "Sign out")),
+                When<frmApiKeys>(d => { signedOut = Field<Label>(d, "lblAccount").Text; ((Button)d.AcceptButton).PerformClick(); }, () => Buttons(Top()!).Any(b => b.Text == "Sign in")),
+                When<frmExplore>(m => m.Close()));
         Assert.Equal(new[] { "AcoustID refused the key: invalid API key", "The key works." }, said);
         Assert.Equal(("Signed in as Dana Tagger (Contributor)", "Not signed in."), (signedIn, signedOut));
         SettingsManager.Load();

@@ -19,6 +19,8 @@ internal static class StandInHost
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        // The browser stand-in first on PATH, as the README runs the program against the web stand-in.
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/browser")) + ":" + Environment.GetEnvironmentVariable("PATH"));
         return (WebStandIn.StandIn.Start(port, dir), dir);
     });
 
@@ -120,9 +122,6 @@ public class WebServiceTests : IDisposable
     public async Task IxrarioAuth_SignsInAndOut_AndTheTokenIdentifies()
     {
         StandInHost.Use();
-        // The "browser": follows the authorize redirect to the program's loopback callback.
-        var before = IxrarioAuth.OpenBrowser;
-        IxrarioAuth.OpenBrowser = url => { _ = new HttpClient().GetAsync(url); return null; };
         try
         {
             Assert.Null(await IxrarioAuth.SignInAsync(default));
@@ -139,7 +138,6 @@ public class WebServiceTests : IDisposable
         finally
         {
             await IxrarioAuth.SignOutAsync();
-            IxrarioAuth.OpenBrowser = before;
         }
         Assert.False(IxrarioAuth.IsSignedIn);
     }
