@@ -149,7 +149,8 @@ namespace OBBETIX.VideoPlayer
             _out.Reset();
             int gen = Interlocked.Increment(ref _gen);
             bool audio = Info.HasAudio != 0, video = _videoIndex >= 0;
-            string from = $"-nostdin -v error -ss {_base.ToString("0.###", Inv)} -i {Input(Path)} ";
+            // A still is not seeked into: with -ss before -i, ffmpeg reads no packet from an image2 (e.g. JPEG) file.
+            string from = $"-nostdin -v error {(IsImage ? "" : $"-ss {_base.ToString("0.###", Inv)} ")}-i {Input(Path)} ";
             string to = StopAt > 0 ? $"-t {Math.Max(0, StopAt - _base).ToString("0.###", Inv)} " : "";
             if (audio)
             {
