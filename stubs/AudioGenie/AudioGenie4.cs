@@ -10,6 +10,8 @@ namespace AudioGenie;
 public static partial class AudioGenie4
 {
     static File? file;
+    // The length and bitrate of an MPEG file's "Info" header, where TagLib misses them: see Cbr.
+    static (double Millis, int Kbps)? cbr;
     static string error = "";
     static int errorNumber;
 
@@ -56,11 +58,33 @@ public static partial class AudioGenie4
                 foreach (var frame in frames) tag.AddFrame(frame);
             }
             file = f;
+            cbr = Cbr(f);
             error = "";
             errorNumber = 0;
             return format;
         }
         catch (Exception ex) { return Fail(ex.Message, ex.HResult); }
+    }
+
+    // TagLib reads the frame count of a "Xing" header only, and takes the "Info" one LAME and ffmpeg write into the first
+    // frame of a constant-bitrate file for audio; its counts are read here as a Xing header's, for the length and the
+    // bitrate of the frames after it.
+    static (double, int)? Cbr(File f)
+    {
+        if (f is not TagLib.Mpeg.AudioFile || f.Properties.Codecs.OfType<TagLib.Mpeg.AudioHeader>().First() is not { XingHeader.Present: false } h) return null;
+        ByteVector data;
+        using (var reader = new BinaryReader(System.IO.File.OpenRead(f.Name)))
+        {
+            reader.BaseStream.Position = f.InvariantStartPosition;
+            data = reader.ReadBytes(0x4000);
+        }
+        int offset = TagLib.Mpeg.XingHeader.XingHeaderOffset(h.Version, h.ChannelMode), at = data.Find("Info");
+        if (at < offset || data[at - offset] != 0xFF || at + 16 > data.Count) return null;
+        var info = new TagLib.Mpeg.XingHeader(TagLib.Mpeg.XingHeader.FileIdentifier + data.Mid(at + 4, 12));
+        if (info.TotalFrames == 0) return null;
+        double seconds = info.TotalFrames * (h.AudioLayer == 1 ? 384.0 : h.AudioLayer == 3 && h.Version != TagLib.Mpeg.Version.Version1 ? 576 : 1152) / h.AudioSampleRate;
+        long bytes = (info.TotalSize > 0 ? info.TotalSize : f.InvariantEndPosition - f.InvariantStartPosition) - h.AudioFrameLength;
+        return (seconds * 1000, (int)Math.Round(bytes * 8 / seconds / 1000));
     }
 
     static AudioFormatID Fail(string text, int number = -1)
@@ -129,8 +153,8 @@ public static partial class AudioGenie4
 
     public static string AUDIOGetLastErrorText() => error;
     public static int AUDIOGetLastErrorNumber() => errorNumber;
-    public static int AUDIOGetDurationMillis() => (int)(file?.Properties?.Duration.TotalMilliseconds ?? 0);
-    public static int AUDIOGetBitrate() => file?.Properties?.AudioBitrate ?? 0;
+    public static int AUDIOGetDurationMillis() => (int)(file == null ? 0 : cbr?.Millis ?? file.Properties?.Duration.TotalMilliseconds ?? 0);
+    public static int AUDIOGetBitrate() => file == null ? 0 : cbr?.Kbps ?? file.Properties?.AudioBitrate ?? 0;
     public static int AUDIOGetSampleRate() => file?.Properties?.AudioSampleRate ?? 0;
 
     public static string AUDIOGetChannelMode()
