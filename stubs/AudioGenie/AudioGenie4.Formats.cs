@@ -12,7 +12,14 @@ public static partial class AudioGenie4
 
     // ---------- APE ----------
 
-    static TagLib.Ape.Tag? Ape(bool create = false) => file?.GetTag(TagTypes.Ape, create) as TagLib.Ape.Tag;
+    // TagLib fills a tag it makes with the fields of the file's other tags; a new APE tag holds only the items set in it.
+    static TagLib.Ape.Tag? Ape(bool create = false)
+    {
+        var tag = file?.GetTag(TagTypes.Ape) as TagLib.Ape.Tag;
+        if (tag == null && create) (tag = (TagLib.Ape.Tag)file!.GetTag(TagTypes.Ape, true)).Clear();
+        return tag;
+    }
+
     public static bool APEExists() => OnDisk(TagTypes.Ape);
     public static string APEGetItemKeys() => Keys(Ape());
     public static string APEGetUserItem(string key) => Ape()?.GetItem(key)?.ToString() ?? "";

@@ -66,7 +66,7 @@ public class ExploreTagCardsTests
         Assert.Contains("Title: Harbour", Text(host, "lblId3v2Data"));
         Assert.Equal("ID3v2.3.0", Text(host, "lblId3v2Footer"));
         Assert.Contains("Artist: Band", Text(host, "lblId3v1Data"));
-        Assert.Contains("Ixrario Track Id: T-42", Text(host, "lblApeData"));
+        Assert.Equal("Ixrario Track Id: T-42", Text(host, "lblApeData"));
         Assert.Contains("Bitrate: 64 kbps", Text(host, "lblMetaData"));
         // The cover is the tag's red picture, not the no-art placeholder.
         Color cover = host.Do(() => ((Bitmap)host.Get<PictureBox>("picId3v2").Image).GetPixel(10, 10));
