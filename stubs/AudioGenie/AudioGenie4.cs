@@ -171,7 +171,8 @@ public static partial class AudioGenie4
     }
 
     public static string AUDIOTitle => file?.Tag.Title ?? "";
-    public static string AUDIOArtist => file?.Tag.FirstPerformer ?? "";
+    // TagLib files a RIFF INFO tag's artist (IART) as its album artist.
+    public static string AUDIOArtist => file?.Tag.FirstPerformer ?? (file?.GetTag(TagTypes.RiffInfo) as TagLib.Riff.InfoTag)?.FirstAlbumArtist ?? "";
     public static string AUDIOAlbum => file?.Tag.Album ?? "";
 
     // ---------- ID3v1 ----------

@@ -12,7 +12,7 @@ public class ExploreFileListTests
         => TestMedia.ToneMp3(Path.Combine(folder, name), 1, title, artist);
 
     private static string Wav(string folder, string name)
-        => TestMedia.Ffmpeg(Path.Combine(folder, name), "-f lavfi -i \"sine=frequency=440:duration=1\"");
+        => TestMedia.Ffmpeg(Path.Combine(folder, name), "-f lavfi -i \"sine=frequency=440:duration=1\" -metadata artist=\"Carl Dune\"");
 
     [Fact]
     public void CommandLineFiles_AreListedWithTheirTags_InNaturalOrder()
@@ -74,6 +74,7 @@ public class ExploreFileListTests
 
         host.WaitFor(() => host.Form._virtualRows.Count == 2);
         Assert.Equal(new[] { "one.mp3", "two.wav" }, host.Names());
+        Assert.Equal("Carl Dune", host.Do(() => host.Form._virtualRows[1].Artist));
     }
 
     [Fact]
