@@ -2,7 +2,6 @@ namespace RapidTagger
 {
 	using System;
 	using System.Collections.Generic;
-	using System.Diagnostics;
 	using System.Drawing;
 	using System.Net.Http;
 	using System.Text.Json;
