@@ -76,6 +76,7 @@ namespace OBBETIX.VideoPlayer
                     Info.HasVideo = 1;
                     _width = st.GetProperty("width").GetInt32();
                     _height = st.GetProperty("height").GetInt32();
+                    if (_width <= 0 || _height <= 0) throw new IOException("ffprobe: the video stream has no picture size");
                     double fps = FrameRate(st, "avg_frame_rate");
                     _fps = fps > 0 && fps < 1000 ? fps : FrameRate(st, "r_frame_rate") is double r && r > 0 && r < 1000 ? r : 25;
                 }
@@ -138,7 +139,8 @@ namespace OBBETIX.VideoPlayer
         internal void Seek(double seconds)
         {
             Halt();
-            _base = Math.Max(0, Info.Duration > 0 ? Math.Min(seconds, Info.Duration) : seconds);
+            double end = IsImage ? _imageSeconds : Info.Duration;
+            _base = Math.Max(0, end > 0 ? Math.Min(seconds, end) : seconds);
             Start();
         }
 
@@ -200,8 +202,9 @@ namespace OBBETIX.VideoPlayer
                 for (long k = 0; !_stop && ReadFull(s, buf); k++)
                 {
                     double t = k / _fps;
-                    // Without audio the frames themselves are the decoded media the clock plays off.
-                    if (drivesClock) _out.Extend(IsImage ? _imageSeconds : t + 1 / _fps);
+                    // Without audio the frames themselves are the decoded media the clock plays off; a still
+                    // lasts to its length, counted from the start of the media as the position is.
+                    if (drivesClock) _out.Extend(IsImage ? _imageSeconds - _base : t + 1 / _fps);
                     _out.WaitUntil(t, () => _stop);
                     lock (_frame)
                     {

@@ -103,6 +103,24 @@ public class PlayerTests : IClassFixture<PlayerUi>
     }
 
     [Fact]
+    public void Stills_AFileNamedLikeAnImageThrows_AndASeekedStillEndsAtItsLength()
+    {
+        string folder = TestMedia.NewFolder(), broken = Path.Combine(folder, "notimage.jpg");
+        File.WriteAllText(broken, "not an image");
+        Assert.IsType<IOException>(_ui.Do(() => Record.Exception(() => P.Play(broken))));
+
+        string jpg = TestMedia.Ffmpeg(Path.Combine(folder, "still.jpg"), "-f lavfi -i color=c=red:s=1280x720 -frames:v 1");
+        bool ended = false;
+        _ui.Do(() => { P.Events.MediaEnded += (_, _) => ended = true; P.Play(jpg); });
+        Assert.True(_ui.WaitFor(() => P.Position.FromBegin.TotalSeconds > 0.5, 3));
+        _ui.Do(() => P.Position.FromBegin = TimeSpan.FromSeconds(2));
+        var seeked = Stopwatch.StartNew();
+        Assert.InRange(_ui.Do(() => P.Position.FromBegin.TotalSeconds), 2.0, 2.2);
+        Assert.True(_ui.WaitFor(() => ended, 6));
+        Assert.InRange(seeked.Elapsed.TotalSeconds, 2.5, 4.2);
+    }
+
+    [Fact]
     public void VolumeMuteAndSpeed_ReachTheOutput()
     {
         string mp3 = CoverMp3(4);
