@@ -67,13 +67,18 @@ public sealed class frmConfirmTagWrite : ZoomForm
         };
 
         string? readError = null;
+        bool savesAsV24 = false;
         var now = new string[fields.Length];
         lock (AudioGenieGate.Sync)
         {
             try
             {
                 if (AudioGenie4.AUDIOAnalyzeFile(path) <= 0) readError = AudioGenieGate.LastError();
-                else for (int i = 0; i < fields.Length; i++) now[i] = fields[i].Now() ?? "";
+                else
+                {
+                    savesAsV24 = AudioGenieGate.SavesAsV24();
+                    for (int i = 0; i < fields.Length; i++) now[i] = fields[i].Now() ?? "";
+                }
             }
             catch (Exception ex) { readError = ex.Message; }
         }
@@ -82,8 +87,9 @@ public sealed class frmConfirmTagWrite : ZoomForm
         for (int i = 0; i < fields.Length; i++)
         {
             var (field, label, value, _) = fields[i];
-            // As the write: a field is written only when it has a value or is listed for clearing.
-            if (string.IsNullOrEmpty(value) && !data.ClearFields.Contains(field)) continue;
+            // As the write: a field is written only when it has a value or is listed for clearing, and a 2.4 tag's
+            // year is left to the Date row (TDRC).
+            if (string.IsNullOrEmpty(value) && !data.ClearFields.Contains(field) || field == "Year" && savesAsV24) continue;
             string current = now[i] ?? "";
             string written = field == "TrackNumber" ? AudioFingerprintWorkflow.TrackWithTotal(value, current) : value ?? "";
             var item = new ListViewItem(new[] { label, current, written.Length > 0 ? written : "(cleared)" });

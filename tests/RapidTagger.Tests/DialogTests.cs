@@ -23,8 +23,9 @@ public class DialogTests : IDisposable
     [Fact]
     public void ConfirmTagWrite_WritesNothingItself_AndCancelLeavesTheFile()
     {
-        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
-        string[]? shown = null;
+        // An ID3v2.4 file keeps its year in TDRC, where the write leaves a same year alone: no Year row.
+        string mp3 = Ffmpeg(Path.Combine(NewFolder(), "a.mp3"), "-f lavfi -i sine=duration=3 -c:a libmp3lame -id3v2_version 4 -metadata title=Tone -metadata date=1999");
+        string[][]? shown = null;
         string? titleWhileOpen = null;
         var status = new ToolStripStatusLabel();
         bool written = false;
@@ -34,7 +35,7 @@ public class DialogTests : IDisposable
             Drive(() => picker.Confirm(status),
                 When<frmConfirmTagWrite>(d =>
                 {
-                    shown = d.Controls.OfType<ListView>().Single().Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray();
+                    shown = d.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()).ToArray();
                     titleWhileOpen = Tags(mp3).Title;
                     ((Button)d.CancelButton).PerformClick();
                 }));
@@ -44,7 +45,7 @@ public class DialogTests : IDisposable
             Drive(() => picker.Confirm(status), When<frmConfirmTagWrite>(d => ((Button)d.AcceptButton).PerformClick()));
             written = picker.SelectedTagData != null;
         });
-        Assert.Equal(new[] { "Title", "Tone", "New Title" }, shown);
+        Assert.Equal(new[] { new[] { "Title", "Tone", "New Title" } }, shown);
         Assert.Equal("Tone", titleWhileOpen);
         Assert.True(written);
         Assert.Equal("New Title", Tags(mp3).Title);
@@ -194,7 +195,7 @@ public class DialogTests : IDisposable
     private sealed class Picker : DanceSearchFormBase
     {
         public Picker(string path) => SourcePath = path;
-        public void Confirm(ToolStripStatusLabel status) => ConfirmAndWrite(null, status, null, fillWithoutDance: d => d.Title = "New Title");
+        public void Confirm(ToolStripStatusLabel status) => ConfirmAndWrite(null, status, null, fillWithoutDance: d => (d.Title, d.Year) = ("New Title", "1999"));
     }
 
     private record TagsRead(string Version, string Title, string Artist, string Encoder, int Pictures, (string, string)[] UserTexts);
