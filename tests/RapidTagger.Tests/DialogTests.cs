@@ -8,17 +8,9 @@ namespace RapidTagger.Tests;
 
 // The tag dialogs, opened as their callers open them and driven through their controls.
 [Collection(nameof(ProcessWide))]
-public class DialogTests : IDisposable
+public class DialogTests : FreshDataHome
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public DialogTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
-        SettingsManager.Load();
-    }
-
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+    public DialogTests() => SettingsManager.Load();
 
     [Fact]
     public void ConfirmTagWrite_WritesNothingItself_AndCancelLeavesTheFile()

@@ -7,18 +7,11 @@ namespace RapidTagger.Tests;
 
 // The Search Online panel's windows, opened as frmExplore.UI.cs opens them, against the web stand-in.
 [Collection(nameof(ProcessWide))]
-public class SearchDialogTests : IDisposable
+public class SearchDialogTests : FreshDataHome
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly List<string> _player = new();
 
-    public SearchDialogTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestMedia.NewFolder());
-        StandInHost.Use();
-    }
-
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+    public SearchDialogTests() => StandInHost.Use();
 
     [Fact]
     public void QuickMusicBrainz_ListsTheRecordingOnEachRelease_AndWritesThePickedOne()

@@ -8,19 +8,14 @@ namespace RapidTagger.Tests;
 // The Search Online windows against the web stand-in, opened from the main window's Search Online panel: each finds
 // the stand-in's match for the selected file, writes it through the confirm window, and the file's row follows.
 [Collection(nameof(ProcessWide))]
-public class SearchWindowTests : IDisposable
+public class SearchWindowTests : FreshDataHome
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
     public SearchWindowTests()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
         StandInHost.Use();
         // Saved, for the main window loads the settings as it starts.
         SettingsManager.Save();
     }
-
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
 
     [Fact]
     public void ProgressiveSearch_ArtistReleaseTrack_WritesTheRecording()

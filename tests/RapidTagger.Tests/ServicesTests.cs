@@ -7,17 +7,9 @@ namespace RapidTagger.Tests;
 public class ProcessWide;
 
 [Collection(nameof(ProcessWide))]
-public class SettingsTests : IDisposable
+public class SettingsTests : FreshDataHome
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string _folder = TestMedia.NewFolder();
-
-    // Mono takes the user's application-data folder from XDG_DATA_HOME.
-    public SettingsTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
-
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-
-    private string SettingsFile => Path.Combine(_folder, "RapidTagger", "settings.json");
+    private string SettingsFile => Path.Combine(DataHome, "RapidTagger", "settings.json");
 
     [Fact]
     public void Settings_SavedAndLoadedBack()
@@ -61,7 +53,7 @@ public class SettingsTests : IDisposable
     {
         SettingsManager.Load();
         // A file where the settings folder should be stops the save.
-        File.WriteAllText(Path.Combine(_folder, "RapidTagger"), "");
+        File.WriteAllText(Path.Combine(DataHome, "RapidTagger"), "");
         string? reason = null;
         Action<string> failed = r => reason = r;
         SettingsManager.SaveFailed += failed;

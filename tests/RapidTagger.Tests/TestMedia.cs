@@ -2,6 +2,18 @@ using System.Diagnostics;
 
 namespace RapidTagger.Tests;
 
+/// <summary>A test class whose tests each get a fresh application-data folder (Mono reads XDG_DATA_HOME); the old one is
+/// set back after each test.</summary>
+public abstract class FreshDataHome : IDisposable
+{
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    protected readonly string DataHome = TestMedia.NewFolder();
+
+    protected FreshDataHome() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+
+    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+}
+
 /// <summary>Makes small media files for the tests with Debian's ffmpeg.</summary>
 internal static class TestMedia
 {

@@ -9,17 +9,9 @@ namespace RapidTagger.Tests;
 
 // The Tools and Help windows, opened as the main window opens them and driven through their controls.
 [Collection(nameof(ProcessWide))]
-public class ToolWindowTests : IDisposable
+public class ToolWindowTests : FreshDataHome
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public ToolWindowTests()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
-        SettingsManager.Load();
-    }
-
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+    public ToolWindowTests() => SettingsManager.Load();
 
     [Fact]
     public void BpmAnalysis_AnalysesAll_SavesTheTempoIntoTbpm_AndTheRowFollows()

@@ -45,16 +45,10 @@ internal static class StandInHost
     public static async Task<FingerprintServices.FpcalcResult> Print(string file) => (await FingerprintServices.RunFpcalcAsync(file)).Result!;
 }
 
+// The settings and the Ixrario sign-in go to a fresh application-data folder.
 [Collection(nameof(ProcessWide))]
-public class WebServiceTests : IDisposable
+public class WebServiceTests : FreshDataHome
 {
-    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    // The settings and the Ixrario sign-in go to a fresh application-data folder (Mono reads XDG_DATA_HOME).
-    public WebServiceTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestMedia.NewFolder());
-
-    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-
     const string SolDeNoche = "dddddddd-0000-4000-8000-000000000004", Noches = "bbbbbbbb-0000-4000-8000-000000000003";
 
     [Fact]
