@@ -192,17 +192,9 @@ public class DialogTests : FreshDataHome
 
     private record TagsRead(string Version, string Title, string Artist, string Encoder, int Pictures, (string, string)[] UserTexts);
 
-    private static TagsRead Tags(string mp3)
-    {
-        lock (AudioGenieGate.Sync)
-        {
-            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
-            int n = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX);
-            var texts = Enumerable.Range(1, n).Select(i => (AudioGenie4.ID3V2GetUserTextDescription((short)i), AudioGenie4.ID3V2GetUserText((short)i))).ToArray();
-            return new TagsRead(AudioGenie4.ID3V2GetVersion(), AudioGenie4.ID3V2Title, AudioGenie4.ID3V2Artist,
-                AudioGenie4.ID3V2GetTextFrame(ID3V2FRAMES.ID3F_TSSE),                 AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_APIC), texts);
-        }
-    }
+    private static TagsRead Tags(string mp3) => Read(mp3, () => new TagsRead(AudioGenie4.ID3V2GetVersion(), AudioGenie4.ID3V2Title, AudioGenie4.ID3V2Artist,
+        AudioGenie4.ID3V2GetTextFrame(ID3V2FRAMES.ID3F_TSSE), AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_APIC),
+        Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX)).Select(i => (AudioGenie4.ID3V2GetUserTextDescription((short)i), AudioGenie4.ID3V2GetUserText((short)i))).ToArray()));
 
     private static void Edit(string mp3, Action edit)
     {

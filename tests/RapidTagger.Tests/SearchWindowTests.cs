@@ -135,7 +135,6 @@ public class SearchWindowTests : FreshDataHome
 
     private record Written(string Title, string Artist, string Album, string Year, string Genre, int Pictures, Dictionary<string, string> Texts);
 
-    private static Written Tags(string mp3) => ToolWindowTests.Read(mp3, () => new Written(AudioGenie4.ID3V2Title, AudioGenie4.ID3V2Artist,
-        AudioGenie4.ID3V2Album, AudioGenie4.ID3V2Year, AudioGenie4.ID3V2Genre, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_APIC),
-        Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX)).ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i))));
+    private static Written Tags(string mp3) => Read(mp3, () => new Written(AudioGenie4.ID3V2Title, AudioGenie4.ID3V2Artist,
+        AudioGenie4.ID3V2Album, AudioGenie4.ID3V2Year, AudioGenie4.ID3V2Genre, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_APIC), UserTexts()));
 }

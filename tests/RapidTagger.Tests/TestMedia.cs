@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using AudioGenie;
+using Xunit;
 
 namespace RapidTagger.Tests;
 
@@ -67,6 +69,20 @@ internal static class TestMedia
         File.WriteAllBytes(path, head.Concat(tag).Concat(audio).ToArray());
         return path;
     }
+
+    /// <summary>Analyses the file and reads it with get, under the tag library's lock.</summary>
+    public static T Read<T>(string file, Func<T> get)
+    {
+        lock (AudioGenieGate.Sync)
+        {
+            Assert.True(AudioGenie4.AUDIOAnalyzeFile(file) > 0);
+            return get();
+        }
+    }
+
+    /// <summary>The analysed file's TXXX frames, by their descriptions (in Read).</summary>
+    public static Dictionary<string, string> UserTexts() => Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX))
+        .ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i));
 
     /// <summary>A Latin-1 frame body: the encoding byte 0, then the parts separated by NUL.</summary>
     public static byte[] Latin1(params string[] parts) => new byte[] { 0 }.Concat(System.Text.Encoding.GetEncoding(28591).GetBytes(string.Join("\0", parts))).ToArray();

@@ -124,15 +124,14 @@ public class ToolWindowTests : FreshDataHome
                 d.Controls.OfType<CheckBox>().Single(c => c.Text.StartsWith("Register with Ixrario")).Checked = true;
                 ((Button)d.AcceptButton).PerformClick();
             }),
-            When<frmToolProgress>(p => { log = Field<RichTextBox>(p, "rtbSuccess").Text; p.Close(); }, Done),
+            When<frmToolProgress>(p => { log = Field<RichTextBox>(p, "rtbSuccess").Text; p.Close(); }, ShowsClose),
             // The details pane of the current file (the first) is read again once the run has changed it.
             When<frmFileTools>(f => { details = Details(f); f.Close(); }, () => Details(Top()!).Contains("Ixrario: trk-1")),
             When<frmExplore>(m => m.Close(), () => Main()._virtualRows.All(v => v.FingerprintIconIndex == 6)));
         Assert.Contains("known.mp3  [AID: eeeeeeee-0000-4000-8000-000000000001, DB: linked]", log);
         Assert.Contains("unknown.mp3  [AID: not found, DB: added]", log);
         Assert.Contains("AcoustID: eeeeeeee-0000-4000-8000-000000000001", details);
-        var frames = new[] { known, unknown }.Select(f => Read(f, () => Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX))
-            .ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i)))).ToArray();
+        var frames = new[] { known, unknown }.Select(f => Read(f, UserTexts)).ToArray();
         Assert.Equal(("eeeeeeee-0000-4000-8000-000000000001", "trk-1"), (frames[0]["Acoustid Id"], frames[0]["Ixrario Track Id"]));
         Assert.Equal(new[] { "CHROMAPRINT_FINGERPRINT", "Ixrario Track Id" }, frames[1].Keys.OrderBy(k => k));
         Assert.StartsWith("AQAA", frames[0]["CHROMAPRINT_FINGERPRINT"]);
@@ -158,7 +157,7 @@ public class ToolWindowTests : FreshDataHome
                 Field<CheckBox>(d, "_chkRemoveEmpty").Checked = true;
                 ((Button)d.AcceptButton).PerformClick();
             }),
-            When<frmCopyMoveProgress>(p => p.Close(), Done),
+            CloseWhenDone<frmCopyMoveProgress>(),
             When<frmFileTools>(f => f.Close()),
             When<frmExplore>(m => { rows = m._virtualRows.Select(v => v.Path).ToArray(); m.Close(); }, () => Main()._virtualRows.All(v => v.Path.StartsWith(to))));
         Assert.Equal(new[] { Path.Combine(band, "a (2).mp3"), Path.Combine(band, "b.mp3") }, rows);
@@ -212,8 +211,6 @@ public class ToolWindowTests : FreshDataHome
     private static (Func<bool>, Action) Menu(string item, int files = 0) =>
         When<frmExplore>(m => Field<ToolStripMenuItem>(m, item).PerformClick(), () => Main()._virtualRows.Count == files);
 
-    private static bool Done() => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible);
-
     // The File Batch Tools details pane, as "Label: Value" lines.
     private static string[] Details(Form tools) => Field<System.Collections.IEnumerable>(tools, "_rows").Cast<object>()
         .Select(r => r.GetType().GetProperty("Label")!.GetValue(r) + ": " + r.GetType().GetProperty("Value")!.GetValue(r)).ToArray();
@@ -223,13 +220,4 @@ public class ToolWindowTests : FreshDataHome
     private static IEnumerable<Button> Buttons(Control form) => All(form).OfType<Button>();
 
     private static TextBox Key(Control form) => All(form).OfType<TextBox>().First();
-
-    internal static T Read<T>(string file, Func<T> get)
-    {
-        lock (AudioGenieGate.Sync)
-        {
-            Assert.True(AudioGenie4.AUDIOAnalyzeFile(file) > 0);
-            return get();
-        }
-    }
 }

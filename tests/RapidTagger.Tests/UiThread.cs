@@ -15,8 +15,10 @@ internal static class UiThread
     public static (Func<bool> Ready, Action Act) When<T>(Action<T> act, Func<bool>? also = null) where T : Form =>
         (() => Top() is T && (also?.Invoke() ?? true), () => act((T)Top()!));
 
-    public static (Func<bool>, Action) CloseWhenDone<T>() where T : Form =>
-        When<T>(f => f.Close(), () => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible));
+    public static (Func<bool>, Action) CloseWhenDone<T>() where T : Form => When<T>(f => f.Close(), ShowsClose);
+
+    // The top window's run is done: it shows its Close button.
+    public static bool ShowsClose() => Top()!.Controls.OfType<Button>().Any(b => b.Text == "Close" && b.Visible);
 
     // Notes what the message says, then answers it with the named button.
     public static (Func<bool>, Action) Answer(string button, List<string>? said = null) =>
