@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
-using AudioGenie;
 using Xunit;
 
 namespace RapidTagger.Tests;
