@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace OBBETIX.VideoPlayer
@@ -7,6 +8,7 @@ namespace OBBETIX.VideoPlayer
     {
         private const int WS_EX_TRANSPARENT = 0x20;
         private const int WS_EX_LAYERED = 0x80000;
+        private const uint LWA_ALPHA = 0x2;
 
         private bool _clickThrough;
 
@@ -40,6 +42,13 @@ namespace OBBETIX.VideoPlayer
                 if (_clickThrough) cp.ExStyle |= WS_EX_TRANSPARENT | WS_EX_LAYERED;
                 return cp;
             }
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            // A layered window is drawn only once its layered attributes are set.
+            if (_clickThrough) NativeMethods.SetLayeredWindowAttributes(Handle, 0, 255, LWA_ALPHA);
+            base.OnHandleCreated(e);
         }
     }
 }

@@ -103,3 +103,4 @@ int SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, unsigned f)
 int EnableWindow(void *h, int enable) { return 0; }
 void *GetForegroundWindow(void) { return NULL; }
 int ReleaseCapture(void) { return 1; }
+int SetLayeredWindowAttributes(void *h, unsigned key, unsigned char alpha, unsigned flags) { return 1; }
