@@ -131,10 +131,13 @@ public static class IxrarioAuth
         }
     }
 
-    private static void Save(Account? account)
+    private static void Save(Account? account, bool whileCurrent = false)
     {
         lock (_stateLock)
         {
+            // With whileCurrent the save is skipped once a sign-out or a new sign-in has replaced
+            // this account.
+            if (whileCurrent && !ReferenceEquals(_account, account)) return;
             // The in-memory account changes even if the file write below fails. This process then
             // stays signed in for its lifetime, while the file keeps its previous contents.
             _account = account;
@@ -371,8 +374,9 @@ public static class IxrarioAuth
             await LoadAccountDetailsAsync(updated, ct);
             // LoadAccountDetailsAsync's result is ignored here. On failure the copy keeps the
             // roles and name it already had, and this second save raises Changed so the badge
-            // redraws.
-            Save(updated);
+            // redraws. It is made only while the saved sign-in is still this one, so a sign-out
+            // or new sign-in during the details call is kept.
+            Save(updated, whileCurrent: true);
             return (updated.AccessToken, false);
         }
         finally { _refreshGate.Release(); }
