@@ -80,7 +80,8 @@ namespace RapidTagger {
         public static string NumericTrack(string? track) {
             string v = track?.Trim() ?? "";
             // Accepts "7" or "1/13" only; "A2", "01a" or "" all return "".
-            return Regex.IsMatch(v, @"^\d+(/\d+)?$") ? v : "";
+            Match m = Regex.Match(v, @"^(\d+)(/\d+)?$");
+            return m.Success ? m.Groups[1].Value : "";
         }
 
         /// <summary>
