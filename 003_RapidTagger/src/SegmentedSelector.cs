@@ -54,7 +54,7 @@ public class SegmentedSelector : Control
     {
         get => _items;
         // A null assignment becomes an empty array, so the loops and Length checks never see null.
-        set { _items = value ?? Array.Empty<string>(); Invalidate(); }
+        set { _items = value ?? Array.Empty<string>(); if (_selected >= _items.Length) SelectedIndex = _selected; Invalidate(); }
     }
 
     [System.ComponentModel.DesignerSerializationVisibility(
