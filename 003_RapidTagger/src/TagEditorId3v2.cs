@@ -704,20 +704,19 @@ public class TagEditorId3v2 : UserControl, ITagEditor
             if (!tbpmFound) AudioGenie.AudioGenie4.ID3V2BeatsPerMinute = "";
         }
 
-        // LYRICS (USLT). An emptied first frame, or one whose language
-        // changes, is deleted; new text is always appended as a fresh frame.
+        // LYRICS (USLT). The edited first frame is deleted; new text is
+        // always appended as a fresh frame.
         if (_lyricsEdited && NormalizeBreaks(txtLyrics!.Text) != NormalizeBreaks(_loadedLyric.Text))
         {
             string text = txtLyrics.Text.Replace("\r\n", "\n");
             // The language is reused only when it is a three-character code; anything else,
             // including a new lyric, becomes "eng". The edited frame is then deleted and re-added
-            // because its language differs.
+            // with that language.
             string language = _loadedLyric.Language.Trim().Length == 3 ? _loadedLyric.Language.Trim() : "eng";
-            if (_loadedLyric.Frame > 0 && (text.Trim().Length == 0
-                || language != _loadedLyric.Language))
+            if (_loadedLyric.Frame > 0)
             {
-                // The loaded frame is deleted whenever its text is emptied or its language
-                // changes; otherwise it stays while the new text is added as another frame.
+                // The loaded frame is deleted whenever its text changes; any non-empty new
+                // text is then added as a fresh frame.
                 AudioGenie.AudioGenie4.ID3V2DeleteSelectedFrame(AudioGenie.ID3V2FRAMES.ID3F_USLT, _loadedLyric.Frame);
             }
             if (text.Trim().Length > 0)
