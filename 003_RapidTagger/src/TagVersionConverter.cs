@@ -266,7 +266,7 @@ public static class TagVersionConverter
                     ID3V2FRAMES.ID3F_COMM => $"[{AudioGenie4.ID3V2GetCommentDescription(i)}] {AudioGenie4.ID3V2GetComment(i)}",
                     ID3V2FRAMES.ID3F_WXXX => $"[{AudioGenie4.ID3V2GetUserURLDescription(i)}] {AudioGenie4.ID3V2GetUserURL(i)}",
                     ID3V2FRAMES.ID3F_APIC => $"[{AudioGenie4.ID3V2GetPictureDescription(i)}] picture",
-                    _ when name.StartsWith("T") && count == 1 =>
+                    _ when name.StartsWith("T") && count == 1 && !To23.ContainsKey(name) =>
                         multi != null && multi.Text.TryGetValue(name, out string? joined)
                             ? joined                               // the value after joining, not what it held
                             : (AudioGenie4.ID3V2GetTextFrame(id) ?? ""),
@@ -441,9 +441,9 @@ public static class TagVersionConverter
 
         foreach (var (id, key, enc, values) in frames)
         {
-            // Only UTF-16BE and UTF-8 values are split here; a frame in another encoding is left
-            // out of the joining and refusals.
-            if (enc is not 2 && enc is not 3) continue;     // only UTF-16BE and UTF-8 frames
+            // Values in any of the four text encodings are split here; a frame with an unknown
+            // encoding byte is left out of the joining and refusals.
+            if (enc > 3) continue;                          // only the four known encodings
 
             bool user = id == "TXXX";
             // The first string of a TXXX frame is its description, not a value.
