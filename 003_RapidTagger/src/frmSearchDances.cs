@@ -219,6 +219,8 @@ public class frmSearchDances : DanceSearchFormBase
         {
             // A cancelled request was replaced or reset on purpose, so its error is not shown.
             if (IsDisposed || ct.IsCancellationRequested) return;
+            // Forget the failed text so pressing Enter with the same text searches again.
+            _query = "";
             sbStatus.Text = Connectivity.IsConnectionFailure(ex)
                 ? "An internet connection is required to use this search tool. Check your connection, then search again."
                 : "Search failed: " + ex.Message;
