@@ -438,16 +438,16 @@ namespace RapidTagger
                     }
                     else {
                         // Comment descriptions are compared case-insensitively, and a missing
-                        // description counts as empty. Any duplicate blocks the rewrite, because
-                        // adding the comments back would merge them. The check runs only for COMM,
-                        // and nothing is changed when it trips.
+                        // description counts as empty. Any duplicate among the kept comments blocks
+                        // the rewrite, because adding the comments back would merge them. The check
+                        // runs only for COMM, and nothing is changed when it trips.
                         var seenDescriptions = new System.Collections.Generic.HashSet<string>(
                             System.StringComparer.OrdinalIgnoreCase);
                         bool danglingComments = false;
 
                         if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM) {
                             for (short i = 1; i <= AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM); i++)
-                                if (!seenDescriptions.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? ""))
+                                if (i != fRef.Index && !seenDescriptions.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? ""))
                                     danglingComments = true;
                         }
 

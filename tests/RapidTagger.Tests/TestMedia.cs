@@ -80,6 +80,9 @@ internal static class TestMedia
         }
     }
 
+    public static string[] Comments(string mp3) => Read(mp3, () =>
+        Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM)).Select(i => AudioGenie4.ID3V2GetComment((short)i)).ToArray());
+
     /// <summary>The analysed file's TXXX frames, by their descriptions (in Read).</summary>
     public static Dictionary<string, string> UserTexts() => Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX))
         .ToDictionary(i => AudioGenie4.ID3V2GetUserTextDescription((short)i), i => AudioGenie4.ID3V2GetUserText((short)i));

@@ -1,6 +1,7 @@
 using System.Reflection;
 using AudioGenie;
 using RapidTagger.Metadata;
+using TenTec.Windows.iGridLib;
 using Xunit;
 using static RapidTagger.Tests.TestMedia;
 using static RapidTagger.Tests.UiThread;
@@ -85,8 +86,9 @@ public class ToolWindowTests : FreshDataHome
     [Fact]
     public void TagTest_LocksAFileChosenByBrowse_AndSavesTheChangedField()
     {
-        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
-        string status = "";
+        // Two comments with no description: the second can go, as the first alone is written back.
+        string mp3 = Mp3WithV23Tag(Path.Combine(NewFolder(), "a.mp3"), ("TIT2", Latin1("Tone")), ("COMM", Latin1("eng", "main")), ("COMM", Latin1("deu", "alt")));
+        string status = "", removed = "";
         MainWindow([],
                 Menu("mnuHelpCompatibility"),
                 When<frmTagTest>(d => Field<FluentButton>(d, "btnBrowse").PerformClick()),
@@ -100,10 +102,19 @@ public class ToolWindowTests : FreshDataHome
                 }, () => Top() is not frmTagTest),
                 When<frmTagTest>(d => { Field<FluentButton>(d, "btnLock").PerformClick(); Field<TextBox>(d, "txtAlbum").Text = "Test Album"; Field<FluentButton>(d, "btnApply").PerformClick(); },
                     () => Field<TextBox>(Top()!, "txtFile").Text == mp3),
-                When<frmTagTest>(d => { status = Status("lblStatus"); d.Close(); }),
+                When<frmTagTest>(d =>
+                {
+                    status = Status("lblStatus");
+                    var grid = Field<iGrid>(d, "dgvTagData");
+                    grid.CurRow = grid.Rows.Cast<iGRow>().Single(r => r.Cells[2].Value?.ToString() == "alt");
+                    Field<FluentButton>(d, "btnRemoveFrame").PerformClick();
+                    removed = Status("lblStatus");
+                    d.Close();
+                }),
                 When<frmExplore>(m => m.Close()));
-        Assert.Equal("Save OK - a.mp3 [ID3v2.3]", status);
+        Assert.Equal(("Save OK - a.mp3 [ID3v2.3]", "Removed frame ID " + (uint)ID3V2FRAMES.ID3F_COMM), (status, removed));
         Assert.Equal(("Test Album", "Tone", "2.3"), Read(mp3, () => (AudioGenie4.ID3V2Album, AudioGenie4.ID3V2Title, AudioGenie4.ID3V2GetVersion()[..3])));
+        Assert.Equal(new[] { "main" }, Comments(mp3));
     }
 
     [Fact]
