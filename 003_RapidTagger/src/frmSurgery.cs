@@ -614,15 +614,16 @@ namespace RapidTagger
         }
 
         /// <summary>
-        /// The check ignores case: comments described "Notes" and "notes" count as shared.
+        /// The check ignores case: comments described "Notes" and "notes" count as shared. The
+        /// comment at <paramref name="removed"/> is left out, as it is not written back.
         /// </summary>
-        private static bool CommentsShareDescription()
+        private static bool CommentsShareDescription(short removed = 0)
         {
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             short count = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM);
             for (short i = 1; i <= count; i++)
             {
-                if (!seen.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? "")) return true;
+                if (i != removed && !seen.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? "")) return true;
             }
             return false;
         }
@@ -1075,7 +1076,7 @@ namespace RapidTagger
                     // The main comment stays; its text is still editable, through Update.
                     error = "The main comment stays (empty its text with Update instead).";
                 }
-                else if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM && CommentsShareDescription())
+                else if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM && CommentsShareDescription(fRef.Index))
                 {
                     error = SharedCommentReason;
                 }

@@ -73,11 +73,14 @@ public class DialogTests : FreshDataHome
     [Fact]
     public void Surgery_EditsAFrame_ThenDeletesAnother()
     {
-        string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"));
+        // Two comments with no description: the second can go, as the first alone is written back.
+        string mp3 = Mp3WithV23Tag(Path.Combine(NewFolder(), "a.mp3"), ("TIT2", Latin1("Tone")), ("TPE1", Latin1("Tester")),
+            ("TSSE", Latin1("Lavf")), ("COMM", Latin1("eng", "main")), ("COMM", Latin1("deu", "alt")));
         Ui(() =>
         {
             using var surgery = new frmSurgery(mp3, SystemColors.Control, SystemColors.ControlText, "Light");
             var clock = System.Diagnostics.Stopwatch.StartNew();
+            Func<bool> writable = () => clock.ElapsedMilliseconds > SystemInformation.DoubleClickTime + 200;
             Drive(() => surgery.ShowDialog(),
                 When<frmSurgery>(s =>
                 {
@@ -86,11 +89,12 @@ public class DialogTests : FreshDataHome
                     Field<Button>(s, "btnUpdateValue").PerformClick();
                     clock.Restart();
                 }),
-                When<frmSurgery>(s => { Select(s, "TSSE"); Field<Button>(s, "btnRemoveFrame").PerformClick(); s.Close(); },
-                    () => clock.ElapsedMilliseconds > SystemInformation.DoubleClickTime + 200));
+                When<frmSurgery>(s => { Select(s, "TSSE"); Field<Button>(s, "btnRemoveFrame").PerformClick(); clock.Restart(); }, writable),
+                When<frmSurgery>(s => { Select(s, "COMM", "alt"); Field<Button>(s, "btnRemoveFrame").PerformClick(); s.Close(); }, writable));
         });
         var tags = Tags(mp3);
         Assert.Equal(("Edited", "Tester", ""), (tags.Title, tags.Artist, tags.Encoder));
+        Assert.Equal(new[] { "main" }, Comments(mp3));
     }
 
     [Fact]
@@ -220,6 +224,7 @@ public class DialogTests : FreshDataHome
 
     private static string SelectedValue(frmSurgery surgery) => Grid(surgery).CurRow?.Cells["Value"].Value?.ToString() ?? "";
 
-    private static void Select(frmSurgery surgery, string frameId) =>
-        Grid(surgery).CurRow = Grid(surgery).Rows.Cast<iGRow>().Single(r => r.Cells["FrameId"].Value?.ToString() == frameId);
+    private static void Select(frmSurgery surgery, string frameId, string? value = null) =>
+        Grid(surgery).CurRow = Grid(surgery).Rows.Cast<iGRow>().Single(r => r.Cells["FrameId"].Value?.ToString() == frameId
+            && (value == null || r.Cells["Value"].Value?.ToString() == value));
 }
