@@ -200,7 +200,7 @@ namespace RapidTagger
 
                     int baseRightMargin = 12;
                     Control? wrapper = txtArtistSearch.Parent as RoundedCard;
-                    Control w = wrapper != null ? (Control)wrapper : txtArtistSearch;
+                    Control w = wrapper != null ? wrapper : txtArtistSearch;
                     // The search box, or the RoundedCard wrapping it, is stretched to end 12
                     // pixels before Search. Non-positive widths are skipped.
                     int newTxtWidth = btnSearchArtist.Left - w.Left - baseRightMargin;
@@ -919,11 +919,11 @@ namespace RapidTagger
                 try
                 {
                     string coverUrl = $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{release.Id}/front-250";
-                    var msImg = await ApiCacheManager.GetBytesAsync(coverUrl, null, null, ct);
+                    var previewBytes = await ApiCacheManager.GetBytesAsync(coverUrl, null, null, ct);
                     if (IsDisposed || request != _coverRequest) return;
                     // ShowPreview returns the bytes it displayed; those are what a confirm writes
                     // as cover art.
-                    _currentCoverArtBytes = FullSizeCover.ShowPreview(picCoverArt, msImg);
+                    _currentCoverArtBytes = FullSizeCover.ShowPreview(picCoverArt, previewBytes);
                 }
                 catch
                 {
@@ -1056,16 +1056,14 @@ namespace RapidTagger
         {
             // Minimum heights: the artist step fits 5 rows, releases 10 and tracks 7, each with
             // header, results line, padding and 5 pixels.
-            int h1 = lblArtists.Height + (lstArtists.ItemHeight * 5) + lblArtistResults.Height + lnkMoreArtists.Height + splitMain.Panel1.Padding.Top + splitMain.Panel1.Padding.Bottom + 5;
-            int h2 = lblReleases.Height + (lstReleases.ItemHeight * 10) + lblReleaseResults.Height + lnkMoreReleases.Height + splitSub.Panel1.Padding.Top + splitSub.Panel1.Padding.Bottom + 5;
-            int h3 = lblTracks.Height + (lstTracks.ItemHeight * 7) + splitSub.Panel2.Padding.Top + splitSub.Panel2.Padding.Bottom + 5;
+            int artistMinHeight = lblArtists.Height + (lstArtists.ItemHeight * 5) + lblArtistResults.Height + lnkMoreArtists.Height + splitMain.Panel1.Padding.Top + splitMain.Panel1.Padding.Bottom + 5;
+            int releaseMinHeight = lblReleases.Height + (lstReleases.ItemHeight * 10) + lblReleaseResults.Height + lnkMoreReleases.Height + splitSub.Panel1.Padding.Top + splitSub.Panel1.Padding.Bottom + 5;
+            int trackMinHeight = lblTracks.Height + (lstTracks.ItemHeight * 7) + splitSub.Panel2.Padding.Top + splitSub.Panel2.Padding.Bottom + 5;
 
-            int desiredMain = h1;
-            int desiredSub = h2;
-            int expectedMinSub = h2 + h3 + splitSub.SplitterWidth;
+            int expectedMinSub = releaseMinHeight + trackMinHeight + splitSub.SplitterWidth;
 
-            splitMain.SplitterDistance = desiredMain;
-            splitSub.SplitterDistance = desiredSub;
+            splitMain.SplitterDistance = artistMinHeight;
+            splitSub.SplitterDistance = releaseMinHeight;
 
             // Space left for releases and tracks below the artist pane. The form only grows, never
             // shrinks: e.g. 300 available against 350 needed adds 50 pixels to the form height.
@@ -1583,7 +1581,7 @@ namespace RapidTagger
             lblArtistResults.ForeColor = lblReleaseResults.ForeColor = FluentStyle.Grey;
 
             new FluentList(lstArtists, o => o is MBArtist a ? new FluentList.Row(a.Name, a.Country) : new FluentList.Row(o.ToString() ?? "", null));
-            new FluentList(lstReleases, o => o is MBRelease r ? new FluentList.Row(r.Title, FluentList.Join((string?)r.Year, r.TrackCount > 0 ? r.TrackCount + " tracks" : null)) : new FluentList.Row(o.ToString() ?? "", null),
+            new FluentList(lstReleases, o => o is MBRelease r ? new FluentList.Row(r.Title, FluentList.Join(r.Year, r.TrackCount > 0 ? r.TrackCount + " tracks" : null)) : new FluentList.Row(o.ToString() ?? "", null),
                 o => !(o is MBRelease r && r.Id.Length > 0) ? null : new FluentList.Cover(r.Id, $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{r.Id}/front-250", null));
             new FluentList(lstTracks, o => new FluentList.Row(o.ToString() ?? "", null));
 

@@ -344,8 +344,8 @@ namespace RapidTagger
                                 }
                                 else if (fid == ID3V2FRAMES.ID3F_WXXX)
                                 {
-                                    string pDesc = AudioGenie4.ID3V2GetUserURLDescription(i) ?? "";
-                                    desc = string.IsNullOrEmpty(pDesc) ? desc : pDesc;
+                                    string urlDesc = AudioGenie4.ID3V2GetUserURLDescription(i) ?? "";
+                                    desc = string.IsNullOrEmpty(urlDesc) ? desc : urlDesc;
                                     val = AudioGenie4.ID3V2GetUserURL(i) ?? "";
                                 }
                                 else if (fid == ID3V2FRAMES.ID3F_PRIV)
@@ -733,7 +733,7 @@ namespace RapidTagger
                     if (_currentApicData == null) return;
 
                     // This type is used when the combo has no selection.
-                    short type = 3;
+                    short type = (short)PictureType.FrontCover;
                     if (cmbApicType.SelectedItem != null)
                     {
                         dynamic dItem = cmbApicType.SelectedItem;
@@ -791,7 +791,7 @@ namespace RapidTagger
                         AudioGenie4.ID3V2DeleteAllFrames(fRef.FrameId);
                         // A front cover goes first in the list; any other type last.
                         var ownTuple = Tuple.Create(_currentApicData, newCaption, type);
-                        if (type == 3) others.Insert(0, ownTuple);
+                        if (type == (short)PictureType.FrontCover) others.Insert(0, ownTuple);
                         else others.Add(ownTuple);
                         AudioGenieGate.ReAddPictures(others);
                         modified = true;
@@ -855,19 +855,19 @@ namespace RapidTagger
                 {
                     // Check against actual tag values, in case user wants to change description
                     string curDesc = AudioGenie4.ID3V2GetCommentDescription(fRef.Index) ?? "";
-                    string testDesc = txtDescValue.Visible ? description : curDesc;
+                    string newDesc = txtDescValue.Visible ? description : curDesc;
                     // A missing language is written back as eng.
                     string curLang = AudioGenie4.ID3V2GetCommentLanguage(fRef.Index) ?? "eng";
 
-                    if (testDesc == curDesc && val == (AudioGenie4.ID3V2GetComment(fRef.Index) ?? ""))
+                    if (newDesc == curDesc && val == (AudioGenie4.ID3V2GetComment(fRef.Index) ?? ""))
                     {
                         noChange = true;
                     }
                     // Two COMM frames sharing a description are the same key,
                     // so the edit must not create one.
-                    else if (!testDesc.Equals(curDesc, StringComparison.OrdinalIgnoreCase) && HasOtherWithDescription(fRef, testDesc))
+                    else if (!newDesc.Equals(curDesc, StringComparison.OrdinalIgnoreCase) && HasOtherWithDescription(fRef, newDesc))
                     {
-                        error = $"Another comment already has the description \"{testDesc}\".";
+                        error = $"Another comment already has the description \"{newDesc}\".";
                     }
                     else if (CommentsShareDescription())
                     {
@@ -883,7 +883,7 @@ namespace RapidTagger
                         for (short i = 1; i <= frameCount; i++)
                         {
                             if (i == fRef.Index)
-                                tuples.Add(Tuple.Create(curLang, testDesc, val));
+                                tuples.Add(Tuple.Create(curLang, newDesc, val));
                             else
                                 tuples.Add(Tuple.Create(
                                     AudioGenie4.ID3V2GetCommentLanguage(i) ?? "eng",

@@ -443,15 +443,15 @@ namespace RapidTagger
                         // runs only for COMM, and nothing is changed when it trips.
                         var seenDescriptions = new System.Collections.Generic.HashSet<string>(
                             System.StringComparer.OrdinalIgnoreCase);
-                        bool danglingComments = false;
+                        bool sharedDescription = false;
 
                         if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM) {
                             for (short i = 1; i <= AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM); i++)
                                 if (i != fRef.Index && !seenDescriptions.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? ""))
-                                    danglingComments = true;
+                                    sharedDescription = true;
                         }
 
-                        if (danglingComments) {
+                        if (sharedDescription) {
                             errorMessage = "Two comments share a description; rewriting the comments would merge them.";
                         }
                         else {
@@ -481,13 +481,13 @@ namespace RapidTagger
                             for (short i = 1; i <= pictureCount; i++) {
                                 if (i == fRef.Index) continue;
                                 byte[] data = AudioGenie4.ID3V2GetPictureArray(i);
-                                string mime = AudioGenie4.ID3V2GetPictureDescription(i) ?? "";
+                                string caption = AudioGenie4.ID3V2GetPictureDescription(i) ?? "";
                                 short ptype = AudioGenie4.ID3V2GetPictureType(i);
                                 // A null or empty array counts as unreadable. It sets
                                 // errorMessage, so no picture is deleted and the save below is
                                 // skipped.
                                 if (data != null && data.Length > 0) {
-                                    entries.Add(System.Tuple.Create(data, mime, ptype));
+                                    entries.Add(System.Tuple.Create(data, caption, ptype));
                                 }
                                 else {
                                     errorMessage = $"Picture {i} could not be read, and it would be lost when the pictures are rewritten.";

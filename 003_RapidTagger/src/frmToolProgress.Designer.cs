@@ -216,7 +216,7 @@ namespace RapidTagger
                         else if (needIxrario)
                         {
                             if (string.IsNullOrWhiteSpace(title)) title = Path.GetFileNameWithoutExtension(file);
-                            Guid? aidGuid = Guid.TryParse(acoustId, out Guid g) ? g : (Guid?)null;
+                            Guid? aidGuid = Guid.TryParse(acoustId, out Guid g) ? g : null;
                             var result = await FingerprintServices.RegisterWithIxrarioAsync(
                                 fingerprint!, durationMs, title, artist, album, aidGuid, file,
                                 LogError, _cts.Token, OnIxrarioProblem);
@@ -229,9 +229,9 @@ namespace RapidTagger
                         // Only save what was actually obtained this run
                         string? saveFp = needFp ? fingerprint : null;
                         string? saveAid = needAcoustId ? acoustId : null;
-                        string? saveFile = FingerprintServices.SaveTags(file, saveFp, saveAid, ixrarioToSave);
-                        if (saveFile != null)
-                        { _errors++; LogError($"{Path.GetFileName(file)}: tags not saved, {saveFile}"); continue; }
+                        string? saveError = FingerprintServices.SaveTags(file, saveFp, saveAid, ixrarioToSave);
+                        if (saveError != null)
+                        { _errors++; LogError($"{Path.GetFileName(file)}: tags not saved, {saveError}"); continue; }
 
                         string note = notes.Count > 0 ? "  [" + string.Join(", ", notes) + "]" : "";
                         // Whether this file's AcoustID / Ixrario work is only partial
