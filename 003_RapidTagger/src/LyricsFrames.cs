@@ -50,7 +50,7 @@ public static class LyricsFrames
         // Without a size from the file, the line shows the UTF-8 byte count of the lyric text,
         // marked "about" because frame headers and encoding differ; null text counts as zero
         // bytes.
-        string size_ = size is { } s ? $"{s:N0} bytes" : $"about {System.Text.Encoding.UTF8.GetByteCount(text ?? ""):N0} bytes";
-        return $"{frame}{lang}{desc}: {size_}";
+        string sizeText = size is { } s ? $"{s:N0} bytes" : $"about {System.Text.Encoding.UTF8.GetByteCount(text ?? ""):N0} bytes";
+        return $"{frame}{lang}{desc}: {sizeText}";
     }
 }

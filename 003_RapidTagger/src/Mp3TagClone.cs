@@ -288,7 +288,7 @@ internal static class Mp3TagClone
                 byte c = block[walk + i];
                 if ((c < 'A' || c > 'Z') && (c < '0' || c > '9')) return block;
             }
-            long size = version == 4 ? FrameSize24(block, walk, tagEnd) : (long)BigEndian(block, walk + 4);
+            long size = version == 4 ? FrameSize24(block, walk, tagEnd) : BigEndian(block, walk + 4);
             long next = walk + 10 + size;
             if (next > tagEnd) return block;
             // Frames with compression, encryption or similar flags are kept as they are, because
@@ -306,13 +306,13 @@ internal static class Mp3TagClone
         // it would overwrite data, so the tag is returned unchanged.
         for (int i = walk; i < tagEnd; i++) if (block[i] != 0) { dropped = 0; return block; }
 
-        var t = new byte[block.Length];
-        var beforeTags = frames.ToArray();
-        Array.Copy(beforeTags, t, beforeTags.Length);
+        var rebuilt = new byte[block.Length];
+        var keptFrames = frames.ToArray();
+        Array.Copy(keptFrames, rebuilt, keptFrames.Length);
         // Everything at or past tagEnd (a v2.4 footer is already excluded by the flag check) is
         // copied to the same offset, and the bytes freed by dropped frames stay zero.
-        Array.Copy(block, tagEnd, t, tagEnd, block.Length - tagEnd);
-        return t;
+        Array.Copy(block, tagEnd, rebuilt, tagEnd, block.Length - tagEnd);
+        return rebuilt;
     }
 
     private static string TxxxDescription(byte[] b, int start, int size)
@@ -518,9 +518,9 @@ internal static class Mp3TagClone
                 var footer = ReadAt(fs, end - 10, 10);
                 if (StartsWith(footer, "3DI"))
                 {
-                    var problem2 = "";
-                    long size = Id3v2Total(footer, ref problem2);
-                    if (size < 0 || footer[3] != 4) { layout.Problem = "an appended ID3v2 footer is not valid" + (problem2 != "" ? ": " + problem2 : ""); return layout; }
+                    var footerProblem = "";
+                    long size = Id3v2Total(footer, ref footerProblem);
+                    if (size < 0 || footer[3] != 4) { layout.Problem = "an appended ID3v2 footer is not valid" + (footerProblem != "" ? ": " + footerProblem : ""); return layout; }
                     long start = end - size;
                     if (start < layout.AudioStart) { layout.Problem = "an appended ID3v2 tag is bigger than the space before it"; return layout; }
                     var header = ReadAt(fs, start, 10);
@@ -657,31 +657,31 @@ internal static class Mp3TagClone
 
         // Items start after the 32-byte header when there is one.
         bool hasHeader = BitConverter.ToInt32(block, foot + 8) == 2000 && (BitConverter.ToUInt32(block, foot + 20) & 0x8000_0000) != 0;
-        int items = hasHeader ? 32 : 0;
+        int itemPos = hasHeader ? 32 : 0;
         var keptItems = new MemoryStream();
         int kept = 0;
         // The item count is read from the footer on every pass; the loop stops after that many
         // items.
         for (int n = 0; n < (int)BitConverter.ToUInt32(block, foot + 16); n++)
         {
-            if (items + 8 > foot) throw new InvalidDataException("an APE item runs past the tag");
-            long size = BitConverter.ToUInt32(block, items);
-            int p = items + 8;
+            if (itemPos + 8 > foot) throw new InvalidDataException("an APE item runs past the tag");
+            long size = BitConverter.ToUInt32(block, itemPos);
+            int p = itemPos + 8;
             int z = Array.IndexOf(block, (byte)0, p, foot - p);
             if (z < 0) throw new InvalidDataException("an APE item key has no end");
             long next = z + 1 + size;
             if (next > foot) throw new InvalidDataException("an APE item value runs past the tag");
             string key = Encoding.ASCII.GetString(block, p, z - p);
             if (GainKeys.Contains(key)) dropped++;
-            else { keptItems.Write(block, items, (int)(next - items)); kept++; }
-            items = (int)next;
+            else { keptItems.Write(block, itemPos, (int)(next - itemPos)); kept++; }
+            itemPos = (int)next;
         }
         if (dropped == 0) return block;
         if (kept == 0) return null;
 
-        var t = keptItems.ToArray();
+        var keptBytes = keptItems.ToArray();
         // An APE size counts the items plus the footer, never the header.
-        uint itemsSize = (uint)(t.Length + 32);
+        uint itemsSize = (uint)(keptBytes.Length + 32);
         var trimmed = new MemoryStream();
         if (hasHeader)
         {
@@ -690,7 +690,7 @@ internal static class Mp3TagClone
             BitConverter.GetBytes((uint)kept).CopyTo(header, 16);
             trimmed.Write(header, 0, 32);
         }
-        trimmed.Write(t, 0, t.Length);
+        trimmed.Write(keptBytes, 0, keptBytes.Length);
         byte[] newFooter = block.AsSpan(foot).ToArray();
         BitConverter.GetBytes(itemsSize).CopyTo(newFooter, 12);
         BitConverter.GetBytes((uint)kept).CopyTo(newFooter, 16);

@@ -7,8 +7,8 @@ namespace RapidTagger;
 /// <summary>The ID3v1 tag of an MP3 in the side editor panel: its seven fixed-size fields.</summary>
 public class TagEditorId3v1 : TagFieldsEditor
 {
-    public TagEditorId3v1(Func<string, long>? pausePlay, Action<string, long>? resumePlay, Color bg, Color fg, string tName)
-        : base(pausePlay, resumePlay, bg, fg, tName) { }
+    public TagEditorId3v1(Func<string, long>? pausePlay, Action<string, long>? resumePlay, Color bg, Color fg, string themeName)
+        : base(pausePlay, resumePlay, bg, fg, themeName) { }
 
     public static bool Handles(string path) => Path.GetExtension(path).Equals(".mp3", StringComparison.OrdinalIgnoreCase);
 

@@ -23,7 +23,7 @@ public class TagEditorId3v2 : UserControl, ITagEditor
     
 
     
-    void OnEditCommitted(object? s, iGAfterCommitEditEventArgs e) { if (!isLoading) _artistsEdited = true; MarkDirty(s, EventArgs.Empty); }
+    void OnArtistsCommitted(object? s, iGAfterCommitEditEventArgs e) { if (!isLoading) _artistsEdited = true; MarkDirty(s, EventArgs.Empty); }
     void OnTxxxCommitted(object? s, iGAfterCommitEditEventArgs e) { if (!isLoading) _txxxEdited = true; MarkDirty(s, EventArgs.Empty); }
     void OnOtherCommitted(object? s, iGAfterCommitEditEventArgs e) { if (!isLoading) _otherEdited = true; MarkDirty(s, EventArgs.Empty); }
     void OnLyricsChanged(object? s, EventArgs e) { if (!isLoading) _lyricsEdited = true; MarkDirty(s, EventArgs.Empty); }
@@ -42,13 +42,13 @@ public class TagEditorId3v2 : UserControl, ITagEditor
     private Label? lblLyricsInfo;
     private (short Frame, string Language, string Description, string Text) _loadedLyric;
 
-    public TagEditorId3v2(System.Func<string, long>? pausePlay, System.Action<string, long>? resumePlay, System.Drawing.Color bg, System.Drawing.Color fg, string tName)
+    public TagEditorId3v2(System.Func<string, long>? pausePlay, System.Action<string, long>? resumePlay, System.Drawing.Color bg, System.Drawing.Color fg, string themeName)
     {
         pauseAction = pausePlay;
         resumeAction = resumePlay;
         themeBg = bg;
         themeFg = fg;
-        themeName = tName;
+        this.themeName = themeName;
         
         InitializeComponent();
         
@@ -181,14 +181,14 @@ public class TagEditorId3v2 : UserControl, ITagEditor
         ForeColor = themeFg;
         
         Color backColor = themeName == "Classic" ? SystemColors.Window : (themeName == "Light" ? Color.White : Color.FromArgb(48, 48, 48));
-        Color foColor = themeName == "Classic" ? SystemColors.WindowText : themeFg;
+        Color foreColor = themeName == "Classic" ? SystemColors.WindowText : themeFg;
         
         foreach (Control ctrl in tlp.Controls)
         {
             if (ctrl is TextBox tb)
             {
                 tb.BackColor = backColor;
-                tb.ForeColor = foColor;
+                tb.ForeColor = foreColor;
             }
         }
         EditorChrome.UseDialogButtons(pnlBottom,
@@ -204,7 +204,7 @@ public class TagEditorId3v2 : UserControl, ITagEditor
         }
         
         txtLyrics!.BackColor = backColor;
-        txtLyrics.ForeColor = foColor;
+        txtLyrics.ForeColor = foreColor;
         lblLyricsInfo!.ForeColor = themeName == "Dark"
             ? Color.FromArgb(0xAA, 0xAA, 0xAA) : Color.FromArgb(0x60, 0x60, 0x60);
         
@@ -212,7 +212,7 @@ public class TagEditorId3v2 : UserControl, ITagEditor
         foreach (var g in grids)
         {
             g.BackColor = backColor;
-            g.ForeColor = foColor;
+            g.ForeColor = foreColor;
             g.Header.BackColor = themeBg;
             g.Header.ForeColor = themeFg;
         }
@@ -237,7 +237,7 @@ public class TagEditorId3v2 : UserControl, ITagEditor
         txtGenre.TextChanged += MarkDirty;
         txtComment.TextChanged += MarkDirty;
         
-        gridArtists.AfterCommitEdit += OnEditCommitted;
+        gridArtists.AfterCommitEdit += OnArtistsCommitted;
         gridTXXX.AfterCommitEdit += OnTxxxCommitted;
         gridOther.AfterCommitEdit += OnOtherCommitted;
         txtLyrics!.TextChanged += OnLyricsChanged;
@@ -637,9 +637,9 @@ public class TagEditorId3v2 : UserControl, ITagEditor
                 // A row owns the file's frames in full when its description
                 // is unique or unchanged; anything else touches frames the
                 // grid knows nothing about, and the edit is refused.
-                int before = origDescs.Count(d => d.Equals(desc, StringComparison.OrdinalIgnoreCase))
+                int othersWithDesc = origDescs.Count(d => d.Equals(desc, StringComparison.OrdinalIgnoreCase))
                              - (desc.Equals(loaded.Item1, StringComparison.OrdinalIgnoreCase) ? 1 : 0);
-                if (before > 0 && (desc.Length > 0 || val.Length > 0))
+                if (othersWithDesc > 0 && (desc.Length > 0 || val.Length > 0))
                     throw new IOException(desc.Length > 0
                         ? "Another user text frame already has the description \"" + desc + "\". Use a different description, or edit these frames in Tag Surgery."
                         : "Another user text frame has no description either. Give this one a description, or edit these frames in Tag Surgery.");
@@ -730,8 +730,7 @@ public class TagEditorId3v2 : UserControl, ITagEditor
                 // The in-memory changes reach the file only here. Any earlier throw leaves the
                 // file unchanged but can leave the shared tag partly edited until the next
                 // analysis.
-                short saveRc = AudioGenie.AudioGenie4.ID3V2SaveChangesToFile(saved);
-                if (!AudioGenieGate.Succeeded(saveRc))
+                if (!AudioGenieGate.Succeeded(AudioGenie.AudioGenie4.ID3V2SaveChangesToFile(saved)))
                     throw new IOException("saving " + Path.GetFileName(saved) + " failed: "
                         + AudioGenieGate.LastError());
 
@@ -931,8 +930,7 @@ public class TagEditorId3v2 : UserControl, ITagEditor
             if (!CanSave || gridOther.Cols[e.ColIndex].Key != "Value") { e.DoDefault = false; return; }
             string frm = gridOther.Cells[e.RowIndex, "Frame"].Value as string ?? "";
             if (frm != "TBPM") { e.DoDefault = false; return; }
-            string toEdit = gridOther.Cells[e.RowIndex, "Frame"].Value as string ?? "";
-            if (new[]{ "PRIV", "POPM", "UFID" }.Contains(toEdit.ToUpperInvariant())) { e.DoDefault = false; return; }
+            if (new[]{ "PRIV", "POPM", "UFID" }.Contains(frm.ToUpperInvariant())) { e.DoDefault = false; return; }
             string val = gridOther.Cells[e.RowIndex, "Value"].Value as string ?? "";
             if (val.StartsWith("[") && val.EndsWith(" bytes]")) e.DoDefault = false;
         };

@@ -34,8 +34,8 @@ public class TagEditorMetadata : TagFieldsEditor
 
     private AudioFormatID _format;
 
-    public TagEditorMetadata(Func<string, long>? pausePlay, Action<string, long>? resumePlay, Color bg, Color fg, string tName)
-        : base(pausePlay, resumePlay, bg, fg, tName) { }
+    public TagEditorMetadata(Func<string, long>? pausePlay, Action<string, long>? resumePlay, Color bg, Color fg, string themeName)
+        : base(pausePlay, resumePlay, bg, fg, themeName) { }
 
     public static bool Handles(string path) => Extensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 

@@ -717,8 +717,8 @@ public static class TagVersionConverter
         var cut = new List<string>();
         if (targetFormat == 3)
         {
-            string year = Holdable(d.Iso, 3);
-            if (year != d.Iso) cut.Add("Recording date " + d.Iso + " is now " + year);
+            string held = Holdable(d.Iso, 3);
+            if (held != d.Iso) cut.Add("Recording date " + d.Iso + " is now " + held);
             // ID3v2.3 TORY holds only a year, so "1999-06-01" becomes "1999".
             if (d.OrigIso.Length > 4) cut.Add("Original release date " + d.OrigIso + " is now " + d.OrigIso[..4]);
         }

@@ -43,7 +43,7 @@ public class VirtualMediaFile
             lock (AudioGenieGate.Sync)
             {
                 AudioFormatID format = AudioGenie4.AUDIOAnalyzeFile(path);
-                if (format <= 0) return file;
+                if (format <= AudioFormatID.UNKNOWN) return file;
                 file.Title = AudioGenie4.AUDIOTitle ?? "";
                 file.Artist = AudioGenie4.AUDIOArtist ?? "";
                 file.Album = AudioGenie4.AUDIOAlbum ?? "";
@@ -81,7 +81,7 @@ public class VirtualMediaFile
             lock (AudioGenieGate.Sync)
             {
                 AudioFormatID format = AudioGenie4.AUDIOAnalyzeFile(path ?? Path);
-                if (format > 0) ReadMarks(format);
+                if (format > AudioFormatID.UNKNOWN) ReadMarks(format);
             }
         }
         catch

@@ -182,8 +182,8 @@ internal static class WavMpegExtract
             {
                 byte[] chunk = ReadAt(fs, pos, 8);
                 string id = Encoding.ASCII.GetString(chunk, 0, 4);
-                // The size is read as unsigned, so a chunk can claim up to 4 GB. Line 174 clamps
-                // that for data, and an oversized size for any other chunk simply ends the loop.
+                // The size is read as unsigned, so a chunk can claim up to 4 GB. The data branch below
+                // clamps that, and an oversized size for any other chunk simply ends the loop.
                 long len = BitConverter.ToUInt32(chunk, 4);
                 long body = pos + 8;
                 if (id == "fmt " && len >= 2)
@@ -228,17 +228,17 @@ internal static class WavMpegExtract
             // Skip a leading ID3v2 tag so the first frame is looked for after it. A trailing
             // APE/ID3v1 needs nothing - the walk stops at the first thing that is not the
             // same stream.
-            byte[] t = ReadAt(fs, 0, 10);
+            byte[] id3Header = ReadAt(fs, 0, 10);
             // The ID3v2 size is synchsafe: every size byte must have its top bit clear, or the tag
             // is not trusted.
-            if (t.Length == 10 && t[0] == 'I' && t[1] == 'D' && t[2] == '3' && (t[6] | t[7] | t[8] | t[9]) < 0x80)
+            if (id3Header.Length == 10 && id3Header[0] == 'I' && id3Header[1] == 'D' && id3Header[2] == '3' && (id3Header[6] | id3Header[7] | id3Header[8] | id3Header[9]) < 0x80)
             {
                 // The size is four 7-bit groups. For example, bytes 00 00 02 01 give (2 << 7) | 1
                 // = 257.
-                long tag = ((long)t[6] << 21) | ((long)t[7] << 14) | ((long)t[8] << 7) | t[9];
+                long id3Size = ((long)id3Header[6] << 21) | ((long)id3Header[7] << 14) | ((long)id3Header[8] << 7) | id3Header[9];
                 // The size excludes the 10-byte header, and bit 4 of the flags adds a 10-byte
                 // footer. So a size of 257 with no footer puts region at 267.
-                region = 10 + tag + (((t[5] & 16) != 0) ? 10 : 0);
+                region = 10 + id3Size + (((id3Header[5] & 16) != 0) ? 10 : 0);
             }
             var first = ParseHeader(ReadAt(fs, region, 4), 0);
             if (!first.Valid) { r.Reason = "no MPEG frames at the start of the file"; return r; }
