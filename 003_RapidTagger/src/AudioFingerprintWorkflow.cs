@@ -13,7 +13,7 @@ namespace RapidTagger
         public static void RunAudioSearch(string targetPath, IWin32Window owner, Func<long> pauseAction, Action<long> resumeAction, Action<string> postAction)
         {
             if (string.IsNullOrEmpty(targetPath)) { frmFancyMessage.Show("Please select an audio file first.", "No File Selected", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            string existingRec = "";
+            string existingFingerprint = "";
             bool hadFp = false;
             try
             {
@@ -27,12 +27,12 @@ namespace RapidTagger
                     short numTxxx = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX);
                     for (short f = 1; f <= numTxxx; f++)
                         if (FingerprintServices.IsFingerprintFrame(AudioGenie4.ID3V2GetUserTextDescription(f)))
-                        { existingRec = AudioGenie4.ID3V2GetUserText(f) ?? ""; break; }
+                        { existingFingerprint = AudioGenie4.ID3V2GetUserText(f) ?? ""; break; }
                 }
             }
             catch { }
             // Tells the dialog whether the file already had a fingerprint frame.
-            hadFp = !string.IsNullOrEmpty(existingRec);
+            hadFp = !string.IsNullOrEmpty(existingFingerprint);
 
             using (var dlg = new frmSearchMBAudio(targetPath, hadFp, pauseAction, resumeAction))
             {

@@ -197,10 +197,10 @@ namespace RapidTagger
         {
             try
             {
-                var intDuration = AudioDuration.Seconds(durationMs);
+                var durationSeconds = AudioDuration.Seconds(durationMs);
 
                 // MD5 cache key from duration and fingerprint
-                var key = ComputeSimpleHash($"acoustid:duration={intDuration}&fingerprint={fingerprint}");
+                var key = ComputeSimpleHash($"acoustid:duration={durationSeconds}&fingerprint={fingerprint}");
                 var cacheFile = Path.Combine(ApiCacheManager.BaseCacheDirectory, "AcoustID", key + ".json");
 
                 string? json = null;
@@ -224,7 +224,7 @@ namespace RapidTagger
                     {
                         "client=" + Uri.EscapeDataString(AcoustIdClientKey),
                         "meta=recordings+releasegroups",
-                        $"duration={intDuration}",
+                        $"duration={durationSeconds}",
                         "fingerprint=" + Uri.EscapeDataString(fingerprint),
                     };
                     var content = string.Join("&", form);
@@ -489,7 +489,7 @@ namespace RapidTagger
             lock (AudioGenieGate.Sync)
             {
                 // A non-positive result means the file was not analysed and no tag may be written.
-                if ((short)AudioGenie.AudioGenie4.AUDIOAnalyzeFile(path) <= 0)
+                if (AudioGenie.AudioGenie4.AUDIOAnalyzeFile(path) <= 0)
                     return "the file could not be read: " + AudioGenieGate.LastError();
 
                 // Runs after the file is analysed and before any frame is set.

@@ -411,11 +411,11 @@ internal static class FluentIcons
             var badge = size * 0.5f;
             var x = size - badge;
             var y = size - badge;
-            using var state = new SolidBrush(Color.FromArgb(0, color));
+            using var clearBrush = new SolidBrush(Color.FromArgb(0, color));
             g.CompositingMode = CompositingMode.SourceCopy;
             // Punches a 1.5 px transparent ring around the badge so it stands apart from the page
             // behind it.
-            g.FillEllipse(state, x - 1.5f, y - 1.5f, badge + 3, badge + 3);
+            g.FillEllipse(clearBrush, x - 1.5f, y - 1.5f, badge + 3, badge + 3);
             g.CompositingMode = CompositingMode.SourceOver;
             using (var disc = new SolidBrush(color))
                 g.FillEllipse(disc, x, y, badge, badge);
@@ -424,8 +424,8 @@ internal static class FluentIcons
             g.CompositingMode = CompositingMode.SourceCopy;
             var arm = badge * 0.56f;
             var width = Math.Max(1f, size / 16f);
-            g.FillRectangle(state, x + (badge - arm) / 2, y + (badge - width) / 2, arm, width);
-            g.FillRectangle(state, x + (badge - width) / 2, y + (badge - arm) / 2, width, arm);
+            g.FillRectangle(clearBrush, x + (badge - arm) / 2, y + (badge - width) / 2, arm, width);
+            g.FillRectangle(clearBrush, x + (badge - width) / 2, y + (badge - arm) / 2, width, arm);
         }
         return bitmap;
     }

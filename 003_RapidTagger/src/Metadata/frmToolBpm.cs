@@ -533,8 +533,8 @@ public partial class frmToolBpm : RapidTagger.ZoomForm
                             long durMs = 0;
                             lock (AudioGenieGate.Sync)
                             {
-                                short obs = AudioGenie.AudioGenie4.AUDIOAnalyzeFile(filePath);
-                                if (obs > 0)
+                                short result = AudioGenie.AudioGenie4.AUDIOAnalyzeFile(filePath);
+                                if (result > 0)
                                 {
                                     durMs = AudioGenie.AudioGenie4.AUDIOGetDurationMillis();
                                 }
@@ -813,7 +813,7 @@ public partial class frmToolBpm : RapidTagger.ZoomForm
         // the file the library holds between the check and the write.
         lock (AudioGenieGate.Sync)
         {
-            if ((short)AudioGenie.AudioGenie4.AUDIOAnalyzeFile(filePath) <= 0)
+            if (AudioGenie.AudioGenie4.AUDIOAnalyzeFile(filePath) <= 0)
                 return "the file could not be read: " + AudioGenieGate.LastError();
             AudioGenieGate.PrepareNewId3v2();
             // Re-checked against the tag currently in the file.
