@@ -140,8 +140,7 @@ namespace RapidTagger
             // Picture frame indices run from 1 to count.
             for (short i = 1; i <= count; i++)
             {
-                short t = AudioGenie.AudioGenie4.ID3V2GetPictureType(i);
-                existingTypes.Add(t);
+                existingTypes.Add(AudioGenie.AudioGenie4.ID3V2GetPictureType(i));
             }
 
             // Populate all possible types that aren't already there

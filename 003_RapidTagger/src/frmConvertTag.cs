@@ -135,7 +135,7 @@ namespace RapidTagger
             lock (AudioGenieGate.Sync)
             {
                 // A tag-less MP3 also analyzes successfully, so check the tag itself before showing version options.
-                bool analyzed = (short)AudioGenie4.AUDIOAnalyzeFile(_targetFile) > 0;
+                bool analyzed = AudioGenie4.AUDIOAnalyzeFile(_targetFile) > 0;
                 // A file with no ID3v2 tag gets a single placeholder row, no actions and a
                 // disabled Save. If analysis fails altogether, none of this block runs.
                 if (analyzed && !AudioGenie4.ID3V2Exists())
@@ -357,7 +357,7 @@ namespace RapidTagger
             lock (AudioGenieGate.Sync)
             {
                 // If the file can no longer be analyzed, clear the output.
-                if ((short)AudioGenie4.AUDIOAnalyzeFile(_targetFile) <= 0) { gridProjected.Rows.Clear(); return; }
+                if (AudioGenie4.AUDIOAnalyzeFile(_targetFile) <= 0) { gridProjected.Rows.Clear(); return; }
                 // An item without "to 2.4" projects as 2.3, which includes "2.2 to 2.3".
                 string targetDisplay = "2.3";
                 if (selected.Contains("to 2.4")) targetDisplay = "2.4";

@@ -365,10 +365,10 @@ internal sealed class frmCopyMoveFiles : ZoomForm
         Bounds = bounds,
     };
 
-    private static CheckBox Check(string text, Rectangle bounds, bool on, Color text_, Color cardBack) => new()
+    private static CheckBox Check(string text, Rectangle bounds, bool on, Color foreColor, Color cardBack) => new()
     {
         Text = text,
-        ForeColor = text_,
+        ForeColor = foreColor,
         BackColor = cardBack,
         AutoSize = false,
         UseMnemonic = false,
@@ -376,10 +376,10 @@ internal sealed class frmCopyMoveFiles : ZoomForm
         Checked = on,
     };
 
-    private static RadioButton Radio(string text, Rectangle bounds, bool on, Color text_, Color cardBack) => new()
+    private static RadioButton Radio(string text, Rectangle bounds, bool on, Color foreColor, Color cardBack) => new()
     {
         Text = text,
-        ForeColor = text_,
+        ForeColor = foreColor,
         BackColor = cardBack,
         AutoSize = false,
         UseMnemonic = false,

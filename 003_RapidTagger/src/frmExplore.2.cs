@@ -18,7 +18,7 @@ public partial class frmExplore : ZoomForm
     private string _lastFolder = "";
 
     // Command-line files that arrived while dialogs, file commands or the startup
-    // load were still running; opened once everything settles (issue 29).
+    // load were still running; opened once everything settles.
     private readonly List<string> _pendingLaunchArgs = [];
 
     // Held-back add-to-list pass (metadata edits): its files are forgotten once they finish cataloguing.
@@ -727,8 +727,7 @@ public partial class frmExplore : ZoomForm
 
     private void mnuToolsMBExplorer_Click(object sender, EventArgs e)
     {
-        var explorer = new frmExploreMB();
-        explorer.Show();
+        new frmExploreMB().Show();
     }
 
     private void mnuEditConvertTag_Click(object sender, EventArgs e)
@@ -880,7 +879,7 @@ public partial class frmExplore : ZoomForm
         Hide();
     }
 
-    private async void BtnBpmAnalysis_Click(object sender, EventArgs e)
+    private async void mnuToolsBpm_Click(object sender, EventArgs e)
     {
         var mp3Files = new List<string>();
         foreach (VirtualMediaFile file in _virtualRows)

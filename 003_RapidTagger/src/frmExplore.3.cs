@@ -10,7 +10,7 @@ namespace RapidTagger
 {
     public partial class frmExplore : ZoomForm
     {
-        private void BtnMp3GainTool_Click(object sender, EventArgs e)
+        private void mnuToolsGain_Click(object sender, EventArgs e)
         {
             var paths = new List<string>();
             foreach (VirtualMediaFile row in _virtualRows)

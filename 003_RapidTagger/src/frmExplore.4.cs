@@ -156,8 +156,7 @@ namespace RapidTagger
       btnRefreshFolder.Location = new Point(0, 12);
       btnRefreshFolder.Cursor = Cursors.Hand;
       btnRefreshFolder.Click += BtnRefreshFolder_Click;
-      var tt = new ToolTip();
-      tt.SetToolTip(btnRefreshFolder, "Refresh Folder");
+      new ToolTip().SetToolTip(btnRefreshFolder, "Refresh Folder");
       pnlActions.Controls.Add(btnRefreshFolder);
 
       tvwFolders = new()

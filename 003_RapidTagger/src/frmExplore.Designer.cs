@@ -554,14 +554,14 @@ namespace RapidTagger
             this.mnuToolsGain.Name = "mnuToolsGain";
             this.mnuToolsGain.Size = new System.Drawing.Size(204, 22);
             this.mnuToolsGain.Text = "MP3 Gain";
-            this.mnuToolsGain.Click += new System.EventHandler(this.BtnMp3GainTool_Click);
+            this.mnuToolsGain.Click += new System.EventHandler(this.mnuToolsGain_Click);
             // 
             // mnuToolsBpm
             // 
             this.mnuToolsBpm.Name = "mnuToolsBpm";
             this.mnuToolsBpm.Size = new System.Drawing.Size(204, 22);
             this.mnuToolsBpm.Text = "BPM Analysis";
-            this.mnuToolsBpm.Click += new System.EventHandler(this.BtnBpmAnalysis_Click);
+            this.mnuToolsBpm.Click += new System.EventHandler(this.mnuToolsBpm_Click);
             // 
             // toolStripSeparator4
             // 
