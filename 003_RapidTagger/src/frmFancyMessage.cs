@@ -111,7 +111,7 @@ namespace RapidTagger
             // This is a first estimate by hard line breaks only. For example, 13 lines split on
             // '\n' go straight to a scroll box. Wrapped long lines are caught later in OnLoad.
             bool overflows = text.Split('\n').Length > MaxBodyLines;
-            body = overflows ? (Control)ScrollBox(text) : new Label
+            body = overflows ? ScrollBox(text) : new Label
             {
                 Text = text,
                 AutoSize = false,
@@ -332,8 +332,8 @@ namespace RapidTagger
             base.OnPaint(e);
             // Paints the card background above footerTop and a divider line at footerTop. The
             // button strip below keeps the form's PageBack color.
-            using (var footerBrush = new SolidBrush(Fluent.CardBack))
-                e.Graphics.FillRectangle(footerBrush, 0, 0, ClientSize.Width, footerTop);
+            using (var cardBrush = new SolidBrush(Fluent.CardBack))
+                e.Graphics.FillRectangle(cardBrush, 0, 0, ClientSize.Width, footerTop);
             using var pen = new Pen(Fluent.Divider);
             e.Graphics.DrawLine(pen, 0, footerTop, ClientSize.Width, footerTop);
         }

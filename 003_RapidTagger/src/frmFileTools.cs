@@ -19,7 +19,7 @@ namespace RapidTagger
         private string themeName;
         private Rectangle _openOver = Rectangle.Empty;
         private bool _openMaximized;
-        private CancellationTokenSource _fingerprintRead;
+        private CancellationTokenSource _marksReread;
         private const int CheckColIndex = 0;
         private const int IconColIndex = 1;
         private const int FingerprintColIndex = 2;
@@ -544,8 +544,8 @@ namespace RapidTagger
             if (e.ColIndex != IconColIndex && e.ColIndex != FingerprintColIndex) return;
             var path = gridFiles.Rows[e.RowIndex].Tag as string;
             if (path == null || !_files.TryGetValue(path, out var file)) return;
-            var image = e.ColIndex == IconColIndex ? file.IconIndex : file.FingerprintIconIndex;
-            if (image >= 0) e.ImageIndex = image;
+            var imageIndex = e.ColIndex == IconColIndex ? file.IconIndex : file.FingerprintIconIndex;
+            if (imageIndex >= 0) e.ImageIndex = imageIndex;
         }
 
         /// <summary>
@@ -611,8 +611,8 @@ namespace RapidTagger
         /// </summary>
         private async void RereadFileMarks(List<string> paths)
         {
-            _fingerprintRead?.Cancel();
-            var cts = _fingerprintRead = new CancellationTokenSource();
+            _marksReread?.Cancel();
+            var cts = _marksReread = new CancellationTokenSource();
             var token = cts.Token;
             var wanted = new HashSet<string>(paths, StringComparer.OrdinalIgnoreCase);
             var current = gridFiles.CurRow?.Tag as string;
@@ -665,8 +665,8 @@ namespace RapidTagger
 
             // A newer run may already have replaced the field. Only this run's own source is
             // cleared.
-            if (_fingerprintRead == cts)
-                _fingerprintRead = null;
+            if (_marksReread == cts)
+                _marksReread = null;
             cts.Dispose();
             // A canceled run leaves the final refresh to the run that replaced it.
             if (!IsDisposed && !token.IsCancellationRequested)
@@ -682,7 +682,7 @@ namespace RapidTagger
         /// </summary>
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            _fingerprintRead?.Cancel();
+            _marksReread?.Cancel();
             ReplaceArt(null, ArtStamp.None);
             base.OnFormClosed(e);
         }
@@ -947,11 +947,7 @@ namespace RapidTagger
             using (var analyzeDlg = new frmToolAnalyze(paths.Count))
             {
                 if (analyzeDlg.ShowDialog(this) != DialogResult.OK) return;
-                var saveFingerprint = analyzeDlg.SaveFingerprint;
-                var saveAcoustId = analyzeDlg.SaveAcoustId;
-                var useIxrario = analyzeDlg.UseIxrario;
-
-                using var progress = new frmToolProgress(paths, saveFingerprint, saveAcoustId, useIxrario);
+                using var progress = new frmToolProgress(paths, analyzeDlg.SaveFingerprint, analyzeDlg.SaveAcoustId, analyzeDlg.UseIxrario);
                 progress.ShowDialog(this);
                 // Runs even if the progress window was closed early, because some files may
                 // already have changed.
@@ -967,11 +963,7 @@ namespace RapidTagger
             using (var confirmDlg = new frmToolEraseConfirm(paths.Count))
             {
                 if (confirmDlg.ShowDialog(this) != DialogResult.OK) return;
-                var erase = confirmDlg.EraseChromaprint;
-                var eraseA = confirmDlg.EraseAcoustId;
-                var eraseD = confirmDlg.EraseIxrarioId;
-
-                using var progress = new frmToolEraseProgress(paths, erase, eraseA, eraseD);
+                using var progress = new frmToolEraseProgress(paths, confirmDlg.EraseChromaprint, confirmDlg.EraseAcoustId, confirmDlg.EraseIxrarioId);
                 progress.ShowDialog(this);
                 RereadFileMarks(paths);
             }

@@ -127,12 +127,12 @@ namespace RapidTagger
             pnlButtons.Padding = new Padding(12, 8, 12, 8);
             this.Controls.Add(pnlButtons);
 
-            var grpButtons = new System.Windows.Forms.FlowLayoutPanel();
-            grpButtons.Dock = DockStyle.Right;
-            grpButtons.FlowDirection = FlowDirection.RightToLeft;
-            grpButtons.AutoSize = true;
-            grpButtons.WrapContents = false;
-            pnlButtons.Controls.Add(grpButtons);
+            var flowButtons = new System.Windows.Forms.FlowLayoutPanel();
+            flowButtons.Dock = DockStyle.Right;
+            flowButtons.FlowDirection = FlowDirection.RightToLeft;
+            flowButtons.AutoSize = true;
+            flowButtons.WrapContents = false;
+            pnlButtons.Controls.Add(flowButtons);
 
             btnLoad = new FluentButton();
             btnLoad.Text = "LOAD";
@@ -141,7 +141,7 @@ namespace RapidTagger
             btnLoad.Margin = new Padding(6, 0, 0, 0);
             btnLoad.Cursor = Cursors.Hand;
             btnLoad.Click += BtnLoad_Click;
-            grpButtons.Controls.Add(btnLoad);
+            flowButtons.Controls.Add(btnLoad);
 
             btnCancel = new FluentButton();
             btnCancel.Text = "CANCEL";
@@ -150,7 +150,7 @@ namespace RapidTagger
             btnCancel.Margin = new Padding(6, 0, 0, 0);
             btnCancel.Cursor = Cursors.Hand;
             btnCancel.DialogResult = DialogResult.Cancel;
-            grpButtons.Controls.Add(btnCancel);
+            flowButtons.Controls.Add(btnCancel);
 
             this.AcceptButton = btnLoad;
             this.CancelButton = btnCancel;

@@ -313,7 +313,7 @@ public class frmSearchIxrarioAudio : DanceSearchFormBase
         }
         // A note is added only for a resolved version that isn't the primary one; for example
         // "Version of: " plus the parent's English name.
-        string catalogue = candidate.Version == null || candidate.Version.IsPrimary
+        string versionNote = candidate.Version == null || candidate.Version.IsPrimary
             ? ""
             : "Version of: " + candidate.Version.Dance.EngName + "\n";
         string matched = track == null
@@ -321,7 +321,7 @@ public class frmSearchIxrarioAudio : DanceSearchFormBase
             : $"\nTrack: {track.Title}{(track.Artist.Length > 0 ? " — " + track.Artist : "")}" +
               $" ({track.Score:P0} {track.MatchedBy}{(track.Strong ? ", strong" : "")})";
         pnlPreview.ShowDance(candidate.Version?.Version,
-            catalogue +
+            versionNote +
             $"Confidence: {candidate.Confidence:P0} ({candidate.Votes} vote{(candidate.Votes == 1 ? "" : "s")})  ·  " +
             $"ID_DK: {DanceKeyTag.Format(candidate.DanceKey, candidate.VersionKey)}" +
             matched);

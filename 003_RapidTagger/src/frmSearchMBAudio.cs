@@ -40,7 +40,7 @@ namespace RapidTagger
         /// </summary>
         public MBTagData ConfirmedTagData { get; private set; }
 
-        private StepList txtProgress;
+        private StepList progressSteps;
         private PaneHeader pnlFileTitle;
         private int _lookupRequest;               // superseded lookups ignore their result
         private int _currentTracksOffset;
@@ -90,7 +90,7 @@ namespace RapidTagger
 
         private void CreateProgressList()
         {
-            txtProgress = new StepList
+            progressSteps = new StepList
             {
                 TabStop = false,
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
@@ -99,7 +99,7 @@ namespace RapidTagger
             };
             txtFingerprint.Visible = false;      // superseded by the steps; kept for callers
             txtFingerprintID.Visible = false;    // superseded by the ID step line
-            Controls.Add(txtProgress);
+            Controls.Add(progressSteps);
             pnlFileTitle = new PaneHeader
             {
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
@@ -136,7 +136,7 @@ namespace RapidTagger
             _progress[_progress.Count - 1] = _progress[_progress.Count - 1] + suffix;
             ShowProgress();
         }
-        private void ShowProgress() => txtProgress.SetLines(_progress);
+        private void ShowProgress() => progressSteps.SetLines(_progress);
 
         // The whole flow is online-only; with no connection it can't produce anything,
         // so say so and stop before touching the network or fpcalc.
@@ -715,14 +715,14 @@ namespace RapidTagger
                 SetCoverState(CoverState.Loading);
                 try
                 {
-                    byte[] cbytes = await ApiCacheManager.GetBytesAsync(
+                    byte[] coverBytes = await ApiCacheManager.GetBytesAsync(
                         $"{SettingsManager.Current.CoverArtArchiveUrl}/release/{res.ReleaseId}/front-250", ct: token);
                     // If the form was shut or another row was selected during the download, the
                     // result is ignored.
                     if (IsDisposed || request != _coverRequest) return; // shut, or superseded by a re-select
 
                     // Show the cover and keep its bytes as the tagging source.
-                    _currentCoverArtBytes = FullSizeCover.ShowPreview(picCoverArt, cbytes);
+                    _currentCoverArtBytes = FullSizeCover.ShowPreview(picCoverArt, coverBytes);
                 }
                 catch
                 {
@@ -909,7 +909,7 @@ namespace RapidTagger
             byte[] cover = _currentCoverArtBytes;
             // ChooseRelease sets this. Without it, a cover downloaded for the list's release could
             // be written into a file tagged with a different release.
-            bool coverMatches = false; // true once selectedRec is the release we downloaded the cover for
+            bool coverMatches = false; // true once chosenRelease is the release we downloaded the cover for
             // If the cover was still loading at the click, cover is null. The bytes that land
             // during the MusicBrainz fetch are used only while this counter still matches, meaning
             // no other row was selected in the meantime.
@@ -961,17 +961,17 @@ namespace RapidTagger
 
                     if (root.TryGetProperty("releases", out var releases) && releases.ValueKind == JsonValueKind.Array && releases.GetArrayLength() > 0)
                     {
-                        var selectedRec = MusicBrainzJson.ChooseRelease(releases, selectedTrack.ReleaseId, out coverMatches);
+                        var chosenRelease = MusicBrainzJson.ChooseRelease(releases, selectedTrack.ReleaseId, out coverMatches);
 
-                        if (selectedRec.TryGetProperty("title", out var albumTitle))
+                        if (chosenRelease.TryGetProperty("title", out var albumTitle))
                             tagData.Album = albumTitle.GetString() ?? "";
 
-                        if (selectedRec.TryGetProperty("id", out var releaseId))
+                        if (chosenRelease.TryGetProperty("id", out var releaseId))
                             tagData.MusicBrainzReleaseId = releaseId.GetString() ?? "";
 
                         // The chosen release's date is used only when first-release-date gave no
                         // year.
-                        if (string.IsNullOrEmpty(tagData.Year) && selectedRec.TryGetProperty("date", out var date))
+                        if (string.IsNullOrEmpty(tagData.Year) && chosenRelease.TryGetProperty("date", out var date))
                         {
                             string dateStr = date.GetString() ?? "";
                             if (dateStr.Length >= 4)
@@ -981,9 +981,9 @@ namespace RapidTagger
                             }
                         }
 
-                        tagData.TrackNumber = MusicBrainzJson.TrackNumberOnRelease(selectedRec);
+                        tagData.TrackNumber = MusicBrainzJson.TrackNumberOnRelease(chosenRelease);
 
-                        if (selectedRec.TryGetProperty("release-group", out var rg))
+                        if (chosenRelease.TryGetProperty("release-group", out var rg))
                         {
                             if (rg.TryGetProperty("id", out var rgId))
                                 tagData.MusicBrainzReleaseGroupId = rgId.GetString() ?? "";
@@ -1024,11 +1024,9 @@ namespace RapidTagger
                 {
                     // This is modal. WriteTagData runs only on OK, and this dialog closes only
                     // when the write reports success.
-                    DialogResult confirmRes = confirmDialog.ShowDialog(this);
-                    if (confirmRes == DialogResult.OK)
+                    if (confirmDialog.ShowDialog(this) == DialogResult.OK)
                     {
-                        bool success = WriteTagData(ConfirmedTagData);
-                        if (success)
+                        if (WriteTagData(ConfirmedTagData))
                         {
                             DialogResult = DialogResult.OK;
                             Close();
@@ -1234,7 +1232,7 @@ namespace RapidTagger
             foreach (RoundedButton b in new[] { btnAnalyze, cmdGetID, btnQueryMB }) b.Anchor = AnchorStyles.Top | AnchorStyles.Right;
 
             pnlFileTitle.SetBounds(12, 6, 672, 32);
-            txtProgress.SetBounds(12, 46, 672, 66);
+            progressSteps.SetBounds(12, 46, 672, 66);
 
             // The hint line between the steps and the results mirrors the status text
             // (hidden on "Ready")
@@ -1308,8 +1306,8 @@ namespace RapidTagger
             // ownerDrawn list, selection/hover drawn in LstMBResults_DrawItem
             lstMBResults.BackColor = BackColor;
             lstMBResults.ForeColor = ForeColor;
-            txtProgress.BackColor = BackColor;
-            txtProgress.Dark = dark;
+            progressSteps.BackColor = BackColor;
+            progressSteps.Dark = dark;
             lblHint.ForeColor = dark ? Color.FromArgb(170, 170, 170) : Color.FromArgb(96, 96, 96);
             cardPreview.BackColor = dark ? Color.FromArgb(43, 43, 43) : Color.White;
             cardPreview.BorderColor = dark ? Color.FromArgb(70, 70, 70) : Color.FromArgb(220, 220, 220);
@@ -1394,12 +1392,12 @@ namespace RapidTagger
 
             int textLeft = thumbRect.Right + 12;
             // Title line at 5 px and subtitle at 24 px, both inside the 48 px row.
-            Rectangle rowRect = new Rectangle(textLeft, e.Bounds.Y + UiZoom.Px(5), e.Bounds.Right - textLeft - 8, UiZoom.Px(20));
+            Rectangle titleRect = new Rectangle(textLeft, e.Bounds.Y + UiZoom.Px(5), e.Bounds.Right - textLeft - 8, UiZoom.Px(20));
             Rectangle subRect = new Rectangle(textLeft, e.Bounds.Y + UiZoom.Px(24), e.Bounds.Right - textLeft - 8, UiZoom.Px(18));
             Color ink = dark ? Color.FromArgb(235, 235, 235) : Color.FromArgb(26, 26, 26);
             Color dim = dark ? Color.FromArgb(170, 170, 170) : Color.FromArgb(96, 96, 96);
             var fmt = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
-            TextRenderer.DrawText(g, res.Title, UiZoom.Font("Segoe UI", 10f), rowRect, ink, fmt);
+            TextRenderer.DrawText(g, res.Title, UiZoom.Font("Segoe UI", 10f), titleRect, ink, fmt);
             var meta = new List<string>();
             if (!string.IsNullOrEmpty(res.ArtistName)) meta.Add(res.ArtistName);
             if (!string.IsNullOrEmpty(res.AlbumTitle)) meta.Add(res.AlbumTitle);

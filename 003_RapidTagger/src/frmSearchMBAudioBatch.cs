@@ -97,8 +97,8 @@ namespace RapidTagger
                         short result = AudioGenie.AudioGenie4.AUDIOAnalyzeFile(path);
                         // When the file cannot be analyzed the frame count is 0 and the loop is
                         // skipped. Frame indices start at 1.
-                        short txxx = result > 0 ? AudioGenie.AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX) : (short)0;
-                        for (short i = 1; i <= txxx; i++)
+                        short txxxCount = result > 0 ? AudioGenie.AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX) : (short)0;
+                        for (short i = 1; i <= txxxCount; i++)
                         {
                             string desc = AudioGenie.AudioGenie4.ID3V2GetUserTextDescription(i) ?? "";
                             if (FingerprintServices.IsFingerprintFrame(desc))
@@ -167,9 +167,7 @@ namespace RapidTagger
 
         private async Task<string?> GenerateAndSaveFingerprint(string filePath)
         {
-            var fpResult = await FingerprintServices.RunFpcalcAsync(filePath, _closeCts.Token);
-            FingerprintServices.FpcalcResult? result = fpResult.Item1;
-            string fpError = fpResult.Item2;
+            var (result, fpError) = await FingerprintServices.RunFpcalcAsync(filePath, _closeCts.Token);
             // The form closed while fpcalc ran, so nothing is written.
             if (IsDisposed) { return null; }
             if (result == null) { return "no fingerprint could be made: " + fpError; }
@@ -274,8 +272,8 @@ namespace RapidTagger
                 lock (AudioGenieGate.Sync)
                 {
                     short result = AudioGenie.AudioGenie4.AUDIOAnalyzeFile(filePath);
-                    short txxx = result > 0 ? AudioGenie.AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX) : (short)0;
-                    for (short i = 1; i <= txxx; i++)
+                    short txxxCount = result > 0 ? AudioGenie.AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX) : (short)0;
+                    for (short i = 1; i <= txxxCount; i++)
                     {
                         string desc = AudioGenie.AudioGenie4.ID3V2GetUserTextDescription(i) ?? "";
                         if (FingerprintServices.IsAcoustIdFrame(desc))
@@ -413,7 +411,7 @@ namespace RapidTagger
                 if (IsDisposed) { return; }
                 if (fileIndex != _currentIndex) { return; }
 
-                string recordingId = "";
+                string acoustId = "";
                 using (var doc = JsonDocument.Parse(acoustResponse))
                 {
                     if (doc.RootElement.TryGetProperty("results", out JsonElement results) && results.ValueKind == JsonValueKind.Array)
@@ -426,11 +424,11 @@ namespace RapidTagger
                             var firstMatch = results[0];
                             if (firstMatch.TryGetProperty("id", out JsonElement idEl))
                             {
-                                recordingId = idEl.GetString() ?? "";
-                                if (!string.IsNullOrEmpty(recordingId))
+                                acoustId = idEl.GetString() ?? "";
+                                if (!string.IsNullOrEmpty(acoustId))
                                 {
-                                    txtFingerprintID.Text = recordingId;
-                                    SaveAcoustidToTag(filePath, recordingId);
+                                    txtFingerprintID.Text = acoustId;
+                                    SaveAcoustidToTag(filePath, acoustId);
                                 }
                             }
                         }
@@ -446,7 +444,7 @@ namespace RapidTagger
                                     var track = new MBResultAudio
                                     {
                                         Title = recording.TryGetProperty("title", out var titleEl) ? (titleEl.GetString() ?? "Unknown Title") : "Unknown Title",
-                                        Id = recording.TryGetProperty("id", out var idEl2) ? (idEl2.GetString() ?? "") : ""
+                                        Id = recording.TryGetProperty("id", out var recordingIdEl) ? (recordingIdEl.GetString() ?? "") : ""
                                     };
 
                                     if (recording.TryGetProperty("artists", out JsonElement artists) && artists.ValueKind == JsonValueKind.Array && artists.GetArrayLength() > 0)
@@ -497,7 +495,7 @@ namespace RapidTagger
 
                 if (_allFetchedTracks.Count == 0)
                 {
-                    if (!string.IsNullOrEmpty(recordingId))
+                    if (!string.IsNullOrEmpty(acoustId))
                     {
                         sbStatus.Text = "AcoustID saved. No MB recordings found. Click Next to continue.";
                     }
