@@ -49,6 +49,9 @@ namespace RapidTagger
             }
         }
 
+        /// <summary>A file File Batch Tools moved keeps, under its new path, what MP3 Gain holds for it (status and pending gain).</summary>
+        private void MovePendingGain(string oldPath, string newPath) => MP3Gain.frmMp3Gain.MovePending(oldPath, newPath);
+
 
 
         private async void RefreshFingerprintIconsAsync()
