@@ -61,6 +61,21 @@ namespace RapidTagger
             return 0;
         }
 
+        /// <summary>
+        /// Whether two comments share a description, which rewriting the comments would merge. The
+        /// check ignores case: comments described "Notes" and "notes" count as shared, and a missing
+        /// description counts as empty. The comment at <paramref name="removed"/> is left out, as it
+        /// is not written back.
+        /// </summary>
+        public static bool CommentsShareDescription(short removed = 0)
+        {
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            short count = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM);
+            for (short i = 1; i <= count; i++)
+                if (i != removed && !seen.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? "")) return true;
+            return false;
+        }
+
         public static void SetMainComment(string text)
         {
             short index = MainCommentIndex();

@@ -614,21 +614,6 @@ namespace RapidTagger
         }
 
         /// <summary>
-        /// The check ignores case: comments described "Notes" and "notes" count as shared. The
-        /// comment at <paramref name="removed"/> is left out, as it is not written back.
-        /// </summary>
-        private static bool CommentsShareDescription(short removed = 0)
-        {
-            HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            short count = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM);
-            for (short i = 1; i <= count; i++)
-            {
-                if (i != removed && !seen.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? "")) return true;
-            }
-            return false;
-        }
-
-        /// <summary>
         /// Callers use this for COMM, TXXX and WXXX rows only. The row's own index is skipped, so
         /// keeping or recasing its own description is not a clash.
         /// </summary>
@@ -869,7 +854,7 @@ namespace RapidTagger
                     {
                         error = $"Another comment already has the description \"{newDesc}\".";
                     }
-                    else if (CommentsShareDescription())
+                    else if (AudioGenieGate.CommentsShareDescription())
                     {
                         error = SharedCommentReason;
                     }
@@ -1076,7 +1061,7 @@ namespace RapidTagger
                     // The main comment stays; its text is still editable, through Update.
                     error = "The main comment stays (empty its text with Update instead).";
                 }
-                else if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM && CommentsShareDescription(fRef.Index))
+                else if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM && AudioGenieGate.CommentsShareDescription(fRef.Index))
                 {
                     error = SharedCommentReason;
                 }

@@ -441,15 +441,8 @@ namespace RapidTagger
                         // description counts as empty. Any duplicate among the kept comments blocks
                         // the rewrite, because adding the comments back would merge them. The check
                         // runs only for COMM, and nothing is changed when it trips.
-                        var seenDescriptions = new System.Collections.Generic.HashSet<string>(
-                            System.StringComparer.OrdinalIgnoreCase);
-                        bool sharedDescription = false;
-
-                        if (fRef.FrameId == ID3V2FRAMES.ID3F_COMM) {
-                            for (short i = 1; i <= AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM); i++)
-                                if (i != fRef.Index && !seenDescriptions.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? ""))
-                                    sharedDescription = true;
-                        }
+                        bool sharedDescription = fRef.FrameId == ID3V2FRAMES.ID3F_COMM
+                            && AudioGenieGate.CommentsShareDescription(fRef.Index);
 
                         if (sharedDescription) {
                             errorMessage = "Two comments share a description; rewriting the comments would merge them.";
