@@ -32,9 +32,7 @@ internal static class AudioDuration
     public static string Display(long milliseconds)
     {
         var ts = TimeSpan.FromSeconds(Seconds(milliseconds));
-        // The hh format shows only the hours part of the day, so a length of 25 hours would
-        // display as 01:00:00.
-        return ts.TotalHours >= 1 ? ts.ToString(@"hh\:mm\:ss") : ts.ToString(@"mm\:ss");
+        return ts.TotalHours >= 1 ? $@"{(int)ts.TotalHours:00}:{ts:mm\:ss}" : ts.ToString(@"mm\:ss");
     }
 
     /// <summary>

@@ -166,7 +166,8 @@ public partial class frmExplore : ZoomForm
     // saved.
     private Control CreateSearchProviderSelector()
     {
-        segProviders = new SegmentedSelector { Items = ["Ixrario", "MusicBrainz", "Discogs"], Dock = DockStyle.Fill };
+        // The selector's track and pill are light in both themes, so its selected name is dark.
+        segProviders = new SegmentedSelector { Items = ["Ixrario", "MusicBrainz", "Discogs"], Dock = DockStyle.Fill, ForeColor = Color.FromArgb(27, 27, 27) };
         segProviders.SelectedIndexChanged += (s, e) =>
         {
             string provider = segProviders.Items[segProviders.SelectedIndex];

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 namespace RapidTagger.Tests;
@@ -27,7 +28,7 @@ public class ExplorePlayerTests
     [Fact]
     public void Play_MovesThePosition_AndStopResets()
     {
-        using var host = Open(out _);
+        using var host = Open(out string mp3);
         var (play, bar) = (host.Get<FluentButton>("btnPlayStop"), host.Get<ModernProgressBar>("tbProgress"));
         (string, string) Times() => (host.Get<Label>("lblPos").Text, host.Get<Label>("lblLength").Text);
 
@@ -37,6 +38,16 @@ public class ExplorePlayerTests
 
         host.Do(play.PerformClick);
         Assert.Equal((2, 0, ("00:00", "00:00")), host.Do(() => (play.ImageIndex, bar.Value, Times())));
+
+        // A length of a day or more keeps its days in the hours: the file's Info header now counts 25 hours of frames.
+        byte[] bytes = File.ReadAllBytes(mp3);
+        int frames = (int)(25 * 3600 * 44100L / 1152) + 1, at = System.Text.Encoding.ASCII.GetString(bytes).IndexOf("Info", StringComparison.Ordinal) + 8;
+        for (int i = 0; i < 4; i++)
+            bytes[at + i] = (byte)(frames >> (24 - 8 * i));
+        File.WriteAllBytes(mp3, bytes);
+        host.Do(play.PerformClick);
+        host.WaitFor(() => Times().Item2 == "25:00:00");
+        host.Do(play.PerformClick);
     }
 
     [Fact]
@@ -67,7 +78,12 @@ public class ExplorePlayerTests
     [Fact]
     public void SearchProvider_ShowsItsSections_AndIsSaved()
     {
+        // In the dark palette, whose text is white, the chosen provider stays readable on its light pill.
+        var palette = typeof(Fluent).GetField("_dark", BindingFlags.NonPublic | BindingFlags.Static)!;
+        object started = palette.GetValue(null)!;
+        palette.SetValue(null, 1);
         using var host = Open(out _);
+        palette.SetValue(null, started);
         var (selector, side) = (host.Get<SegmentedSelector>("segProviders"), host.Get<Panel>("pnlRightSide"));
         string[] Shown(int provider) => host.Do(() =>
         {
@@ -79,6 +95,7 @@ public class ExplorePlayerTests
 
         Assert.Equal(new[] { "MusicBrainz Search", "MusicBrainz Tools" }, Shown(1));
         Assert.Equal(new[] { "Discogs Search" }, Shown(2));
+        Assert.True(host.Do(() => Math.Abs(selector.ForeColor.GetBrightness() - selector.PillColor.GetBrightness())) > 0.5f);
         SettingsManager.Load();
         Assert.Equal("Discogs", SettingsManager.Current.SearchProvider);
     }
