@@ -664,8 +664,11 @@ public class TagEditorId3v2 : UserControl, ITagEditor
             // is the one that was loaded.
             if (loaded.Item1.IndexOf("fingerprint", StringComparison.OrdinalIgnoreCase) >= 0) val = loaded.Item2;
             if (desc == loaded.Item1 && val == loaded.Item2) continue;
-            // A changed description removes the frame under the old one.
-            if (!desc.Equals(loaded.Item1, StringComparison.OrdinalIgnoreCase))
+            // A row with only whitespace as description and no value is a removal; nothing new is
+            // written.
+            bool remove = string.IsNullOrWhiteSpace(desc) && string.IsNullOrEmpty(val);
+            // A removal or a changed description removes the frame under the old one.
+            if (remove || !desc.Equals(loaded.Item1, StringComparison.OrdinalIgnoreCase))
             {
                 // The old description is removed first; writing the new one afterwards cannot then
                 // be undone by the removal.
@@ -673,10 +676,6 @@ public class TagEditorId3v2 : UserControl, ITagEditor
                 if (AudioFingerprintWorkflow.ApeCopiedIds.Contains(loaded.Item1))
                     apeUpdates[loaded.Item1] = "";
             }
-            // A row with only whitespace as description and no value is a removal; nothing new is
-            // written. Its old frame was already removed above, because the description differs
-            // from the loaded one.
-            bool remove = string.IsNullOrWhiteSpace(desc) && string.IsNullOrEmpty(val);
             if (!remove)
                 AudioGenieGate.SetUserText(desc, val);
             // For a removal the APE item under the old description is cleared; otherwise the new

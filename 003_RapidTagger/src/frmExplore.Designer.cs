@@ -413,6 +413,7 @@ namespace RapidTagger
             this.lblActiveFilename.Size = new System.Drawing.Size(22, 21);
             this.lblActiveFilename.TabIndex = 8;
             this.lblActiveFilename.Text = "...";
+            this.lblActiveFilename.UseMnemonic = false;
             // 
             // btnFileMode
             // 

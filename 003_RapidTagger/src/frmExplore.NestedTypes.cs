@@ -51,14 +51,14 @@ namespace RapidTagger
             footerLbl = new Label
             {
                 Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleRight,
-                Font = new Font("Segoe UI", 8, FontStyle.Italic), ForeColor = Color.Gray, Text = ""
+                Font = new Font("Segoe UI", 8, FontStyle.Italic), ForeColor = Color.Gray, Text = "", UseMnemonic = false
             };
             footer.Controls.Add(footerLbl);
 
             // Data Label (fills the rest)
             dataLbl = new Label
             {
-                Text = "", AutoSize = false, Dock = DockStyle.Fill, Padding = new Padding(5)
+                Text = "", AutoSize = false, Dock = DockStyle.Fill, Padding = new Padding(5), UseMnemonic = false
             };
             card.Controls.Add(dataLbl);
             // Docking runs from the back of the z-order to the front. Bringing the fill label to

@@ -46,7 +46,7 @@ public class ExploreTagCardsTests
         return (TextBox)table.GetControlFromPosition(1, table.GetRow(caption))!;
     }
 
-    private static string ReadTag(string path, Func<string> read)
+    private static T ReadTag<T>(string path, Func<T> read)
     {
         lock (AudioGenieGate.Sync)
         {
@@ -65,6 +65,8 @@ public class ExploreTagCardsTests
 
         Assert.Contains("Title: Harbour", Text(host, "lblId3v2Data"));
         Assert.Equal("ID3v2.3.0", Text(host, "lblId3v2Footer"));
+        // Tag text and file names are shown as they are: an "&" is no mnemonic.
+        Assert.DoesNotContain(host.Do(() => new[] { "lblId3v2Data", "lblId3v2Footer", "lblActiveFilename" }.Select(l => host.Get<Label>(l))), l => l.UseMnemonic);
         Assert.Contains("Artist: Band", Text(host, "lblId3v1Data"));
         Assert.Equal("Ixrario Track Id: T-42", Text(host, "lblApeData"));
         Assert.Contains("Bitrate: 64 kbps", Text(host, "lblMetaData"));
@@ -84,19 +86,37 @@ public class ExploreTagCardsTests
     public void Editors_SaveTheFile_AndRefreshRowAndCards()
     {
         var (mp3, flac) = Files();
+        lock (AudioGenieGate.Sync)
+        {
+            AudioGenie4.AUDIOAnalyzeFile(mp3);
+            AudioGenie4.ID3V2AddUserText("", "blankval");
+            AudioGenie4.ID3V2AddUserText("Mood", "Calm");
+            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
+        }
         using var host = new ExploreHost(mp3, flac);
         host.WaitFor(() => host.Form._virtualRows.Count == 2);
         Select(host, mp3);
 
-        // ID3v2: the card's edit button opens the editor; OK saves and closes it.
+        // ID3v2: the card's edit button opens the editor; OK saves and closes it. Both user texts'
+        // values are cleared, which removes them (the one with no description too).
         host.Raise(host.Get<Label>("btnEditId3v2Card"), "OnClick", EventArgs.Empty);
+        var v2 = host.Get<TagEditorId3v2>("_tagEditorV2");
+        var userTexts = host.Do(() => Field<iGrid>(v2, "gridTXXX"));
+        for (int row = 0; row < 2; row++)
+        {
+            host.Do(() => userTexts.SetCurCell(row, 1));
+            host.Raise(userTexts, "OnKeyDown", new KeyEventArgs(Keys.F2));
+            var cell = host.Do(() => userTexts.Controls.OfType<TextBox>().Single());
+            host.Do(() => cell.Text = "");
+            host.Raise(cell, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        }
         host.Do(() =>
         {
-            var editor = host.Get<TagEditorId3v2>("_tagEditorV2");
-            Field<TextBox>(editor, "txtTitle").Text = "Harbour Lights";
-            Field<Button>(editor, "btnOK").PerformClick();
+            Field<TextBox>(v2, "txtTitle").Text = "Harbour Lights";
+            Field<Button>(v2, "btnOK").PerformClick();
         });
         Assert.Equal("Harbour Lights", ReadTag(mp3, () => AudioGenie4.ID3V2Title));
+        Assert.Equal(0, ReadTag(mp3, () => AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX)));
         Assert.Equal("Harbour Lights", host.Do(() => host.Form._virtualRows.Single(v => v.Path == mp3).Title));
         Assert.Contains("Title: Harbour Lights", Text(host, "lblId3v2Data"));
         Assert.False(host.Do(() => host.Get<Panel>("pnlTagEditor").Visible));
