@@ -13,7 +13,7 @@ public static class DanceKeyTag
     // Tag value for a recording that is not a dance.
     public const string NotADance = "-1";
 
-    // Joins IDvk and IDdk as IDvk+IDdk; IDdk alone when IDvk is empty, "0" or equal to
+    // Joins IDdk and IDvk as IDdk+IDvk; IDdk alone when IDvk is empty, "0" or equal to
     // it, or when IDdk is NotADance or already holds a '+'.
     public static string FromIsraeliDanceIds(string idDk, string idVk)
     {
@@ -23,7 +23,7 @@ public static class DanceKeyTag
         if (dk.Length == 0)
             return "";
         if (vk.Length != 0 && vk != dk && vk != "0" && dk != NotADance && !dk.Contains('+'))
-            return vk + "+" + dk;
+            return dk + "+" + vk;
         return dk;
     }
 }

@@ -140,7 +140,7 @@ public sealed partial class StandIn
     }
 
     /// <summary>DJ-track catalogue /api/v2/track?query= (50 a page from offset=): the tracks, with the dance most voted for
-    /// as idVk (dance key) and idDk (version key, -1 for no dance).</summary>
+    /// as idDk (dance key, -1 for no dance) and idVk (version key).</summary>
     Reply DjTracks(Req q)
     {
         var hits = Rows(Ix, "tracks").Where(t => Has(new[] { "title", "artist", "album" }.Select(k => S(t, k)), q["query"])).ToList();
@@ -153,7 +153,7 @@ public sealed partial class StandIn
                 return new JsonObject
                 {
                     ["id"] = S(t, "id"), ["title"] = S(t, "title"), ["artist"] = S(t, "artist"), ["album"] = S(t, "album"), ["year"] = S(t, "year"),
-                    ["idDk"] = t["noDance"]?.GetValue<bool>() == true ? "-1" : top?[1]?.ToString() ?? "", ["idVk"] = top?[0]?.ToString() ?? "",
+                    ["idDk"] = t["noDance"]?.GetValue<bool>() == true ? "-1" : top?[0]?.ToString() ?? "", ["idVk"] = top?[1]?.ToString() ?? "",
                 };
             })),
         });
