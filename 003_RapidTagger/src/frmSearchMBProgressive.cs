@@ -564,7 +564,7 @@ namespace RapidTagger
 
                     sbStatus.Text = $"Found {lstReleases.Items.Count} of {_totalReleases} releases.";
                     lblReleaseResults.Text = $"Found {lstReleases.Items.Count} of {_totalReleases} releases.";
-                    lnkMoreReleases.Visible = lstReleases.Items.Count < _totalReleases;
+                    lnkMoreReleases.Visible = _currentReleaseOffset + 25 < _totalReleases;
                     if (lstReleases.Items.Count > 0) lstReleases.SelectedIndex = 0;
                 }
                 catch (Exception ex)
@@ -627,7 +627,7 @@ namespace RapidTagger
                 _currentReleaseOffset = offset;
                 sbStatus.Text = $"Found {lstReleases.Items.Count} of {_totalReleases} releases.";
                 lblReleaseResults.Text = $"Found {lstReleases.Items.Count} of {_totalReleases} releases.";
-                lnkMoreReleases.Visible = lstReleases.Items.Count < _totalReleases;
+                lnkMoreReleases.Visible = _currentReleaseOffset + 25 < _totalReleases;
             }
             catch (Exception ex)
             {

@@ -23,10 +23,14 @@ public class SearchWindowTests : FreshDataHome
         string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"), artist: "Mira Sol");
         ListBox Tracks() => Field<ListBox>(Top()!, "lstTracks");
         Button Confirm(string step) => Field<Button>(Top()!, "btnConfirm" + step);
+        // Of the artist's two releases only one is on CD: CD Only lists it, and with both fetched More... is not offered.
+        bool more = true;
         MainWindow([mp3],
             Search("Progressive Search MusicBrainz", mp3),
             When<frmSearchMBProgressive>(f => Field<Button>(f, "btnSearchArtist").PerformClick()),
-            When<frmSearchMBProgressive>(f => Confirm("Artist").PerformClick(), () => Tracks().Items.Count == 3),
+            When<frmSearchMBProgressive>(f => Field<CheckBox>(f, "chkCDOnly").Checked = true, () => Tracks().Items.Count == 3),
+            When<frmSearchMBProgressive>(f => { more = Field<LinkLabel>(f, "lnkMoreReleases").Visible; Confirm("Artist").PerformClick(); },
+                () => Field<Label>(Top()!, "lblReleaseResults").Text == "Found 1 of 2 releases." && Tracks().Items.Count == 3),
             When<frmSearchMBProgressive>(f => Confirm("Release").PerformClick(), () => Confirm("Release").Enabled),
             When<frmSearchMBProgressive>(f => Tracks().SelectedIndex = 1, () => Confirm("Track").Enabled),
             // Confirmed once the track's cover preview has arrived, as a user sees it before confirming.
@@ -36,6 +40,7 @@ public class SearchWindowTests : FreshDataHome
         var tags = Tags(mp3);
         Assert.Equal(("Sol de Noche", "Mira Sol feat. Kofi Adeyemi", "Noches", "2011", "flamenco", 1), (tags.Title, tags.Artist, tags.Album, tags.Year, tags.Genre, tags.Pictures));
         Assert.Equal("dddddddd-0000-4000-8000-000000000004", tags.Texts["MusicBrainz Recording Id"]);
+        Assert.False(more);
     }
 
     [Fact]
