@@ -503,9 +503,10 @@ namespace RapidTagger
                             errorMessage = "Saving failed: " + AudioGenieGate.LastError();
                         }
 
-                        // This runs whether or not the remove went through, so the grid and its
-                        // new signatures come from the file as it now is.
+                        // This runs whether or not the remove went through, so the fields, the
+                        // grid and its new signatures come from the file as it now is.
                         AudioGenie4.AUDIOAnalyzeFile(txtFile.Text);
+                        LoadFields();
                         PopulateGrids();
                         lblStatus.Text = errorMessage == null
                             ? $"Removed frame ID {(uint)fRef.FrameId}"
@@ -538,9 +539,10 @@ namespace RapidTagger
                 dlg.NewTagVersion = (short)(cmbTagVersion.Text.Contains("2.4") ? 4 : (cmbTagVersion.Text.Contains("2.2") ? 2 : 3));
                 if (dlg.ShowDialog(this) == DialogResult.OK) {
                     lock (AudioGenieGate.Sync) {
-                        // After OK, the file is analyzed again so the grid shows what it now
-                        // holds.
+                        // After OK, the file is analyzed again so the fields and the grid show
+                        // what it now holds.
                         AudioGenie4.AUDIOAnalyzeFile(txtFile.Text);
+                        LoadFields();
                         PopulateGrids();
                     }
                     lblStatus.Text = "Added frame " + selectedId;

@@ -109,6 +109,11 @@ public class ToolWindowTests : FreshDataHome
                     grid.CurRow = grid.Rows.Cast<iGRow>().Single(r => r.Cells[2].Value?.ToString() == "alt");
                     Field<FluentButton>(d, "btnRemoveFrame").PerformClick();
                     removed = Status("lblStatus");
+                    // The fields follow the file: with the title frame removed, the title typed again is a change and is saved.
+                    grid.CurRow = grid.Rows.Cast<iGRow>().Single(r => r.Cells[2].Value?.ToString() == "Tone");
+                    Field<FluentButton>(d, "btnRemoveFrame").PerformClick();
+                    Field<TextBox>(d, "txtTitle").Text = "Tone";
+                    Field<FluentButton>(d, "btnApply").PerformClick();
                     d.Close();
                 }),
                 When<frmExplore>(m => m.Close()));
