@@ -18,14 +18,25 @@ public class ToolWindowTests : FreshDataHome
     public void BpmAnalysis_AnalysesAll_SavesTheTempoIntoTbpm_AndTheRowFollows()
     {
         string mp3 = ClickTrack(Path.Combine(NewFolder(), "click.mp3"), 120, 20);
-        MainWindow([mp3],
-            Menu("mnuToolsBpm", 1),
-            // Clicked once the file's tags have loaded: the status line says "Ready" before loading starts as well.
+        // The same track with its tempo already tagged as "120.0": an estimate of 120 is no change.
+        string tagged = Ffmpeg(Path.Combine(Path.GetDirectoryName(mp3)!, "tagged.mp3"), $"-i \"{mp3}\" -c copy -id3v2_version 3 -metadata TBPM=120.0");
+        string[] highlighted = [];
+        string saved = "";
+        var grid = () => Field<iGrid>(Top()!, "gridFiles");
+        MainWindow([mp3, tagged],
+            Menu("mnuToolsBpm", 2),
+            // Clicked once the files' tags have loaded: the status line says "Ready" before loading starts as well.
             When<frmToolBpm>(f => Field<FluentButton>(f, "btnAnalyzeAll").PerformClick(),
-                () => Field<TenTec.Windows.iGridLib.iGrid>(Top()!, "gridFiles").Rows[0].Cells[5].Value as string == "Pending"),
-            When<frmToolBpm>(f => Field<FluentButton>(f, "btnSaveEstimates").PerformClick(), () => Status("sbStatus").StartsWith("Done")),
-            When<frmToolBpm>(f => f.Close(), () => Status("sbStatus").StartsWith("Saved")),
+                () => grid().Rows.Cast<iGRow>().All(r => r.Cells[5].Value as string is "Pending" or "Tag")),
+            When<frmToolBpm>(f =>
+            {
+                highlighted = grid().Rows.Cast<iGRow>().Where(r => r.Cells[4].BackColor == Color.Black).Select(r => (string)r.Cells[0].Value).ToArray();
+                Field<FluentButton>(f, "btnSaveEstimates").PerformClick();
+            }, () => Status("sbStatus").StartsWith("Done")),
+            When<frmToolBpm>(f => { saved = Status("sbStatus"); f.Close(); }, () => Status("sbStatus").StartsWith("Saved")),
             When<frmExplore>(m => m.Close(), () => Main()._virtualRows[0].BPM == "120"));
+        Assert.Equal(new[] { "click.mp3" }, highlighted);
+        Assert.Equal("Saved 1 BPM estimates to files. 1 already had that BPM (not rewritten).", saved);
         Assert.Equal("120", Read(mp3, () => AudioGenie4.ID3V2BeatsPerMinute));
     }
 

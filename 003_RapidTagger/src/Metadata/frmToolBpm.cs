@@ -570,11 +570,9 @@ public partial class frmToolBpm : RapidTagger.ZoomForm
                         if (detectedBpm > 0)
                         {
                             string newBpmStr = detectedBpm.ToString();
-                            // This is a string comparison against the grid's tag text. A tag of
-                            // "120.0" against an estimate of 120 is highlighted as changed, though
-                            // SameBpm later treats them as equal and skips the write. A "?" tag
-                            // always counts as changed.
-                            bool changed = (oldBpm != newBpmStr);
+                            // The same numeric rule as the save, so a tag of "120.0" against an
+                            // estimate of 120 is no change. A "?" tag always counts as changed.
+                            bool changed = !SameBpm(oldBpm, newBpmStr);
 
                             SafeInvoke(() =>
                             {
