@@ -248,6 +248,9 @@ public class frmSearchDances : DanceSearchFormBase
         catch (Exception ex)
         {
             if (IsDisposed || ct.IsCancellationRequested) return;
+            // Forget the search text too, so searching again with it runs the search and asks
+            // for the versions again.
+            _query = "";
             sbStatus.Text = Connectivity.IsConnectionFailure(ex)
                 ? "An internet connection is required to use this search tool. Check your connection, then search again."
                 : "Loading the versions failed: " + ex.Message;

@@ -93,8 +93,25 @@ public class SearchWindowTests : FreshDataHome
     {
         string mp3 = ToneMp3(Path.Combine(NewFolder(), "a.mp3"), title: "hora");
         ListBox Versions() => Field<ListBox>(Top()!, "lstVersions");
+        // The search comes from the cache of an earlier one while the catalogue is down, so the versions fail;
+        // once it is up, searching again with the same text loads them.
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var catalogue = WebStandIn.StandIn.Start(port);
+        SettingsManager.Current.IxrarioCatalogUrl = catalogue.Url;
+        SettingsManager.Save();
+        IxrarioDances.SearchAsync("hora", 0, default).GetAwaiter().GetResult();
+        catalogue.Dispose();
         MainWindow([mp3],
             Search("Search Dances", mp3),
+            When<frmSearchDances>(f =>
+            {
+                catalogue = WebStandIn.StandIn.Start(port);
+                typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                    .Invoke(Field<TextBox>(f, "txtName"), [new KeyEventArgs(Keys.Enter)]);
+            }, () => Field<ToolStripStatusLabel>(Top()!, "sbStatus").Text.EndsWith("search again.")),
             When<frmSearchDances>(f =>
             {
                 Field<CheckBox>(f, "chkHebrew").Checked = true;
@@ -103,6 +120,7 @@ public class SearchWindowTests : FreshDataHome
             }, () => Versions().Items.Count == 2),
             Accept,
             RowShows("הורה מדורה"));
+        catalogue.Dispose();
         var tags = Tags(mp3);
         Assert.Equal(("הורה מדורה", "רבקה שטורמן", "1951", "101"), (tags.Title, tags.Artist, tags.Year, tags.Texts["ID_DK"]));
     }
