@@ -64,15 +64,15 @@ namespace RapidTagger
         /// <summary>
         /// Whether two comments share a description, which rewriting the comments would merge. The
         /// check ignores case: comments described "Notes" and "notes" count as shared, and a missing
-        /// description counts as empty. The comment at <paramref name="removed"/> is left out, as it
-        /// is not written back.
+        /// description counts as empty. The comment at <paramref name="leftOut"/> is left out, as it
+        /// is not written back, or goes back under a new description.
         /// </summary>
-        public static bool CommentsShareDescription(short removed = 0)
+        public static bool CommentsShareDescription(short leftOut = 0)
         {
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             short count = AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM);
             for (short i = 1; i <= count; i++)
-                if (i != removed && !seen.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? "")) return true;
+                if (i != leftOut && !seen.Add(AudioGenie4.ID3V2GetCommentDescription(i) ?? "")) return true;
             return false;
         }
 

@@ -854,7 +854,9 @@ namespace RapidTagger
                     {
                         error = $"Another comment already has the description \"{newDesc}\".";
                     }
-                    else if (AudioGenieGate.CommentsShareDescription())
+                    // A comment whose description changes goes back under the new one (checked
+                    // above), so only the others must not share theirs.
+                    else if (AudioGenieGate.CommentsShareDescription(newDesc.Equals(curDesc, StringComparison.OrdinalIgnoreCase) ? (short)0 : fRef.Index))
                     {
                         error = SharedCommentReason;
                     }

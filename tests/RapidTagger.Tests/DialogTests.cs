@@ -95,6 +95,23 @@ public class DialogTests : FreshDataHome
         var tags = Tags(mp3);
         Assert.Equal(("Edited", "Tester", ""), (tags.Title, tags.Artist, tags.Encoder));
         Assert.Equal(new[] { "main" }, Comments(mp3));
+
+        // Of three comments, two described "Notes": the German one takes a new description, as nothing then merges.
+        string notes = Mp3WithV23Tag(Path.Combine(NewFolder(), "b.mp3"), ("COMM", Latin1("eng", "main")),
+            ("COMM", Latin1("engNotes", "english notes")), ("COMM", Latin1("deuNotes", "deutsche notizen")));
+        Ui(() =>
+        {
+            using var surgery = new frmSurgery(notes, SystemColors.Control, SystemColors.ControlText, "Light");
+            Drive(() => surgery.ShowDialog(), When<frmSurgery>(s =>
+            {
+                Select(s, "COMM", "deutsche notizen");
+                Field<TextBox>(s, "txtDescValue").Text = "Notizen";
+                Field<Button>(s, "btnUpdateValue").PerformClick();
+                s.Close();
+            }));
+        });
+        Assert.Equal(new[] { ("", "main"), ("Notes", "english notes"), ("Notizen", "deutsche notizen") }, Read(notes, () =>
+            Enumerable.Range(1, 3).Select(i => (AudioGenie4.ID3V2GetCommentDescription((short)i), AudioGenie4.ID3V2GetComment((short)i))).ToArray()));
     }
 
     [Fact]
