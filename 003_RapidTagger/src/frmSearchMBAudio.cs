@@ -1175,6 +1175,7 @@ namespace RapidTagger
                     // After a failed save the ID is still in memory, so Get ID is offered again to
                     // retry.
                     cmdGetID.Enabled = true;
+                    cmdGetID.Visible = true;
                 }
                 else
                 {
@@ -1187,6 +1188,7 @@ namespace RapidTagger
             {
                 frmFancyMessage.Show("Could not save Acoustid ID to tag: " + ex.Message, "Save Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 cmdGetID.Enabled = true;
+                cmdGetID.Visible = true;
             }
             finally
             {

@@ -89,6 +89,33 @@ public class SearchDialogTests : FreshDataHome
     }
 
     [Fact]
+    public void AudioSearch_OffersGetIdAgain_AfterTheIdFailedToSave()
+    {
+        // A fingerprint in the tag and no AcoustID ID: the lookup adopts the ID, but the file is away while it is saved.
+        string mp3 = Path.Combine(TestMedia.NewFolder(), "track.mp3"), away = mp3 + ".away";
+        File.Copy(StandInHost.File("sol-de-noche.mp3"), mp3);
+        string print = StandInHost.Print(mp3).GetAwaiter().GetResult().Fingerprint;
+        lock (AudioGenieGate.Sync)
+        {
+            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
+            AudioGenie4.ID3V2AddUserText("CHROMAPRINT_FINGERPRINT", print);
+            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
+        }
+        bool moved = false;
+        var said = new List<string>();
+        Show(() => new frmSearchMBAudio(mp3, true, () => { if (!moved) File.Move(mp3, away); moved = true; return -1; }), f => new[]
+        {
+            Answer("OK", said),
+            // Back in place, Get ID fetches the ID again and saves it.
+            Ready(() => Button(f, "Get ID").Visible, () => { File.Move(away, mp3); Button(f, "Get ID").PerformClick(); }),
+            Ready(() => Field<ToolStripStatusLabel>(f, "sbStatus").Text == "Acoustid ID saved to tag.", f.Close)
+        });
+
+        Assert.StartsWith("Could not save Acoustid ID to track.mp3", said.Single());
+        HasTags(mp3, ("Acoustid Id", "eeeeeeee-0000-4000-8000-000000000003"));
+    }
+
+    [Fact]
     public void CoverWizard_WritesEachFilesFrontCover_PausingThatFile_AndReportsArtUpdated()
     {
         var files = new List<string> { Mp3("Harbour Song", "The Lanterns", "Night Lights"), Mp3("Paper Moon", "The Lanterns", "Night Lights") };
