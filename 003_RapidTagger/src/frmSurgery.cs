@@ -844,19 +844,20 @@ namespace RapidTagger
                     // A missing language is written back as eng.
                     string curLang = AudioGenie4.ID3V2GetCommentLanguage(fRef.Index) ?? "eng";
 
+                    bool renamed = !newDesc.Equals(curDesc, StringComparison.OrdinalIgnoreCase);
                     if (newDesc == curDesc && val == (AudioGenie4.ID3V2GetComment(fRef.Index) ?? ""))
                     {
                         noChange = true;
                     }
                     // Two COMM frames sharing a description are the same key,
                     // so the edit must not create one.
-                    else if (!newDesc.Equals(curDesc, StringComparison.OrdinalIgnoreCase) && HasOtherWithDescription(fRef, newDesc))
+                    else if (renamed && HasOtherWithDescription(fRef, newDesc))
                     {
                         error = $"Another comment already has the description \"{newDesc}\".";
                     }
                     // A comment whose description changes goes back under the new one (checked
                     // above), so only the others must not share theirs.
-                    else if (AudioGenieGate.CommentsShareDescription(newDesc.Equals(curDesc, StringComparison.OrdinalIgnoreCase) ? (short)0 : fRef.Index))
+                    else if (AudioGenieGate.CommentsShareDescription(renamed ? fRef.Index : (short)0))
                     {
                         error = SharedCommentReason;
                     }
