@@ -217,16 +217,6 @@ public class DialogTests : FreshDataHome
         AudioGenie4.ID3V2GetTextFrame(ID3V2FRAMES.ID3F_TSSE), AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_APIC),
         Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX)).Select(i => (AudioGenie4.ID3V2GetUserTextDescription((short)i), AudioGenie4.ID3V2GetUserText((short)i))).ToArray()));
 
-    private static void Edit(string mp3, Action edit)
-    {
-        lock (AudioGenieGate.Sync)
-        {
-            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
-            edit();
-            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
-        }
-    }
-
     private static void AddTxxx(frmAddFrame dialog, string description, string value)
     {
         var frames = Field<ComboBox>(dialog, "cmbFrame");

@@ -46,15 +46,6 @@ public class ExploreTagCardsTests
         return (TextBox)table.GetControlFromPosition(1, table.GetRow(caption))!;
     }
 
-    private static T ReadTag<T>(string path, Func<T> read)
-    {
-        lock (AudioGenieGate.Sync)
-        {
-            AudioGenie4.AUDIOAnalyzeFile(path);
-            return read();
-        }
-    }
-
     [Fact]
     public void SelectedFile_FillsItsCards()
     {
@@ -86,13 +77,11 @@ public class ExploreTagCardsTests
     public void Editors_SaveTheFile_AndRefreshRowAndCards()
     {
         var (mp3, flac) = Files();
-        lock (AudioGenieGate.Sync)
+        TestMedia.Edit(mp3, () =>
         {
-            AudioGenie4.AUDIOAnalyzeFile(mp3);
             AudioGenie4.ID3V2AddUserText("", "blankval");
             AudioGenie4.ID3V2AddUserText("Mood", "Calm");
-            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
-        }
+        });
         using var host = new ExploreHost(mp3, flac);
         host.WaitFor(() => host.Form._virtualRows.Count == 2);
         Select(host, mp3);
@@ -115,8 +104,8 @@ public class ExploreTagCardsTests
             Field<TextBox>(v2, "txtTitle").Text = "Harbour Lights";
             Field<Button>(v2, "btnOK").PerformClick();
         });
-        Assert.Equal("Harbour Lights", ReadTag(mp3, () => AudioGenie4.ID3V2Title));
-        Assert.Equal(0, ReadTag(mp3, () => AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX)));
+        Assert.Equal("Harbour Lights", TestMedia.Read(mp3, () => AudioGenie4.ID3V2Title));
+        Assert.Equal(0, TestMedia.Read(mp3, () => AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_TXXX)));
         Assert.Equal("Harbour Lights", host.Do(() => host.Form._virtualRows.Single(v => v.Path == mp3).Title));
         Assert.Contains("Title: Harbour Lights", Text(host, "lblId3v2Data"));
         Assert.False(host.Do(() => host.Get<Panel>("pnlTagEditor").Visible));
@@ -130,9 +119,9 @@ public class ExploreTagCardsTests
             Box(editor, "Year").Text = "1999";
             editor.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "Apply").PerformClick();
         });
-        Assert.Equal("Harbour v1|1999", ReadTag(mp3, () => AudioGenie4.ID3V1Title + "|" + AudioGenie4.ID3V1Year));
+        Assert.Equal("Harbour v1|1999", TestMedia.Read(mp3, () => AudioGenie4.ID3V1Title + "|" + AudioGenie4.ID3V1Year));
         Assert.Contains("Title: Harbour v1", Text(host, "lblId3v1Data"));
-        Assert.Equal("Harbour Lights", ReadTag(mp3, () => AudioGenie4.ID3V2Title));
+        Assert.Equal("Harbour Lights", TestMedia.Read(mp3, () => AudioGenie4.ID3V2Title));
 
         // Following the selection to the FLAC, the panel switches to the metadata editor.
         Select(host, flac);
@@ -143,7 +132,7 @@ public class ExploreTagCardsTests
             Box(editor, "Album").Text = "Delta";
             Assert.True(editor.Save());
         });
-        Assert.Equal("Delta", ReadTag(flac, () => AudioGenie4.FLACGetUserItem("ALBUM")));
+        Assert.Equal("Delta", TestMedia.Read(flac, () => AudioGenie4.FLACGetUserItem("ALBUM")));
         Assert.Contains("Album: Delta", Text(host, "lblFormatTagsData"));
         Assert.Equal("Delta", host.Do(() => host.Form._virtualRows.Single(v => v.Path == flac).Album));
     }
@@ -176,7 +165,7 @@ public class ExploreTagCardsTests
 
         // Yes saves it, and the row change goes on: the metadata editor follows to the FLAC.
         MoveAndAnswer("Yes");
-        Assert.Equal("Unsaved", ReadTag(mp3, () => AudioGenie4.ID3V2Title));
+        Assert.Equal("Unsaved", TestMedia.Read(mp3, () => AudioGenie4.ID3V2Title));
         Assert.Equal(flac, host.Do(() => host.Get<TextBox>("txtSelected").Text));
         Assert.Equal(flac, host.Do(() => host.Get<TagEditorMetadata>("_tagEditorMeta").FilePath));
     }

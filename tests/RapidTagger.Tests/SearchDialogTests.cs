@@ -95,12 +95,7 @@ public class SearchDialogTests : FreshDataHome
         string mp3 = Path.Combine(TestMedia.NewFolder(), "track.mp3"), away = mp3 + ".away";
         File.Copy(StandInHost.File("sol-de-noche.mp3"), mp3);
         string print = StandInHost.Print(mp3).GetAwaiter().GetResult().Fingerprint;
-        lock (AudioGenieGate.Sync)
-        {
-            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
-            AudioGenie4.ID3V2AddUserText("CHROMAPRINT_FINGERPRINT", print);
-            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
-        }
+        TestMedia.Edit(mp3, () => AudioGenie4.ID3V2AddUserText("CHROMAPRINT_FINGERPRINT", print));
         bool moved = false;
         var said = new List<string>();
         Show(() => new frmSearchMBAudio(mp3, true, () => { if (!moved) File.Move(mp3, away); moved = true; return -1; }), f => new[]

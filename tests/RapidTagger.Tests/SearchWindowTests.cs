@@ -95,10 +95,7 @@ public class SearchWindowTests : FreshDataHome
         ListBox Versions() => Field<ListBox>(Top()!, "lstVersions");
         // The search comes from the cache of an earlier one while the catalogue is down, so the versions fail;
         // once it is up, searching again with the same text loads them.
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = StandInHost.FreePort();
         var catalogue = WebStandIn.StandIn.Start(port);
         SettingsManager.Current.IxrarioCatalogUrl = catalogue.Url;
         SettingsManager.Save();

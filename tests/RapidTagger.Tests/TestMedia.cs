@@ -80,6 +80,17 @@ internal static class TestMedia
         }
     }
 
+    /// <summary>Analyses the file, makes the edit and saves its ID3v2 tag.</summary>
+    public static void Edit(string mp3, Action edit)
+    {
+        lock (AudioGenieGate.Sync)
+        {
+            Assert.True(AudioGenie4.AUDIOAnalyzeFile(mp3) > 0);
+            edit();
+            Assert.True(AudioGenieGate.Succeeded(AudioGenie4.ID3V2SaveChangesToFile(mp3)));
+        }
+    }
+
     public static string[] Comments(string mp3) => Read(mp3, () =>
         Enumerable.Range(1, AudioGenie4.ID3V2GetFrameCount(ID3V2FRAMES.ID3F_COMM)).Select(i => AudioGenie4.ID3V2GetComment((short)i)).ToArray());
 

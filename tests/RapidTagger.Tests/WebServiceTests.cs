@@ -13,14 +13,20 @@ internal static class StandInHost
         string dir = TestMedia.NewFolder();
         foreach (var (name, hz) in new[] { ("harbour-song.mp3", 440), ("paper-moon.mp3", 523), ("sol-de-noche.mp3", 659) })
             Tone(Path.Combine(dir, name), hz);
+        // The browser stand-in first on PATH, as the README runs the program against the web stand-in.
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/browser")) + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return (WebStandIn.StandIn.Start(FreePort(), dir), dir);
+    });
+
+    /// <summary>A loopback port that nothing listens on now.</summary>
+    public static int FreePort()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        // The browser stand-in first on PATH, as the README runs the program against the web stand-in.
-        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/browser")) + ":" + Environment.GetEnvironmentVariable("PATH"));
-        return (WebStandIn.StandIn.Start(port, dir), dir);
-    });
+        return port;
+    }
 
     /// <summary>The audio file the stand-in knows by this name.</summary>
     public static string File(string name) => Path.Combine(_started.Value.Folder, name);
